@@ -1,0 +1,10 @@
+namespace Pelnelio.Models
+{
+    public enum HistoryType
+    {
+        /// <summary>
+        /// Kinds of history entries, matching the HistoryMenuItemType categories.
+        /// </summary>
+        Appointment, Videochat, DoctorServices, Payments
+    }
+}

@@ -1,0 +1,12 @@
+using Xamarin.Forms;
+
+namespace Pelnelio.Views.Behaviors
+{
+    public interface IValidationBehavior
+    {
+        /// <summary>
+        /// Latest result of this behavior's validation.
+        /// </summary>
+        ValidationResult ValidationResult { get; }
+    }
+}

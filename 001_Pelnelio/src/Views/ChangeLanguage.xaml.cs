@@ -1,0 +1,146 @@
+using Pelnelio.Data.Entity;
+using Pelnelio.Models;
+using Pelnelio.Services;
+using Pelnelio.Services.Lists;
+using Pelnelio.Services.Users;
+using Pelnelio.Views.Appointment;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Threading.Tasks;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using Pelnelio.ViewModels;
+using Pelnelio.Views.Components;
+
+namespace Pelnelio.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class ChangeLanguage : ContentPage
+    {
+        #region Fields
+
+        IServiceProvider serviceProvider;
+        public DoctorDetailModel Doctor;
+
+        readonly AppointmentType? _appointmentType;
+
+        #endregion
+
+        #region Properties
+
+        public SimpleItemModel Language2   { get;  set; }
+        public System.Collections.ObjectModel.ObservableCollection<SimpleItemModel> Languages { get; set; } = new System.Collections.ObjectModel.ObservableCollection<SimpleItemModel>();
+
+
+        #endregion
+
+        #region Constructors
+
+        public ChangeLanguage()
+        {
+            InitializeComponent();
+            // Not awaited, so the constructor returns before the list loads. The picker stays
+            // disabled until LoadLanguages enables it.
+            LoadLanguages();           
+        }
+
+        #endregion
+
+        #region Events
+
+
+
+        private async void Language_SelectedIndexChanged(object sender, EventArgs e)
+        {
+           
+        }
+
+        async void SaveToolbarItem_Clicked(object sender, EventArgs e)
+        {
+            // Expects a selected item; the picker carries a required-value validation behavior.
+            var LanguageDefault = ((SimpleItemModel)Language.SelectedItem).Key;
+
+            MethodResult<bool> result = await UserService.Instance.UpdateLanguageAsync(
+                LanguageDefault);
+            if (result.Exception != null)
+            {
+                await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, ResXFileCodeGenerator.ResValues.Language_UpdateError, ResXFileCodeGenerator.ResValues.ConfirmOK);
+            }
+            else
+            {
+                ((SimpleItemModel)Language.SelectedItem).Key = LanguageDefault;
+
+                // Moves the stored last-update time 50 minutes into the past before the refresh
+                // below runs, so the cached user data is treated as older than it is.
+                App.AuthenticatedUser.User.LastUpdate = DateTime.Now.ToUniversalTime().AddMinutes(-50);
+                await UserService.Instance.RefreshCurrentUserInformationAsync(false);
+                ((App)Application.Current).UpdateAuthenticatedUser();
+
+                TranslateExtension translate = new TranslateExtension();
+                translate.getCodeLanguage(LanguageDefault);
+                var ci = new   CultureInfo(translate.CodeLanguage);
+
+                if (App.AuthenticatedUser.User.IsDoctor())
+                {
+                    // Each assignment builds a page after the language change, and each replaces
+                    // the one before, so only the last assignment stays as the main page.
+                    Application.Current.MainPage = new NewAppointment(Doctor, _appointmentType);
+                    Application.Current.MainPage = new AbsentDayAppointment();
+                }
+
+                Application.Current.MainPage = new NewItemPage();
+                Application.Current.MainPage = new MenuPage();
+                Application.Current.MainPage = new UserPreferences();
+                // MainPage is assigned last, so it is the root the user sees after saving.
+                Application.Current.MainPage = new MainPage();
+
+                App.AuthenticatedUser.GetUserHandler().ResetMenuItem(HomeMenuItemType.Preferences);
+                await DisplayAlert(ResXFileCodeGenerator.ResValues.UpdateAccount_Title, ResXFileCodeGenerator.ResValues.UpdateLanguage_SuccessMessage, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                await Navigation.PopAsync();
+            }
+        }
+        #endregion
+
+        #region Methods
+        async Task LoadLanguages()
+        {
+            MethodResult<IEnumerable<SimpleItemModel>> languages = await ListsService.Instance.GetLanguagesAsync();
+            if (languages.Exception != null)
+            {
+                await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, ResXFileCodeGenerator.ResValues.Error_CannotLoadLanguages, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                // If the languages cannot be loaded, the page closes instead of showing an empty
+                // picker.
+                await Navigation.PopAsync();
+                return;
+            }
+            foreach (SimpleItemModel language in languages.Result)
+            {
+                Languages.Add(language);
+            }
+
+
+            Language.ItemsSource = Languages;
+
+
+            // This is null when the user's stored language is not in the server list, and then no
+            // item is preselected.
+            var languageItem = Languages.FirstOrDefault(x => x.Key == App.AuthenticatedUser.User.Idioma);
+
+            Language.SelectedItem = languageItem;
+           
+            // Language2 is set only the first time, so a later reload keeps the original value.
+            if (Language2 == null)
+            {
+                Language2 = languageItem;
+            }
+            Language.IsEnabled = true;
+
+
+        }
+        #endregion
+
+    }
+}

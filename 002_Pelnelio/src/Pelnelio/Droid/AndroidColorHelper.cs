@@ -1,0 +1,27 @@
+namespace Pelnelio.Droid
+{
+    using Android.Graphics;
+    using System.Drawing;
+
+    public static class AndroidColorHelper
+    {
+        public static Android.Graphics.Color ToAndroidColor(this System.Drawing.Color color)
+        {
+            // Drawing.Color channels are 0–255 bytes, so they pass through unchanged.
+            return Android.Graphics.Color.Rgb(System.Convert.ToInt16(color.R), System.Convert.ToInt16(color.G), System.Convert.ToInt16(color.B));
+        }
+
+        public static Android.Graphics.Color ToAndroidColor(this Xamarin.Forms.Color color)
+        {
+            // Xamarin.Forms.Color channels are doubles from 0 to 1, so this conversion yields only
+            // 0 or 1 per channel.
+            return Android.Graphics.Color.Rgb(System.Convert.ToInt16(color.R), System.Convert.ToInt16(color.G), System.Convert.ToInt16(color.B));
+        }
+    }
+
+    public class AndroidAppColors
+    {
+        public static Android.Graphics.Color DefaultTextColor = AppColors.DefaultTextColor.ToAndroidColor();
+        public static Android.Graphics.Color DefaultPlaceholderColor = AppColors.DefaultPlaceholderColor.ToAndroidColor();
+    }
+}
