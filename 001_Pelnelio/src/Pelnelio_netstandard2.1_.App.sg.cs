@@ -16,7 +16,6 @@ using Xamarin.Essentials;
 
 namespace Pelnelio
 {
-    [XamlFilePath("App.xaml")]
     public partial class App : Application
     {
         public const string FirebaseProjectId = "<firebase-project-id>";
@@ -84,10 +83,10 @@ namespace Pelnelio
                 {
                     Device.BeginInvokeOnMainThread(async () =>
                     {
-                        var message = isUpToDate == UpToDateLevel.Required ? ResValues.NewVersionRequiredMessage : ResValues.NewVersionOptionalMessage;
-                        var title = isUpToDate == UpToDateLevel.Required ? ResValues.NewVersionRequiredTitle : ResValues.NewVersionOptionalTitle;
+                        var message = isUpToDate == UpToDateLevel.NotUpToDate ? ResValues.NewVersionRequiredMessage : ResValues.NewVersionOptionalMessage;
+                        var title = isUpToDate == UpToDateLevel.NotUpToDate ? ResValues.NewVersionRequiredTitle : ResValues.NewVersionOptionalTitle;
                         await Current.MainPage.DisplayAlert(title, message, ResXFileCodeGenerator.ResValues.ConfirmOK);
-                        if (isUpToDate == UpToDateLevel.Required)
+                        if (isUpToDate == UpToDateLevel.NotUpToDate)
                         {
                             DependencyService.Get<IAppCoreService>().CloseApp();
                         }

@@ -3,24 +3,29 @@ using System.Collections.Generic;
 using Xamarin.Forms;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using Pelnelio.Data.Core;
 
 namespace Pelnelio.Models
 {
     public class AuthenticatedUserModel : INotifyPropertyChanged
     {
-        public LogModel User { get; set; }
+        public UserEntityBase User { get; set; }
+        public int UserId { get; set; }
+        public UserType UserType { get; set; }
         public PersonaModel Persona { get; set; }
         public DoctorModel Doctor { get; set; }
         public PacienteModel Paciente { get; set; }
         public string Token { get; set; }
 
+        private string _identity;
+
         /// <summary>
-        /// When Paciente is null, Doctor must be set, or reading Identity throws. A patient takes
-        /// priority if both are set, e.g. "Paciente(123)".
+        /// The login e-mail. Without one, Paciente or Doctor must be set, or reading Identity
+        /// throws; a patient takes priority if both are set, e.g. "Paciente(123)".
         /// </summary>
-        public string Identity => Paciente != null
+        public string Identity { get => _identity ?? (Paciente != null
             ? "Paciente(" + Paciente.Cedula + ")"
-            : "Doctor(" + Doctor.Cedula + ")";
+            : "Doctor(" + Doctor.Cedula + ")"); set => _identity = value; }
 
         /// <summary>
         /// Public fields, not properties, so changing them never raises PropertyChanged.

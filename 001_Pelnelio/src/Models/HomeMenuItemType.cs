@@ -19,5 +19,9 @@ namespace Pelnelio.Models
         [MenuItem("\uF128")] Support,
         [MenuItem("\uF059")] Survey,
         [MenuItem("\uF05A")] About,
+        /// <summary>
+        /// No page: the handlers keep it out of every menu.
+        /// </summary>
+        Invalid = -1,
     }
 }

@@ -36,7 +36,7 @@ namespace Pelnelio.Models
         /// <summary>
         /// A null forcedEmailType leaves the choice of email to the handler.
         /// </summary>
-        Task GoToChangeEmailAsync(INavigation navigation, EmailType? forcedEmailType);
+        Task GoToChangeEmailAsync(INavigation navigation, EmailType? forcedEmailType = null);
 
         bool AccountEnabled();
 

@@ -3,8 +3,8 @@ namespace Pelnelio.Models
     public enum UpToDateLevel
     {
         /// <summary>
-        /// Result of the version check; Required blocks use until the app is updated.
+        /// Result of the version check; NotUpToDate blocks use until the app is updated.
         /// </summary>
-        Ok, Optional, Required
+        UpToDate, PartiallyUpToDate, NotUpToDate
     }
 }

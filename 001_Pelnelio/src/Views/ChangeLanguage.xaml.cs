@@ -1,4 +1,3 @@
-using Pelnelio.Data.Entity;
 using Pelnelio.Models;
 using Pelnelio.Services;
 using Pelnelio.Services.Lists;

@@ -1,8 +1,6 @@
 using Pelnelio.Models;
-using Pelnelio.Models.Notifications;
 using Pelnelio.Services.Users;
 using Pelnelio.ViewModels;
-using Pelnelio.ViewModels.Users;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -136,8 +134,8 @@ namespace Pelnelio.Views
             }
 
             // User clicked the confirmation button
-            if (Behaviors.ValidationHelper.IsValid(NewEmailEntry)
-                && Behaviors.ValidationHelper.IsValid(PasswordEntry))
+            if (Pelnelio.Views.Behaviors.ValidationHelper.IsValid(NewEmailEntry)
+                && Pelnelio.Views.Behaviors.ValidationHelper.IsValid(PasswordEntry))
             {
                 ((ToolbarItem)sender).IsEnabled = false;
 

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Pelnelio.ResXFileCodeGenerator;
+using ResXFileCodeGenerator;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -10,6 +10,18 @@ namespace Pelnelio.Views
 
     public partial class SearchDoctors : ContentPage
     {
+        private StackLayout SearchLayout, SearchFieldsLayout, AdvancedSearchFieldsLayout, SimpleSearchLayout, PriceRangeLayout, SearchByNameLayout, AppointmentTypeLayout, NoResultsLayout;
+        private Grid SearchButtonsLayout;
+        private Button SimpleSearchButton, AdvancedSearchButton, SearchByNameButton;
+        private BoxView B_SimpleSearchButton, B_AdvancedSearchButton, B_SearchByNameButton;
+        private Picker Country, CountryRegion, City, Specialty;
+        private SfTextInputLayout CountryLayout, CountryRegionLayout, CityLayout, SpecialtyLayout, MinPriceLayout, MaxPriceLayout, FirstNameLayout, LastName1Layout, LastName2Layout;
+        private Entry PriceMin, PriceMax, FirstName, LastName1, LastName2;
+        private FontAwesomeButton ButtonSearch, ButtonSearchByName, ButtonSearchAppointmentType, ShowCollapseSearchLayoutButton;
+        private RadioButton VirtualChatRadio, ExternalChatOrPhysicalRadio;
+        private Label VirtualChatLabel, ExternalChatOrPhysicalLabel;
+        private SfListView ListViewResults;
+
         /// <summary>
         /// Resolves a localized string by invoking the markup extension directly, since this layout
         /// is built in code rather than XAML.
@@ -510,7 +522,8 @@ namespace Pelnelio.Views
                 LoadMoreOption = LoadMoreOption.Manual,
                 LoadMorePosition = LoadMorePosition.Bottom
             };
-            ListViewResults.SetValue(Layout.PaddingProperty, new Thickness(15, 0, 15, 0));
+            ListViewResults.SetValue(Xamarin.Forms.Layout.PaddingProperty, new Thickness(15, 0, 15, 0));
+            ListViewResults.ItemTemplate = CreateResultItemTemplate();
             ListViewResults.SetBinding(SfListView.LoadMoreCommandProperty, "LoadMoreItemsCommand");
             ListViewResults.SetBinding(SfListView.LoadMoreCommandParameterProperty, new Binding { Source = ListViewResults });
             ListViewResults.SetBinding(SfListView.ItemsSourceProperty, "SearchResultItems");

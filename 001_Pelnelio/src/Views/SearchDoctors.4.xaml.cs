@@ -165,7 +165,7 @@ namespace Pelnelio.Views
                 var itemView = new DoctorItemView();
                 // Each cell binds its DoctorItemView to the item's ItemData property rather than
                 // to the item itself.
-                itemView.SetBinding(BindableObject.BindingContextProperty, new Binding("ItemData"));
+                itemView.SetBinding(BindableObject.BindingContextProperty, new Binding("."));
 
                 var cell = new ViewCell { View = itemView };
 

@@ -151,7 +151,7 @@ namespace Pelnelio.Views
             // attached again afterwards.
             Specialty.SelectedIndexChanged -= Specialty_SelectedIndexChanged;
             await ReloadPageAsync();
-            await PerformSearchAsync(false);
+            await SearchAsync(false);
             Specialty.SelectedIndexChanged += Specialty_SelectedIndexChanged;
         }
 
@@ -184,7 +184,7 @@ namespace Pelnelio.Views
 
         private async void ButtonSearch_Clicked(object sender, EventArgs e)
         {
-            await PerformSearchAsync(true);
+            await SearchAsync(true);
         }
 
         private void UpdateDoctorsList(MethodResult<IEnumerable<DoctorResultItem>> result)

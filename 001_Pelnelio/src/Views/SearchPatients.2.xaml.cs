@@ -6,7 +6,6 @@ using Pelnelio.Views.Components;
 using Xamarin.Essentials;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using Pelnelio.Utils;
 using System.Reflection;
 using Xamarin.Forms.StyleSheets;
 using Syncfusion.XForms.TextInputLayout;

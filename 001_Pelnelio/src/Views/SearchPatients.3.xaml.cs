@@ -10,7 +10,6 @@ using Xamarin.Forms.Xaml;
 using Pelnelio.Views.Behaviors;
 using Xamarin.Essentials;
 using Pelnelio.ViewModels;
-using Pelnelio.Extensions;
 
 namespace Pelnelio.Views
 {

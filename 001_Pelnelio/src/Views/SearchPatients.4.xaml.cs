@@ -8,8 +8,11 @@ namespace Pelnelio.Views
 {
     public partial class SearchPatients : ContentPage
     {
-        private sealed partial class dp
+        private sealed partial class ResultItemTemplate
         {
+            internal object[] parentValues;
+            internal SearchPatients root;
+
             /// <summary>
             /// Builds one patient row of the search list; each call returns a fresh ViewCell, so
             /// rows share no controls.

@@ -16,11 +16,9 @@ using Pelnelio.ViewModels;
 using Pelnelio.Views.Helpers;
 using Pelnelio.Views.Messages;
 using Syncfusion.ListView.XForms;
-using Syncfusion.ListView.XForms.Control.Helpers;
 
 namespace Pelnelio.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SearchPatients : ContentPage
     {
         #region Overrides
@@ -111,7 +109,7 @@ namespace Pelnelio.Views
         }
         async void ButtonSearch_Clicked(object sender, EventArgs e)
         {
-            await this.PerformSearchAsync(true);
+            await this.Button_Clicked(true);
         }
 
         async Task PerformSearchAsync(bool autoToggleSearchLayout)
@@ -121,7 +119,7 @@ namespace Pelnelio.Views
             var newModel = new SearchModel()
             {
                 Country = ((SimpleItemModel)this.Country.SelectedItem).Key,
-                CountryRegion = ((SimpleItemModel)this.CountryRegion.SelectedItem).Key,
+                Region = ((SimpleItemModel)this.CountryRegion.SelectedItem).Key,
                 City = ((SimpleItemModelString)this.City.SelectedItem).Key,
             };
 

@@ -1,14 +1,10 @@
 using Pelnelio.API;
 using Pelnelio.Content;
-using Pelnelio.Controls;
 using Pelnelio.Data.Core;
 using Pelnelio.Data.Doctor;
 using Pelnelio.Data.Paciente;
-using Pelnelio.Data.Reportes;
 using Pelnelio.Models;
-using Pelnelio.Resources;
 using Pelnelio.Services.Analytics;
-using Pelnelio.ViewModels.Profile;
 using ResXFileCodeGenerator;
 using Syncfusion.SfImageEditor.XForms;
 using System;
@@ -195,9 +191,9 @@ namespace Pelnelio.Services.Users
             else if (user.UserType == UserType.Doctor)
             {
                 // Doctor photo URLs carry cache=yes; patient photo URLs do not.
-                return "https://www.medical-portal.example/" + string.Format(DoctorImagenUrlFormat, user.FotoUrl);
+                return ApiClient.Instance.ResolveRelativeUrl(string.Format(DoctorImagenUrlFormat, user.FotoUrl));
             }
-            return "https://www.medical-portal.example/" + string.Format(PacienteImagenUrlFormat, user.FotoUrl);
+            return ApiClient.Instance.ResolveRelativeUrl(string.Format(PacienteImagenUrlFormat, user.FotoUrl));
         }
 
 
@@ -308,7 +304,7 @@ namespace Pelnelio.Services.Users
 
         public string GetHospitalPhotoUrl(PhotoModel photo)          // Obtener la foto del consultorio en el Interface
         {
-            return "https://www.medical-portal.example/" + string.Format(HospitalImagenUrlFormat, photo.Id);
+            return ApiClient.Instance.ResolveRelativeUrl(string.Format(HospitalImagenUrlFormat, photo.Id));
         }
         public async Task<MethodResult<AuthenticatedUserModel>> LoginAsync(string username,      // Loguear al Paciente/Doctor
                                                                            string password,

@@ -8,5 +8,10 @@ namespace Pelnelio.Views.Behaviors
         /// Latest result of this behavior's validation.
         /// </summary>
         ValidationResult ValidationResult { get; }
+
+        /// <summary>
+        /// Checks the element now; null when it is valid.
+        /// </summary>
+        ValidationResult Validate();
     }
 }

@@ -4,7 +4,6 @@ using Pelnelio.Services;
 using Pelnelio.ViewModels;
 using Pelnelio.Views.Appointment;
 using Pelnelio.Views.Behaviors;
-using Pelnelio.Views.Common;
 using Pelnelio.Views.Videocall;
 using Plugin.SimpleAudioPlayer;
 using ResXFileCodeGenerator;
@@ -457,7 +456,7 @@ namespace Pelnelio.Views.Chat
 		{
 			// When the button is hosted in a HeaderItem, the header becomes transparent and passes
 			// touches through, so it does not cover the list.
-			var par = ((Button)sender).Parent;
+			var par = ((Xamarin.Forms.Button)sender).Parent;
 			if (par is HeaderItem)
 			{
 				var header = par as HeaderItem;

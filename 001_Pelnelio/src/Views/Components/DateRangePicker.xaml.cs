@@ -1,4 +1,3 @@
-using Pelnelio.Helpers;
 using System;
 using System.Threading.Tasks;
 using Xamarin.Forms;

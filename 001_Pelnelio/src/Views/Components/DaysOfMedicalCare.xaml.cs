@@ -1,6 +1,5 @@
 using System;
 using Pelnelio.Data.Doctor;
-using Pelnelio.Data.Users;
 using Pelnelio.Models;
 using Pelnelio.Services.Users;
 using Pelnelio.ViewModels;

@@ -131,7 +131,7 @@ namespace Pelnelio.Views.Components
                     return;
                 }
 
-                _frontDocument.DocumentStatus = null;
+                _frontDocument.Status = DocumentStatus.Missing;
                 _frontDocument.FileName = null;
             }
 
@@ -176,7 +176,7 @@ namespace Pelnelio.Views.Components
                     return;
                 }
 
-                _backDocument.DocumentStatus = null;
+                _backDocument.Status = DocumentStatus.Missing;
                 _backDocument.FileName = null;
             }
 

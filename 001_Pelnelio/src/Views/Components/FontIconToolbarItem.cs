@@ -7,7 +7,7 @@ using Resources = Pelnelio.Properties.Resources;
 namespace Pelnelio.Views.Components
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
-    public class FontIconToolbarItem : ToolbarItem
+    public class FontIconToolbarItem : Xamarin.Forms.ToolbarItem
     {
         public string FontIcon
         {

@@ -1,16 +1,11 @@
 using Pelnelio.Data.Doctor;
-using Pelnelio.Helpers;
 using Pelnelio.Models;
 using Pelnelio.Services;
 using Pelnelio.Services.Analytics;
-using Pelnelio.Services.Location;
 using Pelnelio.Services.Lists;
 using Pelnelio.Services.Users;
-using Pelnelio.Validations;
-using Pelnelio.ViewModels.Doctor;
 using Pelnelio.Views.Behaviors;
 using Pelnelio.Views.Components;
-using Pelnelio.Views.Patient;
 using ResXFileCodeGenerator;
 using Syncfusion.XForms.Buttons;
 using System;
@@ -22,7 +17,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Pelnelio.Views.Doctor
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class DoctorAccount : ContentPage
     {
         private async void LoadView()

@@ -107,7 +107,7 @@ namespace Pelnelio.Views.Documents
             {
                 var takePhotoUrl = ApiClient.Instance.ResolveRelativeUrl($"Tomar-Foto?IdDoctor={ (App.AuthenticatedUser.UserId) }");
                 var testUrl = ApiClient.Instance.ResolveRelativeUrl($"test.php");
-                var takePhotoPage = new DefaultWebViewPage(takePhotoUrl, ResXFileCodeGenerator.ResValues.TakeIdentifyPhoto, showBottomBar: true);
+                var takePhotoPage = new DefaultWebViewPage(takePhotoUrl, ResXFileCodeGenerator.ResValues.TakeIdentifyPhoto, showCloseButton: true);
                 await this.Navigation.PushAsync(takePhotoPage);
             }
         }

@@ -1,5 +1,4 @@
 using Pelnelio.Data.Doctor;
-using Pelnelio.Data.Patient;
 using Pelnelio.Models;
 using Pelnelio.Services;
 using Pelnelio.Services.History;
@@ -169,7 +168,7 @@ namespace Pelnelio.Views.History
             if (deleteAnswer)
             {
                 IsBusy = true;
-                IHistoryItem appointment = sender.GetParent<ListViewItem>().GetDataItem<IHistoryItem>();
+                IHistoryItem appointment = ((Element)sender).GetParent<ListViewItem>().GetDataItem<IHistoryItem>();
                 MethodResult<bool> deleteResult = await HistoryService.Instance.RemoveHistoryAsync(appointment);
                 if (!deleteResult.Result || deleteResult.Exception != null)
                 {
@@ -199,7 +198,7 @@ namespace Pelnelio.Views.History
                 return;
             }
 
-            IHistoryItem historyItem = sender.GetParent<ListViewItem>().GetDataItem<IHistoryItem>();
+            IHistoryItem historyItem = ((Element)sender).GetParent<ListViewItem>().GetDataItem<IHistoryItem>();
             // Items that do not allow a new appointment are stopped before any doctor lookup is
             // made.
             if (!historyItem.AllowNewAppointment)

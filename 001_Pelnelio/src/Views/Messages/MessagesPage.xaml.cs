@@ -179,7 +179,7 @@ namespace Pelnelio.Views.Messages
             // opening the search.
             if (string.IsNullOrEmpty(searchDoctorType) || searchDoctorType == ResXFileCodeGenerator.ResValues.ConfirmCancel) return;
             IsBusy = true;
-            var searchMode = searchDoctorType == ResXFileCodeGenerator.ResValues.SearchDoctorType_MyDoctors ? SearchDoctors.SearchMode.MyDoctors : SearchDoctors.SearchMode.SearchOther;
+            var searchMode = searchDoctorType == ResXFileCodeGenerator.ResValues.SearchDoctorType_MyDoctors ? SearchDoctors.SearchMode.MyDoctors : SearchDoctors.SearchMode.Full;
             var doctorDetailPage = new SearchDoctors(searchMode, true, true);
             doctorDetailPage.Content.BackgroundColor = doctorDetailPage.BackgroundColor = Color.White;
             doctorDetailPage.DoctorSelected += DoctorDetailPage_DoctorSelected;

@@ -3,15 +3,21 @@ using Pelnelio.Services;
 using Pelnelio.Models;
 using Pelnelio.Views.Behaviors;
 using Pelnelio.Views.Components;
-using Pelnelio.Common;
 using Xamarin.Essentials;
-using Pelnelio.Enums;
 using Syncfusion.XForms.TextInputLayout;
 
 namespace Pelnelio.Views.Paciente
 {
     public partial class PacienteAccount : ContentPage
     {
+        private Label GeneralInformationSection, ContactInformationSection;
+        private SfTextInputLayout FirstNameLayout, LastName1Layout, LastName2Layout, GenderLayout, DateOfBrithLayout, PasswordLayout, PasswordRepeatLayout, YouMeetPelnelioLayout, EmailLayout, PhoneAreaCodeLayout, PhoneLayout, PostalCodeLayout, CountryLayout, CountryRegionLayout, CityLayout;
+        private Entry FirstName, LastName1, LastName2, PasswordEntry, PasswordEntryRepeat, YouMeetPelnelio, Email, PhoneAreaCode, Phone, PostalCode, City;
+        private Picker Gender, Country, CountryRegion;
+        private DatePicker DateOfBrith;
+        private StackLayout StackYouMeetPelnelio, AdditionalInformationLayout;
+        private FontAwesomeButton EditEmailButton;
+
         /// <summary>
         /// Resolves a localized string by calling the markup extension directly; ProvideValue
         /// receives a null service provider, so the extension must not rely on it.

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Pelnelio.Extensions;
-using Pelnelio.Helpers;
 using Pelnelio.Models;
-using Pelnelio.Resources;
 using Pelnelio.Services;
 using Pelnelio.Services.Analytics;
 using Pelnelio.Services.Chat;

@@ -7,7 +7,7 @@ using Pelnelio.Views.Menu;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ResValues = Pelnelio.ResXFileCodeGenerator.ResValues;
+using ResValues = ResXFileCodeGenerator.ResValues;
 
 namespace Pelnelio.Views.Videocall
 {

@@ -1,0 +1,59 @@
+using System.Globalization;
+using Pelnelio.Models;
+using Pelnelio.Services.Users;
+using Pelnelio.ViewModels;
+using Pelnelio.Views.Appointment;
+using ResXFileCodeGenerator;
+using Xamarin.Forms;
+
+namespace Pelnelio.Views.Doctor
+{
+    /// <summary>
+    /// A doctor's data, and for patients the way to book an appointment.
+    /// </summary>
+    public class DoctorDetail : ContentPage
+    {
+        private readonly AppointmentType? _appointmentType;
+        private readonly DoctorDetailModel _model;
+
+        public DoctorDetail(AppointmentType? appointmentType, DoctorDetailModel model)
+        {
+            _appointmentType = appointmentType;
+            _model = model;
+            var doctor = model.Doctor;
+            Title = doctor.FullName;
+            var layout = new StackLayout { Padding = 10 };
+            layout.Children.Add(new Image { Source = UserService.Instance.GetCachedPhoto(doctor, false), HeightRequest = 120 });
+            layout.Children.Add(new Label { Text = doctor.FullName, FontAttributes = FontAttributes.Bold });
+            layout.Children.Add(new Label { Text = doctor.Specialities });
+            layout.Children.Add(new Label { Text = string.Format(ResValues.RatingTotalVotesFormat, model.Rating.VotesCount) + " " + model.Rating.ExactBalance.ToString("0.#", CultureInfo.CurrentCulture) });
+            AddLine(layout, ResValues.PhysicalAppointmentPrice, doctor.AceptaCitaFisica ? doctor.Costo + " " + doctor.Divisa : null);
+            AddLine(layout, ResValues.VirtualAppointmentPrice, doctor.AceptaCitaVirtual ? doctor.PrecioDeCita + " " + doctor.Divisa : null);
+            AddLine(layout, ResValues.ExternalChatPrice, doctor.AceptaChatExterno ? doctor.PrecioDeChat + " " + doctor.Divisa : null);
+            AddLine(layout, ResValues.ConsultingRoom_Name, doctor.NombreConsultorio);
+            AddLine(layout, ResValues.Address, string.Join(" ", doctor.Calle, doctor.NumeroExterior, doctor.CiudadCapitalDelegacion, doctor.Pais).Trim());
+            AddLine(layout, ResValues.MedicalServiceDescription, doctor.DescripcionAtencionMedica);
+            AddLine(layout, ResValues.AccountCreation_OutstandingExperience, doctor.ExperenciaDestacada);
+            if (App.AuthenticatedUser?.User?.IsDoctor() == false)
+            {
+                var bookButton = new Button { Text = ResValues.ScheduleAppointment };
+                bookButton.Clicked += BookButton_Clicked;
+                layout.Children.Add(bookButton);
+            }
+            Content = new ScrollView { Content = layout };
+        }
+
+        private static void AddLine(StackLayout layout, string label, string value)
+        {
+            if (!string.IsNullOrWhiteSpace(value))
+                layout.Children.Add(new Label { Text = label + ": " + value });
+        }
+
+        private async void BookButton_Clicked(object sender, System.EventArgs e)
+        {
+            var appointmentType = _appointmentType ?? await App.AskForAppointmentTypeAsync(_model.Doctor);
+            if (appointmentType != null)
+                await Navigation.PushAsync(new NewAppointment(_model, appointmentType));
+        }
+    }
+}
