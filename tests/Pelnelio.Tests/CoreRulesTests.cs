@@ -1,17 +1,38 @@
 using System;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
+using Pelnelio.API;
 using Pelnelio.Content;
 using Pelnelio.Data.Core;
 using Pelnelio.Data.Doctor;
 using Pelnelio.Data.Paciente;
 using Pelnelio.Models;
 using Pelnelio.Services.Users;
+using ResXFileCodeGenerator;
 using Xunit;
 
 namespace Pelnelio.Tests
 {
     public class CoreRulesTests
     {
+        private static Task<MethodResultException> CheckAsync(HttpStatusCode status, string body, bool isLoginOut = false) =>
+            ApiClient.CheckResponseMessageAsync(new HttpResponseMessage(status) { Content = new StringContent(body) }, false, isLoginOut);
+
+        [Fact]
+        public async Task ErrorKeysAndStatusesBecomeTheirTexts()
+        {
+            Assert.Null(await CheckAsync(HttpStatusCode.OK, "true"));
+            Assert.Equal(ResValues.Error_UNKNOWN_CREDENTIALS, (await CheckAsync(HttpStatusCode.OK, "{\"error\":\"UNKNOWN_CREDENTIALS\"}")).Message);
+            Assert.Equal(ResValues.Error_TAKE_A_APPOINTMENT_FOR_MORE_MESSAGES_TO_DOCTORS, (await CheckAsync(HttpStatusCode.BadRequest, "TAKE_A_APPOINTMENT_FOR_MORE_MESSAGES_TO_DOCTORS")).Message);
+            var notFound = await CheckAsync(HttpStatusCode.NotFound, "");
+            Assert.Equal((404, ResValues.Error_NotFound), (notFound.StatusCode, notFound.Message));
+            Assert.Equal(ResValues.UnknownErrorMessage, (await CheckAsync(HttpStatusCode.InternalServerError, "boom")).Message);
+            // While logging out, an expired session is only an error, with no second logout.
+            Assert.Equal(ResValues.UnknownErrorMessage, (await CheckAsync(HttpStatusCode.Unauthorized, "SESSION_EXPIRED", true)).Message);
+        }
+
         [Fact]
         public void StoredSessionComesBackAsDoctorOrPatient()
         {

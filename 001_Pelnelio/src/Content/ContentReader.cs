@@ -6,7 +6,7 @@ namespace Pelnelio.Content
     public static class ContentReader
     {
         public const string PacienteDefaultImage = "avatar_paciente.png";
-        public const string DoctorDefaultImage = "avatar_doctor.png";
+        public const string DoctorDefaultImage = "avatar_doctor.webp";
 
         /// <summary>
         /// The manifest resource name of a file embedded in the Content folder.
