@@ -4,6 +4,7 @@ namespace FCMClient
     using Android.Content;
     using Android.Media;
     using Pelnelio;
+    using Pelnelio.Services;
     using Pelnelio.Services.Analytics;
     using Pelnelio.Services.Users;
     using Firebase.Messaging;

@@ -1,3 +1,5 @@
+[assembly: Xamarin.Forms.Dependency(typeof(Pelnelio.Droid.AnalyticsService))]
+
 namespace Pelnelio.Droid
 {
     using Android.OS;

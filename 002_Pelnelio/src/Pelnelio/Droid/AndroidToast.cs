@@ -1,3 +1,5 @@
+[assembly: Xamarin.Forms.Dependency(typeof(Pelnelio.Droid.AndroidToast))]
+
 namespace Pelnelio.Droid
 {
     using Android.Widget;

@@ -1,8 +1,9 @@
+[assembly: Xamarin.Forms.Dependency(typeof(Pelnelio.Droid.AppCoreService))]
+
 namespace Pelnelio.Droid
 {
     using Android.Content;
     using AndroidX.Core.Content.PM;
-    using AndroidX.Core.Graphics.Drawable;
     using Pelnelio.Models;
     using Pelnelio.Services;
     using Pelnelio.Services.Analytics;

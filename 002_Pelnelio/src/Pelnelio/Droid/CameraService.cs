@@ -1,13 +1,11 @@
+[assembly: Xamarin.Forms.Dependency(typeof(Pelnelio.Droid.CameraService))]
+
 namespace Pelnelio.Droid
 {
     using Android.Content;
     using Android.Content.PM;
-    using AndroidX.Core.Content;
     using Pelnelio;
-    using Pelnelio.Elements;
     using Plugin.CurrentActivity;
-    using Plugin.Permissions;
-    using Plugin.Permissions.Abstractions;
     using System;
     using System.Linq;
 

@@ -1,3 +1,5 @@
+[assembly: Xamarin.Forms.Dependency(typeof(Pelnelio.Droid.KeyboardHelper))]
+
 namespace Pelnelio.Droid
 {
     using Android.Content;

@@ -1,3 +1,5 @@
+[assembly: Xamarin.Forms.Dependency(typeof(Pelnelio.Droid.NativeTestService))]
+
 namespace Pelnelio.Droid
 {
     using Android.Views;
@@ -22,6 +24,21 @@ namespace Pelnelio.Droid
             // Sets the text through an accessibility action, the same path accessibility services
             // use, instead of assigning Text directly.
             editor.PerformAccessibilityAction(Android.Views.Accessibility.Action.SetText, args);
+        }
+
+        /// <summary>
+        /// The first view of type T under the group, depth first, that the condition accepts.
+        /// </summary>
+        private static T SearchEditor<T>(ViewGroup group, Func<T, bool> condition) where T : Android.Views.View
+        {
+            for (var i = 0; i < group?.ChildCount; i++)
+            {
+                var child = group.GetChildAt(i);
+                if (child is T view && condition(view)) return view;
+                var found = SearchEditor(child as ViewGroup, condition);
+                if (found != null) return found;
+            }
+            return null;
         }
     }
 }
