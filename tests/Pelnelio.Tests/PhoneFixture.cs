@@ -1,23 +1,68 @@
 using System;
 using System.IO;
+using System.Linq;
 using AndroidStandIn;
+using PelnelioApi;
 using Xunit;
 
 namespace Pelnelio.Tests
 {
     /// <summary>
-    /// One phone for all the job tests, started through the app's launcher as a person would;
-    /// the tests take turns on it.
+    /// One phone for all the job tests, started through the app's launcher as a person would,
+    /// against the replacement API on a free port of 127.0.0.1; the tests take turns on it.
     /// </summary>
     public class PhoneFixture
     {
-        private static readonly Lazy<Phone> SharedPhone = new Lazy<Phone>(() =>
-            Phone.Boot(typeof(Pelnelio.Droid.MainActivity).Assembly, Path.Combine(Path.GetTempPath(), "pelnelio-phone-" + Guid.NewGuid().ToString("N"))));
+        private static readonly Lazy<(Phone Phone, Store Store)> Shared = new Lazy<(Phone, Store)>(() =>
+        {
+            var (_, store, address) = Server.Start(0);
+            Environment.SetEnvironmentVariable("PELNELIO_API_URL", address);
+            Environment.SetEnvironmentVariable("PELNELIO_PAYMENT_URL", address);
+            var phone = Phone.Boot(typeof(Pelnelio.Droid.MainActivity).Assembly, Path.Combine(Path.GetTempPath(), "pelnelio-phone-" + Guid.NewGuid().ToString("N")));
+            return (phone, store);
+        });
 
-        public Phone Phone => SharedPhone.Value;
+        public Phone Phone => Shared.Value.Phone;
+
+        public Store Api => Shared.Value.Store;
 
         public void WaitForScreen(string text, int timeoutMilliseconds = 20000) =>
             Assert.True(Phone.WaitFor(x => x.Contains(text), timeoutMilliseconds), $"'{text}' never showed; the screen:\n{Phone.Screen.Text}");
+
+        /// <summary>Runs console commands; each must be understood by the screen.</summary>
+        public void Run(params string[] commands)
+        {
+            foreach (var command in commands)
+            {
+                var error = Phone.Run(command);
+                Assert.True(error == null, $"{command}: {error}\n{Phone.Screen.Text}");
+            }
+        }
+
+        /// <summary>The app on its login page, nobody signed in.</summary>
+        public void SignedOut()
+        {
+            WaitForScreen("==");
+            if (!Phone.Screen.Text.Contains("== LoginPage"))
+            {
+                Phone.UiThread.Invoke(() => { _ = Pelnelio.Views.LoginPage.LogoutAsync(); });
+                WaitForScreen("== LoginPage");
+            }
+            while (Phone.Screen.TopDialog != null) Phone.Run("back");
+        }
+
+        public void SignIn(string email, string password, bool doctor = false)
+        {
+            SignedOut();
+            Run($"type EmailEntry {email}", $"type PasswordEntry {password}");
+            if (doctor) Run("tap ImADoctorEntry");
+            Run("tap LoginButton");
+            WaitForScreen("== " + (doctor ? "ChatMainPage" : "SearchDoctors"));
+        }
+
+        /// <summary>The token of the newest e-mail the API sent to the address.</summary>
+        public string LastToken(string email) =>
+            Api.Outbox.Last(x => x.To == email).Body.Split(' ').Last();
     }
 
     [CollectionDefinition("phone")]

@@ -71,7 +71,7 @@ namespace Pelnelio.Views
             Application.Current.MainPage = new MainPage();
 
             string welcomeFormat = App.AuthenticatedUser.User.IsMale() ? ResXFileCodeGenerator.ResValues.Login_WelcomeMessageFormat_Male : ResXFileCodeGenerator.ResValues.Login_WelcomeMessageFormat_Female;
-            DependencyService.Get<IToast>().Show(string.Format(welcomeFormat, authenticatedUserResult.Result.User.Nombre));
+            DependencyService.Get<IToast>().Show(string.Format(welcomeFormat, authenticatedUserResult.Result.User.Nombre, authenticatedUserResult.Result.User.ApellidoPaterno, authenticatedUserResult.Result.User.ApellidoMaterno));
 
             Services.Analytics.Analytics.TrackEvent("Login", new Dictionary<string, string> {
                 { "AuthenticatedUser", App.AuthenticatedUser?.Identity }

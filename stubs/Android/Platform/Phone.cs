@@ -100,6 +100,15 @@ namespace AndroidStandIn
 
         public void Log(string line) => Screen.Log(line);
 
+        /// <summary>Closes the app and starts it again from its launcher, as a person would.</summary>
+        public void RestartApp()
+        {
+            FinishAll();
+            WaitForQuiet();
+            var launcher = AppAssembly.GetTypes().First(x => x.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
+            StartActivity(new Intent(ApplicationContext, launcher));
+        }
+
         /// <summary>Runs a console command, then waits until the screen settles; returns what went wrong, or null.</summary>
         public string Run(string command)
         {
