@@ -13,18 +13,27 @@ namespace Pelnelio.Tests
     /// </summary>
     public class PhoneFixture
     {
-        private static readonly Lazy<(Phone Phone, Store Store)> Shared = new Lazy<(Phone, Store)>(() =>
+        private static Store _api;
+
+        /// <summary>
+        /// The API starts before any test runs, so the app's settings point at it from the first
+        /// use of its API client.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void StartApi()
         {
             var (_, store, address) = Server.Start(0);
+            _api = store;
             Environment.SetEnvironmentVariable("PELNELIO_API_URL", address);
             Environment.SetEnvironmentVariable("PELNELIO_PAYMENT_URL", address);
-            var phone = Phone.Boot(typeof(Pelnelio.Droid.MainActivity).Assembly, Path.Combine(Path.GetTempPath(), "pelnelio-phone-" + Guid.NewGuid().ToString("N")));
-            return (phone, store);
-        });
+        }
 
-        public Phone Phone => Shared.Value.Phone;
+        private static readonly Lazy<Phone> SharedPhone = new Lazy<Phone>(() =>
+            Phone.Boot(typeof(Pelnelio.Droid.MainActivity).Assembly, Path.Combine(Path.GetTempPath(), "pelnelio-phone-" + Guid.NewGuid().ToString("N"))));
 
-        public Store Api => Shared.Value.Store;
+        public Phone Phone => SharedPhone.Value;
+
+        public Store Api => _api;
 
         public void WaitForScreen(string text, int timeoutMilliseconds = 20000) =>
             Assert.True(Phone.WaitFor(x => x.Contains(text), timeoutMilliseconds), $"'{text}' never showed; the screen:\n{Phone.Screen.Text}");
@@ -43,21 +52,27 @@ namespace Pelnelio.Tests
         public void SignedOut()
         {
             WaitForScreen("==");
-            if (!Phone.Screen.Text.Contains("== LoginPage"))
+            if (Phone.UiThread.Invoke(() => App.AuthenticatedUser != null))
             {
                 Phone.UiThread.Invoke(() => { _ = Pelnelio.Views.LoginPage.LogoutAsync(); });
                 WaitForScreen("== LoginPage");
             }
-            while (Phone.Screen.TopDialog != null) Phone.Run("back");
+            Phone.WaitForQuiet();
+            if (Phone.Screen.TopDialog != null || Phone.IsAppClosed || !Phone.Screen.Text.StartsWith("== LoginPage"))
+            {
+                Phone.RestartApp();
+                WaitForScreen("== LoginPage");
+            }
         }
 
         public void SignIn(string email, string password, bool doctor = false)
         {
             SignedOut();
             Run($"type EmailEntry {email}", $"type PasswordEntry {password}");
-            if (doctor) Run("tap ImADoctorEntry");
+            if (Phone.Screen.Text.Contains("check ImADoctorEntry : on") != doctor) Run("tap ImADoctorEntry");
             Run("tap LoginButton");
             WaitForScreen("== " + (doctor ? "ChatMainPage" : "SearchDoctors"));
+            Phone.WaitForQuiet();
         }
 
         /// <summary>The token of the newest e-mail the API sent to the address.</summary>

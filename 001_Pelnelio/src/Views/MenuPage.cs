@@ -28,10 +28,11 @@ namespace Pelnelio.Views
                 })
             };
             _menuList.ItemTapped += MenuList_ItemTapped;
+            // Loading the menu sets the texts' language to the user's, so it comes first.
+            ReloadMenuItems();
             var logoutButton = new Button { Text = ResValues.Login_Logout };
             logoutButton.Clicked += LogoutButton_Clicked;
             Content = new StackLayout { Children = { _userPhoto, _userName, _menuList, logoutButton } };
-            ReloadMenuItems();
             UserUpdated();
         }
 

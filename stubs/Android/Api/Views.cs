@@ -273,6 +273,18 @@ namespace Java.IO
     }
 }
 
+namespace Java.Util
+{
+    /// <summary>The phone's language setting: PHONE_LOCALE, else English (United States).</summary>
+    public class Locale
+    {
+        private readonly string _tag;
+        private Locale(string tag) => _tag = tag;
+        public static Locale Default { get; } = new Locale(System.Environment.GetEnvironmentVariable("PHONE_LOCALE") ?? "en-US");
+        public string ToLanguageTag() => _tag;
+    }
+}
+
 namespace Java.Lang
 {
     public class Throwable : System.Exception

@@ -8,7 +8,7 @@ namespace AndroidStandIn
 {
     public static class ConsoleScreen
     {
-        public const string Help = "commands: tap NAME|TEXT, type NAME|HINT TEXT, pick NAME VALUE, toggle NAME, answer TEXT, back, menu, push KEY=VALUE..., network on|off, token VALUE, home, open, screen, quit";
+        public const string Help = "commands: tap NAME|TEXT, type NAME|HINT TEXT, pick NAME VALUE, toggle NAME, answer TEXT, back, menu, push KEY=VALUE..., network on|off, token VALUE, home, open, restart, screen, quit";
 
         public static void Run(Phone phone, TextReader input, TextWriter output)
         {

@@ -24,7 +24,7 @@ namespace AndroidStandIn
         private readonly AlertArguments _arguments;
         public AlertDialogEntry(AlertArguments arguments) => _arguments = arguments;
 
-        public override string Text => $"alert: {_arguments.Title}\n  {_arguments.Message}\n  [{_arguments.Accept}]" + (_arguments.Cancel == null ? "" : $" [{_arguments.Cancel}]");
+        public override string Text => $"alert: {_arguments.Title}\n  {_arguments.Message}\n  " + string.Join(" ", new[] { _arguments.Accept, _arguments.Cancel }.Where(x => x != null).Select(x => $"[{x}]"));
 
         public override bool Answer(string answer)
         {

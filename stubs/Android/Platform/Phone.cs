@@ -198,6 +198,7 @@ namespace AndroidStandIn
         private void CloseApp()
         {
             IsAppClosed = true;
+            Screen.CloseAll();
             Sleep();
             Log("the app closed");
         }
@@ -225,10 +226,11 @@ namespace AndroidStandIn
             _application = application;
             _asleep = false;
             Xamarin.Forms.Application.Current = application;
-            foreach (var subscriber in new[] { "Xamarin.SendAlert", "Xamarin.SendActionSheet", "Xamarin.SendPrompt" })
-                MessagingCenter.Unsubscribe<Page>(Screen, subscriber);
+            MessagingCenter.Unsubscribe<Page, Xamarin.Forms.Internals.AlertArguments>(Screen, "Xamarin.SendAlert");
+            MessagingCenter.Unsubscribe<Page, Xamarin.Forms.Internals.ActionSheetArguments>(Screen, "Xamarin.ShowActionSheet");
+            MessagingCenter.Unsubscribe<Page, Xamarin.Forms.Internals.PromptArguments>(Screen, "Xamarin.SendPrompt");
             MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.AlertArguments>(Screen, "Xamarin.SendAlert", (page, arguments) => Screen.Open(arguments));
-            MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.ActionSheetArguments>(Screen, "Xamarin.SendActionSheet", (page, arguments) => Screen.Open(arguments));
+            MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.ActionSheetArguments>(Screen, "Xamarin.ShowActionSheet", (page, arguments) => Screen.Open(arguments));
             MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.PromptArguments>(Screen, "Xamarin.SendPrompt", (page, arguments) => Screen.Open(arguments));
             application.SendStart();
         }
@@ -261,7 +263,12 @@ namespace AndroidStandIn
             var come = pages.Where(x => !_visiblePages.Contains(x)).ToList();
             _visiblePages = pages;
             foreach (var page in gone) page.SendDisappearing();
-            foreach (var page in come) page.SendAppearing();
+            foreach (var page in come)
+            {
+                // A page on screen has its platform: its pending alerts and action sheets go out.
+                IsPlatformEnabled.SetValue(page, true);
+                page.SendAppearing();
+            }
             WebViews.Attach(pages.LastOrDefault());
         }
 
@@ -299,6 +306,8 @@ namespace AndroidStandIn
 
         public Type FindType(string fullName) =>
             AppDomain.CurrentDomain.GetAssemblies().Select(x => x.GetType(fullName)).FirstOrDefault(x => x != null);
+
+        private static readonly PropertyInfo IsPlatformEnabled = typeof(VisualElement).GetProperty("IsPlatformEnabled", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
 
         private static readonly string[] FileKinds = { "Layout", "Raw", "Drawable", "Mipmap" };
 

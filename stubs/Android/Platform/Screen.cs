@@ -9,6 +9,7 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Threading.Tasks;
 using Android.App;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
@@ -48,6 +49,9 @@ namespace AndroidStandIn
             };
             Phone.Current.UiThread.Post(() => _dialogs.Add(entry));
         }
+
+        /// <summary>The app closed: its dialogs go with it.</summary>
+        internal void CloseAll() => _dialogs.Clear();
 
         internal void Close(Dialog dialog) => Phone.Current.UiThread.Post(() => _dialogs.RemoveAll(x => x is AndroidDialogEntry entry && entry.Dialog == dialog));
 
@@ -106,10 +110,10 @@ namespace AndroidStandIn
             if (page != null)
             {
                 output.AppendLine($"== {page.GetType().Name}: {pages.Select(x => x.Title).LastOrDefault(x => !string.IsNullOrEmpty(x))} ==");
-                var toolbar = pages.SelectMany(x => x.ToolbarItems).Where(x => !string.IsNullOrEmpty(x.Text)).Select(x => $"[{x.Text}]").ToList();
+                var names = ElementNames(page);
+                var toolbar = pages.SelectMany(x => x.ToolbarItems).Select((x, i) => $"[{Name(x, names)}{WithoutIcons(x.Text)}]".Replace(" ]", "]").Replace("[]", $"[icon {i + 1}]")).ToList();
                 if (toolbar.Any()) output.AppendLine("toolbar: " + string.Join(" ", toolbar));
                 if (page.IsBusy) output.AppendLine("(busy)");
-                var names = ElementNames(page);
                 foreach (var element in VisibleElements(page))
                 {
                     var line = Describe(element, names);
@@ -217,7 +221,7 @@ namespace AndroidStandIn
         private static string DisplayText(Picker picker, object item)
         {
             var probe = new Label { BindingContext = item };
-            probe.SetBinding(Label.TextProperty, picker.ItemDisplayBinding);
+            probe.SetBinding(Label.TextProperty, new Binding(((Binding)picker.ItemDisplayBinding).Path));
             return probe.Text;
         }
 
@@ -278,6 +282,9 @@ namespace AndroidStandIn
                 case "home":
                     phone.Sleep();
                     return null;
+                case "restart":
+                    Task.Run(phone.RestartApp);
+                    return null;
                 case "open":
                     phone.Resume();
                     return null;
@@ -327,8 +334,9 @@ namespace AndroidStandIn
             }
         }
 
+        /// <summary>A toolbar item by its name, its text or, for an unnamed icon, "icon N".</summary>
         private static ToolbarItem FindToolbarItem(string text) =>
-            Phone.Current.VisiblePages.SelectMany(x => x.ToolbarItems).FirstOrDefault(x => x.Text == text || ElementNames(Phone.Current.VisiblePages.Last()).TryGetValue(x, out var name) && name == text);
+            Phone.Current.VisiblePages.SelectMany(x => x.ToolbarItems).Where((x, i) => x.Text == text || text == $"icon {i + 1}" || ElementNames(Phone.Current.VisiblePages.Last()).TryGetValue(x, out var name) && name == text).FirstOrDefault();
 
         private string Back()
         {
@@ -352,14 +360,13 @@ namespace AndroidStandIn
             var hash = key.LastIndexOf('#');
             if (hash > 0 && int.TryParse(key.Substring(hash + 1), out var n)) { index = n; key = key.Substring(0, hash); }
             var names = ElementNames(page);
-            var matches = new List<(Element, int)>();
-            foreach (var element in VisibleElements(page))
-            {
-                if (names.TryGetValue(element, out var name) && name == key || TextOf(element) == key || Hint(element) == key && !(element is Label))
-                    matches.Add((element, -1));
-                if (element is Xamarin.Forms.ListView list)
-                    matches.AddRange(ListRows(list).Select((row, i) => (row, i)).Where(x => x.row.Text == key).Select(x => ((Element)list, x.i)));
-            }
+            var elements = VisibleElements(page).ToList();
+            // By name first, then by the hint of an input, then by visible text or list row.
+            var matches = elements.Where(x => names.TryGetValue(x, out var name) && name == key).Select(x => (x, -1))
+                .Concat(elements.Where(x => (x is InputView || x is Picker || x is DatePicker || x is TimePicker) && Hint(x) == key).Select(x => (x, -1)))
+                .Concat(elements.SelectMany(x => TextOf(x)?.Trim() == key.Trim() ? new[] { (x, -1) } : x is Xamarin.Forms.ListView list
+                    ? ListRows(list).Select((row, i) => (row, i)).Where(r => r.row.Text == key).Select(r => ((Element)list, r.i)).ToArray() : new (Element, int)[0]))
+                .ToList();
             return matches.Count >= index ? matches[index - 1] : (null, -1);
         }
 

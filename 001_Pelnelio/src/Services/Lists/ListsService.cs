@@ -36,7 +36,7 @@ namespace Pelnelio.Services.Lists
             {
                 // The user's language is appended to the request, so a cached list stays in the
                 // language it was fetched in until ClearDataOfLanguagesCache runs.
-                string getLanguagesUrl = GetLanguagesUrl + "&Idioma=" + App.AuthenticatedUser.User.Idioma.ToString();
+                string getLanguagesUrl = GetLanguagesUrl + "&Idioma=" + App.AuthenticatedUser?.User.Idioma.ToString();
                 MethodResult<IEnumerable<SimpleItemModel>> getLanguagesResult = await ApiClient.Instance.GetAsync<IEnumerable<SimpleItemModel>>(getLanguagesUrl, false);
                 if (getLanguagesResult.Exception == null)
                 {
@@ -76,7 +76,7 @@ namespace Pelnelio.Services.Lists
         {
             if (_countriesCache == null)
             {
-                string getCountriesUrl = GetCountriesUrl + "&Idioma=" + App.AuthenticatedUser.User.Idioma.ToString();
+                string getCountriesUrl = GetCountriesUrl + "&Idioma=" + App.AuthenticatedUser?.User.Idioma.ToString();
                 MethodResult<IEnumerable<CountrySimpleItemModel>> getCountriesResult = await ApiClient.Instance.GetAsync<IEnumerable<CountrySimpleItemModel>>(getCountriesUrl, false);
                 if (getCountriesResult.Exception == null)
                 {
@@ -99,7 +99,7 @@ namespace Pelnelio.Services.Lists
             {
                 // The language is appended before string.Format fills the country id, so the {0}
                 // placeholder is still present when formatting.
-                string getCountryRegionsUrl = GetCountryRegionsUrl + "&Idioma=" + App.AuthenticatedUser.User.Idioma.ToString();
+                string getCountryRegionsUrl = GetCountryRegionsUrl + "&Idioma=" + App.AuthenticatedUser?.User.Idioma.ToString();
                 MethodResult<IEnumerable<SimpleItemModel>> getCountryRegionsResult = await ApiClient.Instance.GetAsync<IEnumerable<SimpleItemModel>>(string.Format(getCountryRegionsUrl, countryId), false);
                 // The key is checked again after the await because another call for the same
                 // country may have filled it meanwhile; Dictionary.Add would throw on a duplicate
@@ -123,7 +123,7 @@ namespace Pelnelio.Services.Lists
         {
             if (_specialties == null)
             {
-                string getSpecialtiesUrl = GetSpecialtiesUrl + "&Idioma=" + App.AuthenticatedUser.User.Idioma.ToString();
+                string getSpecialtiesUrl = GetSpecialtiesUrl + "&Idioma=" + App.AuthenticatedUser?.User.Idioma.ToString();
                 MethodResult<IEnumerable<SimpleItemModelString>> getSpecialtiesResult = await ApiClient.Instance.GetAsync<IEnumerable<SimpleItemModelString>>(getSpecialtiesUrl, false);
                 if (getSpecialtiesResult.Exception == null)
                 {

@@ -118,6 +118,7 @@ namespace Pelnelio.Views.Doctor
                 PaypalEmailContainerLayout.IsVisible = false;
                 EditEmailButton.IsVisible = false;
                 Email.IsEnabled = true;
+                LoadSpecialties();
             }
         }
 

@@ -6,10 +6,10 @@ using Pelnelio.Interfaces;
 
 namespace Pelnelio.Droid
 {
-    /// <summary>The phone's culture, which the texts follow.</summary>
+    /// <summary>The phone's language, and the culture the app's texts follow.</summary>
     public class Localize : ILocalize
     {
-        public CultureInfo GetCurrentCultureInfo() => Thread.CurrentThread.CurrentUICulture;
+        public CultureInfo GetCurrentCultureInfo() => new CultureInfo(Java.Util.Locale.Default.ToLanguageTag());
 
         public void SetLocale(CultureInfo ci)
         {
