@@ -22,12 +22,12 @@ namespace Pelnelio.Tests
             _fixture.SignedOut();
             _fixture.Phone.UiThread.Invoke(() =>
             {
-                Xamarin.Forms.Application.Current.Properties["AuthenticatedUser"] = "{\"UserId\":0,\"Token\":\"old\",\"Identity\":\"ana@example.com\",\"User\":{\"UserType\":1,\"Id\":101,\"Nombre\":\"Ana\",\"Idioma\":1}}";
+                Xamarin.Forms.Application.Current.Properties["AuthenticatedUser"] = "{\"UserId\":0,\"Token\":\"old\",\"Identity\":\"ana@example.com\",\"User\":{\"UserType\":1,\"Id\":101,\"Nombre\":\"Ana\",\"Idioma\":1},\"Paciente\":{\"Cedula\":\"101\"}}";
                 Xamarin.Forms.Application.Current.SavePropertiesAsync().Wait();
             });
             _fixture.Phone.RestartApp();
             _fixture.WaitForScreen("== LoginPage");
-            Assert.Contains(ResValues.Error_SESSION_EXPIRED, _fixture.Phone.Screen.ToastHistory);
+            Assert.True(_fixture.ToastShown(nameof(ResValues.Error_SESSION_EXPIRED)));
         }
 
         [Fact]
@@ -133,7 +133,11 @@ namespace Pelnelio.Tests
             _fixture.SignedOut();
             _fixture.Run("tap ForgotPasswordButton", "answer " + ResValues.Paciente);
             _fixture.WaitForScreen("== ChangeUserPassword");
-            _fixture.Phone.Run("screen");
+            _fixture.Run("type EmailEntry luis@example.com", "type NewPasswordEntry Luis#2027", "type NewPasswordRepeatEntry Luis#2027", "tap SaveToolbarItem");
+            _fixture.WaitForScreen(ResValues.VerificationEmailSentIfExists);
+            _fixture.Run("answer " + ResValues.ConfirmOK, "type TokenEntry " + _fixture.LastToken("luis@example.com"), "tap ValidateTokenButton");
+            _fixture.WaitForScreen("== SearchDoctors");
+            _fixture.SignIn("luis@example.com", "Luis#2027");
         }
     }
 }

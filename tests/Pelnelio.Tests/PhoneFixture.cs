@@ -38,6 +38,16 @@ namespace Pelnelio.Tests
         public void WaitForScreen(string text, int timeoutMilliseconds = 20000) =>
             Assert.True(Phone.WaitFor(x => x.Contains(text), timeoutMilliseconds), $"'{text}' never showed; the screen:\n{Phone.Screen.Text}");
 
+        /// <summary>A text of the app in English and in Spanish, the two languages it speaks.</summary>
+        public static string[] Texts(string key) => new[] { "en", "es" }
+            .Select(x => ResXFileCodeGenerator.ResValues.ResourceManager.GetString(key, new System.Globalization.CultureInfo(x))).ToArray();
+
+        /// <summary>Waits until the screen shows the app's text, in either language.</summary>
+        public void WaitForText(string key, int timeoutMilliseconds = 20000) =>
+            Assert.True(Phone.WaitFor(x => Texts(key).Any(x.Contains), timeoutMilliseconds), $"'{key}' never showed; the screen:\n{Phone.Screen.Text}");
+
+        public bool ToastShown(string key) => Phone.Screen.ToastHistory.Any(x => Texts(key).Contains(x));
+
         /// <summary>Runs console commands; each must be understood by the screen.</summary>
         public void Run(params string[] commands)
         {

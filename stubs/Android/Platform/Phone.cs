@@ -107,6 +107,10 @@ namespace AndroidStandIn
             WaitForQuiet();
             var launcher = AppAssembly.GetTypes().First(x => x.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
             StartActivity(new Intent(ApplicationContext, launcher));
+            // The launcher's splash hands over to the app's own activity.
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while ((CurrentActivity == null || CurrentActivity.GetType() == launcher) && watch.ElapsedMilliseconds < 20000) Thread.Sleep(50);
+            WaitForQuiet();
         }
 
         /// <summary>Runs a console command, then waits until the screen settles; returns what went wrong, or null.</summary>
@@ -232,6 +236,12 @@ namespace AndroidStandIn
             MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.AlertArguments>(Screen, "Xamarin.SendAlert", (page, arguments) => Screen.Open(arguments));
             MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.ActionSheetArguments>(Screen, "Xamarin.ShowActionSheet", (page, arguments) => Screen.Open(arguments));
             MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.PromptArguments>(Screen, "Xamarin.SendPrompt", (page, arguments) => Screen.Open(arguments));
+            application.PropertyChanged += (sender, e) =>
+            {
+                // A new main page replaces everything shown, the modal pages too, as on Android.
+                if (e.PropertyName == nameof(Xamarin.Forms.Application.MainPage))
+                    while (application.NavigationProxy.ModalStack.Count > 0) application.NavigationProxy.PopModalAsync(false);
+            };
             application.SendStart();
         }
 
