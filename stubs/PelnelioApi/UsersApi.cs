@@ -251,6 +251,7 @@ namespace PelnelioApi
             user.Contrasenia = null;
             user.EmailVerificado = "No";
             user.Rompio_Normas = "No";
+            if (user is DoctorEntity registered) registered.FechaRegistro = DateTime.Now;
             if (user.Idioma == 0) user.Idioma = 1;
             if (user is DoctorEntity doctor)
             {

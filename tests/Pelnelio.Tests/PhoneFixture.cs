@@ -46,6 +46,24 @@ namespace Pelnelio.Tests
         public void WaitForText(string key, int timeoutMilliseconds = 20000) =>
             Assert.True(Phone.WaitFor(x => Texts(key).Any(x.Contains), timeoutMilliseconds), $"'{key}' never showed; the screen:\n{Phone.Screen.Text}");
 
+        /// <summary>Taps the app's text (a button, a row), in the language the screen shows.</summary>
+        public void TapText(string key) => Run("tap " + Shown(key).Trim());
+
+        /// <summary>Answers the open dialog with the app's text.</summary>
+        public void Answer(string key) => Run("answer " + Shown(key));
+
+        public void OpenMenu(string key)
+        {
+            Run("menu");
+            TapText(key);
+        }
+
+        private string Shown(string key)
+        {
+            WaitForText(key);
+            return Texts(key).First(x => Phone.Screen.Text.Contains(x));
+        }
+
         public bool ToastShown(string key) => Phone.Screen.ToastHistory.Any(x => Texts(key).Contains(x));
 
         /// <summary>Runs console commands; each must be understood by the screen.</summary>
@@ -54,6 +72,12 @@ namespace Pelnelio.Tests
             foreach (var command in commands)
             {
                 var error = Phone.Run(command);
+                // A page that is still loading: its element shows within a few seconds.
+                for (var wait = 0; error != null && error.StartsWith("no '") && wait < 40; wait++)
+                {
+                    System.Threading.Thread.Sleep(250);
+                    error = Phone.Run(command);
+                }
                 Assert.True(error == null, $"{command}: {error}\n{Phone.Screen.Text}");
             }
         }
@@ -73,9 +97,11 @@ namespace Pelnelio.Tests
                 Phone.RestartApp();
                 WaitForScreen("== LoginPage");
             }
+            // The login page comes back in the phone's language, which may replace it once more.
+            Phone.WaitForQuiet(1000);
         }
 
-        public void SignIn(string email, string password, bool doctor = false)
+        public void SignIn(string email, string password, bool doctor = false, bool keepDialogs = false)
         {
             SignedOut();
             Run($"type EmailEntry {email}", $"type PasswordEntry {password}");
@@ -83,6 +109,8 @@ namespace Pelnelio.Tests
             Run("tap LoginButton");
             WaitForScreen("== " + (doctor ? "ChatMainPage" : "SearchDoctors"));
             Phone.WaitForQuiet();
+            // Reminders that the main page shows on arrival are put aside.
+            while (!keepDialogs && Phone.Screen.TopDialog != null) Run("back");
         }
 
         /// <summary>The token of the newest e-mail the API sent to the address.</summary>

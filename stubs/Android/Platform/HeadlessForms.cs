@@ -133,22 +133,23 @@ namespace AndroidStandIn
     /// </summary>
     internal class PropertiesStore : IDeserializer
     {
-        private static readonly JsonSerializerSettings Settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.All };
+        private static readonly object FileLock = new object();
 
         private static string FilePath => Path.Combine(Phone.Current.DataFolder, "PropertyStore.json");
 
         public Task<IDictionary<string, object>> DeserializePropertiesAsync()
         {
-            IDictionary<string, object> properties = File.Exists(FilePath)
-                ? JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(FilePath), Settings)
-                : new Dictionary<string, object>();
+            IDictionary<string, object> properties = new Dictionary<string, object>();
+            if (File.Exists(FilePath))
+                foreach (var stored in JsonConvert.DeserializeObject<Dictionary<string, string[]>>(File.ReadAllText(FilePath)))
+                    properties[stored.Key] = JsonConvert.DeserializeObject(stored.Value[1], Type.GetType(stored.Value[0]));
             return Task.FromResult(properties);
         }
 
         public Task SerializePropertiesAsync(IDictionary<string, object> properties)
         {
-            lock (Settings)
-                File.WriteAllText(FilePath, JsonConvert.SerializeObject(new Dictionary<string, object>(properties), Settings));
+            var stored = properties.Where(x => x.Value != null).ToDictionary(x => x.Key, x => new[] { x.Value.GetType().AssemblyQualifiedName, JsonConvert.SerializeObject(x.Value) });
+            lock (FileLock) File.WriteAllText(FilePath, JsonConvert.SerializeObject(stored));
             return Task.CompletedTask;
         }
     }

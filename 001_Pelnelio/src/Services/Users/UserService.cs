@@ -834,7 +834,7 @@ namespace Pelnelio.Services.Users
         {
             // Builds the PayPal page address for the signed-in doctor, with advance payment of
             // services set to "Si".
-            return ApiClient.Instance.ResolveRelativeUrl(ResValues.Payment_With_PayPal + 
+            return ApiClient.Instance.ResolveRelativeUrl("PagoPayPal" + 
                                                         "?IdDoctor=" + 
                                                         App.AuthenticatedUser.UserId.ToString() +
                                                         "&PagoServiciosAnticipado=Si");

@@ -526,9 +526,9 @@ namespace Pelnelio.Views.Doctor
                         // LoadDoctor saves into Divisa.
                         var currencyItem = Currencies.FirstOrDefault(x => x.Value == CurrentDoctor.Divisa);
                         PriceCurrency.SelectedItem = currencyItem;
-                        // Unlike the country and region snapshots, the currency snapshot is
-                        // reassigned on every reload.
-                        PriceCurrency2 = currencyItem;
+                        // Like the country and region snapshots, the currency snapshot is taken
+                        // once, so a refused location change rolls back to it.
+                        PriceCurrency2 ??= currencyItem;
                     }
 
                     // When the country has exactly one currency and nothing is selected, that
