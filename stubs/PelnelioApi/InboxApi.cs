@@ -42,7 +42,7 @@ namespace PelnelioApi
                     return store.History.Where(x => x.User == id && x.Kind == request.Query("historyType")).OrderByDescending(x => x.Date)
                         .Skip(request.QueryInt("skip")).Take(request.QueryInt("take")).ToList();
                 case "removeHistory":
-                    return store.History.RemoveAll(x => x.User == id && x.Id == request.QueryInt("historyItemId") && x.Kind == request.Query("historyType")) > 0;
+                    return store.History.RemoveAll(x => x.User == id && x.Id == request.QueryInt("historyItemId")) > 0;
             }
             throw new ApiError(404, "NOT_FOUND");
         }

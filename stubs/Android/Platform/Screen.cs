@@ -145,6 +145,11 @@ namespace AndroidStandIn
             var names = new Dictionary<Element, string>();
             foreach (var owner in new[] { root }.Concat(VisibleElements(root)))
             {
+                // The names of templates (list rows) live in their own name scope.
+                if (Xamarin.Forms.Internals.NameScope.GetNameScope(owner) is Xamarin.Forms.Internals.NameScope scope
+                    && typeof(Xamarin.Forms.Internals.NameScope).GetField("_names", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(scope) is IDictionary<string, object> scoped)
+                    foreach (var named in scoped)
+                        if (named.Value is Element element && !names.ContainsKey(element)) names[element] = named.Key;
                 if (owner.GetType().Assembly == typeof(Element).Assembly || owner.GetType().Namespace?.StartsWith("Syncfusion") == true) continue;
                 for (var type = owner.GetType(); type != null && type.Assembly != typeof(Element).Assembly; type = type.BaseType)
                     foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(x => typeof(Element).IsAssignableFrom(x.FieldType)))

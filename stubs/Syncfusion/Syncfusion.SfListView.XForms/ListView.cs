@@ -146,6 +146,9 @@ namespace Syncfusion.ListView.XForms
             var template = ItemTemplate is DataTemplateSelector selector ? selector.SelectTemplate(item, this) : ItemTemplate;
             var content = template?.CreateContent();
             var view = content is ViewCell cell ? cell.View : content as View ?? new Label { Text = item?.ToString() };
+            // The names of the row's template stay with its view.
+            if (content is ViewCell named && Xamarin.Forms.Internals.NameScope.GetNameScope(named) is Xamarin.Forms.Internals.INameScope scope)
+                Xamarin.Forms.Internals.NameScope.SetNameScope(view, scope);
             var row = new ListViewItem { Content = view, BindingContext = item, ListViewItemInfo = new ListViewItemInfo { ItemData = item } };
             var tap = new TapGestureRecognizer();
             tap.Tapped += (s, e) =>
