@@ -104,7 +104,12 @@ namespace Pelnelio.Tests
         public void SignIn(string email, string password, bool doctor = false, bool keepDialogs = false)
         {
             SignedOut();
-            Run($"type EmailEntry {email}", $"type PasswordEntry {password}");
+            // The login page may still be replaced by one in the phone's language: type again then.
+            for (var attempt = 0; attempt < 3 && !Phone.Screen.Text.Contains($"EmailEntry (Email) : {email}") && !Phone.Screen.Text.Contains($": {email}"); attempt++)
+            {
+                Run($"type EmailEntry {email}", $"type PasswordEntry {password}");
+                Phone.WaitForQuiet(800);
+            }
             if (Phone.Screen.Text.Contains("check ImADoctorEntry : on") != doctor) Run("tap ImADoctorEntry");
             Run("tap LoginButton");
             WaitForScreen("== " + (doctor ? "ChatMainPage" : "SearchDoctors"));

@@ -61,6 +61,8 @@ namespace Pelnelio.Views.Videocall
                 videochatService.PermissionAcquired += VideochatService_PermissionAcquired;
                 videochatService.RequestCapturePermission();
             }
+            else
+                InitializeWebviewAsync();
         }
 
         private void InitializeWebviewAsync()

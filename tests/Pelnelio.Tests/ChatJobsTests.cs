@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using PelnelioApi;
+using ResXFileCodeGenerator;
+using Xunit;
+
+namespace Pelnelio.Tests
+{
+    /// <summary>Chats, video calls and push messages.</summary>
+    [Collection("phone")]
+    public class ChatJobsTests
+    {
+        private readonly PhoneFixture _fixture;
+
+        public ChatJobsTests(PhoneFixture fixture) => _fixture = fixture;
+
+        private Chat AnaAndCarlos => _fixture.Api.Chats.First(x => x.Doctor == 1 && x.Paciente == 101 && x.ChatType == 1);
+
+        private void OpenChatWithCarlos()
+        {
+            _fixture.SignIn("ana@example.com", "Paciente#123");
+            _fixture.OpenMenu(nameof(ResValues.HomeMenuItemType_Chat));
+            _fixture.WaitForScreen("== ChatMainPage");
+            _fixture.Run("tap VirtualChatButton", "tap Dr. Carlos Méndez Ruiz");
+            _fixture.WaitForScreen("== ChatPage");
+        }
+
+        [Fact]
+        public void ConversationSendsReceivesAndShowsWriting()
+        {
+            AnaAndCarlos.Status = "Activo";
+            OpenChatWithCarlos();
+            _fixture.WaitForScreen("Hola Ana, ¿cómo sigue?");
+            _fixture.Run("type NewMessageEntry Mejor, llámeme al 55 1234 5678 por favor", "tap SendMessageButton");
+            Assert.True(_fixture.Phone.WaitFor(x => AnaAndCarlos.Messages.Any(m => m.Message.StartsWith("Mejor"))));
+            Assert.DoesNotContain("1234", AnaAndCarlos.Messages.Last().Message);
+
+            lock (_fixture.Api) _fixture.Api.Writing[(1, 101)] = DateTime.UtcNow;
+            _fixture.WaitForText(nameof(ResValues.UserIsWriting));
+            lock (_fixture.Api) AnaAndCarlos.Messages.Add(new ChatLine { Id = _fixture.Api.NextId(), From = 1, Message = "Perfecto, la llamo enseguida", Date = DateTime.Now });
+            _fixture.WaitForScreen("Perfecto, la llamo enseguida", 5000);
+        }
+
+        [Fact]
+        public void DoctorFinishesTheChat()
+        {
+            AnaAndCarlos.Status = "Activo";
+            _fixture.SignIn("carlos@example.com", "Doctor#123", doctor: true);
+            _fixture.Run("tap VirtualChatButton", "tap Ana Pérez Luna");
+            _fixture.WaitForScreen("== ChatPage");
+            _fixture.Run("tap FinishChatButton");
+            _fixture.Answer(nameof(ResValues.ConfirmYes));
+            Assert.True(_fixture.Phone.WaitFor(x => AnaAndCarlos.Status == "Finalizado"));
+        }
+
+        [Fact]
+        public void VideoCallFromTheChatAsksForTheCamera()
+        {
+            AnaAndCarlos.Status = "Activo";
+            OpenChatWithCarlos();
+            _fixture.Run("tap VideoCallToolbar");
+            _fixture.Run("answer allow");
+            _fixture.WaitForScreen("VideoLlamada?IDDP=1&IDPD=101");
+            Assert.Contains(_fixture.Api.Calls, x => x.Caller == 101 && x.Callee == 1 && x.State == "Pendiente");
+        }
+
+        [Fact]
+        public void IncomingCallRingsAndIsRejected()
+        {
+            _fixture.SignIn("ana@example.com", "Paciente#123");
+            lock (_fixture.Api) _fixture.Api.Calls.Add(new Call { Caller = 1, Callee = 101 });
+            var address = Environment.GetEnvironmentVariable("PELNELIO_API_URL");
+            _fixture.Run($"push START_ACTIVITY=1 CallUrl={address}VideoLlamada CallerUserId=1 \"title=Dr. Carlos Méndez\"");
+            _fixture.WaitForScreen("== Dialer");
+            Assert.Contains("Dr. Carlos Méndez", _fixture.Phone.Screen.Text);
+            _fixture.Run("tap CancelButton");
+            Assert.True(_fixture.Phone.WaitFor(x => _fixture.Api.Calls.Last().State == "LlamadaCerrada"));
+            _fixture.WaitForScreen("== SearchDoctors");
+        }
+
+        [Fact]
+        public void PushMessagesNotifyOrAreDroppedAndTheTokenReachesTheApi()
+        {
+            _fixture.SignIn("ana@example.com", "Paciente#123");
+            _fixture.Run("push PAGE_IS=ChatPage title=Oculto body=No");
+            _fixture.Run("push PAGE_IS_NOT=SearchDoctors title=Oculto2 body=No");
+            Assert.DoesNotContain("Oculto", _fixture.Phone.Screen.Text);
+            _fixture.Run("push title=Nuevo \"body=Tiene un mensaje\" android_channel_id=base_notification_channel");
+            _fixture.WaitForScreen("notification: Nuevo: Tiene un mensaje");
+            _fixture.Run("token phone-new-token");
+            Assert.True(_fixture.Phone.WaitFor(x => _fixture.Api.FindByEmail("ana@example.com", false).FirebaseToken == "phone-new-token"));
+        }
+    }
+}
