@@ -64,6 +64,13 @@ namespace Pelnelio.Tests
             return Texts(key).First(x => Phone.Screen.Text.Contains(x));
         }
 
+        /// <summary>Puts aside the dialogs a page shows on arrival.</summary>
+        public void DismissDialogs()
+        {
+            Phone.WaitForQuiet();
+            while (Phone.Screen.TopDialog != null) Run("back");
+        }
+
         public bool ToastShown(string key) => Phone.Screen.ToastHistory.Any(x => Texts(key).Contains(x));
 
         /// <summary>Runs console commands; each must be understood by the screen.</summary>

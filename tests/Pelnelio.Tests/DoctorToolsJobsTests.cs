@@ -1,0 +1,116 @@
+using System;
+using System.IO;
+using System.Linq;
+using ResXFileCodeGenerator;
+using Xunit;
+
+namespace Pelnelio.Tests
+{
+    /// <summary>The doctor's tools, support, the web pages and the app in the background.</summary>
+    [Collection("phone")]
+    public class DoctorToolsJobsTests
+    {
+        private readonly PhoneFixture _fixture;
+
+        public DoctorToolsJobsTests(PhoneFixture fixture) => _fixture = fixture;
+
+        private void DoctorPreferences(string item)
+        {
+            _fixture.SignIn("carlos@example.com", "Doctor#123", doctor: true);
+            _fixture.OpenMenu(nameof(ResValues.HomeMenuItemType_Preferences));
+            _fixture.TapText(item);
+        }
+
+        [Fact]
+        public void ChatOptionsSaveTheExternalChatPrice()
+        {
+            DoctorPreferences(nameof(ResValues.UserPreferencesMenuItemType_ChatOptions));
+            _fixture.WaitForScreen("ExternalChatPrice");
+            _fixture.Run("type ExternalChatPrice 210", "tap icon 1");
+            Assert.True(_fixture.Phone.WaitFor(x => _fixture.Api.FindByEmail("carlos@example.com", true).Doctor.PrecioDeChat == "210"));
+        }
+
+        [Fact]
+        public void DaysOfMedicalCareAreSaved()
+        {
+            _fixture.SignIn("carlos@example.com", "Doctor#123", doctor: true);
+            _fixture.OpenMenu(nameof(ResValues.HomeMenuItemType_MyAgenda));
+            _fixture.WaitForScreen("switch Enable_Saturday");
+            _fixture.Run("toggle Enable_Saturday", "tap icon 1");
+            Assert.True(_fixture.Phone.WaitFor(x => _fixture.Api.FindByEmail("carlos@example.com", true).Doctor.At_Sabado == "on"));
+        }
+
+        [Fact]
+        public void UploadADocumentWithThePassword()
+        {
+            DoctorPreferences(nameof(ResValues.UserPreferencesMenuItemType_ManageDocuments));
+            _fixture.WaitForScreen("ButtonUploadFrontDocument");
+            _fixture.DismissDialogs();
+            var image = Path.Combine(AppContext.BaseDirectory, "id-front.png");
+            void PickBothSides()
+            {
+                _fixture.Run("tap ButtonUploadFrontDocument", "answer " + image);
+                _fixture.WaitForScreen("== ImageEditorPage");
+                _fixture.Run("tap Save", "tap ButtonUploadBackDocument", "answer " + image, "tap Save");
+                _fixture.WaitForScreen("ButtonRemoveBackDocument");
+            }
+            PickBothSides();
+            _fixture.Run("tap SendDocuments", "answer wrong");
+            _fixture.WaitForText(nameof(ResValues.Error_UNKNOWN_CREDENTIALS));
+            _fixture.DismissDialogs();
+            PickBothSides();
+            _fixture.Run("tap SendDocuments", "answer Doctor#123");
+            Assert.True(_fixture.Phone.WaitFor(x => _fixture.Api.FindByEmail("carlos@example.com", true).Documents.Values.Any(d => d.FrontStatus == 1 && d.BackStatus == 1)));
+        }
+
+        [Fact]
+        public void SupportMessageAsAGuest()
+        {
+            _fixture.SignedOut();
+            _fixture.Run("tap SendSupportMessageButton");
+            _fixture.WaitForScreen("SenderEmailEntry");
+            _fixture.DismissDialogs();
+            _fixture.Run("tap SendMessageButton");
+            Assert.True(_fixture.ToastShown(nameof(ResValues.Validation_CheckRequiredFields)));
+            _fixture.Run("type SenderFullNameEntry Invitado Gil", "type SenderEmailEntry invitado@example.com", "type MessageSubjectEntry Ayuda",
+                "type MessageTextEditor No puedo entrar", "tap SendMessageButton");
+            Assert.True(_fixture.Phone.WaitFor(x => _fixture.Api.Outbox.Any(m => m.Subject == "Ayuda" && m.Body.Contains("invitado@example.com"))));
+        }
+
+        [Fact]
+        public void BlogAndSurveyPagesFailAsOffline()
+        {
+            _fixture.SignIn("ana@example.com", "Paciente#123");
+            _fixture.OpenMenu(nameof(ResValues.HomeMenuItemType_Blog));
+            _fixture.WaitForScreen("https://health.portal.example/");
+            _fixture.WaitForScreen("cannot reach the page");
+            _fixture.OpenMenu(nameof(ResValues.HomeMenuItemType_Survey));
+            _fixture.WaitForScreen("encuesta-paciente");
+        }
+
+        [Fact]
+        public void BackgroundAbsenceNetworkToastsAndLockedAccount()
+        {
+            _fixture.SignIn("diego@example.com", "Paciente#123");
+            var diego = _fixture.Api.FindByEmail("diego@example.com", false);
+            _fixture.Run("home");
+            Assert.True(_fixture.Phone.WaitFor(x => diego.Absent));
+            _fixture.Run("open");
+            Assert.True(_fixture.Phone.WaitFor(x => !diego.Absent));
+            _fixture.Run("network off");
+            Assert.True(_fixture.ToastShown(nameof(ResValues.NoInternetAccess)));
+            _fixture.Run("network on");
+            try
+            {
+                diego.User.Rompio_Normas = "Si";
+                _fixture.Phone.Clock.Advance(TimeSpan.FromMinutes(1));
+                _fixture.WaitForScreen("== LoginPage");
+                Assert.True(_fixture.ToastShown(nameof(ResValues.Error_LOCKED_ACCOUNT)));
+            }
+            finally
+            {
+                diego.User.Rompio_Normas = "No";
+            }
+        }
+    }
+}
