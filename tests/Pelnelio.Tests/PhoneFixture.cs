@@ -54,7 +54,12 @@ namespace Pelnelio.Tests
 
         public void OpenMenu(string key)
         {
-            Run("menu");
+            // The main page closes its menu once it has shown its first page: open it again then.
+            for (var attempt = 0; attempt < 5 && !Phone.Screen.Text.StartsWith("== MenuPage"); attempt++)
+            {
+                if (Phone.Screen.TopDialog == null) Run("menu");
+                Phone.WaitForQuiet(500);
+            }
             TapText(key);
         }
 

@@ -49,6 +49,7 @@ namespace Syncfusion.SfImageEditor.XForms
         private ImageSource _source;
         private SKBitmap _bitmap;
         private SKRectI _cropRect;
+        private Action _pendingSave;
 
         public SfImageEditor()
         {
@@ -82,7 +83,13 @@ namespace Syncfusion.SfImageEditor.XForms
             if (_bitmap == null) return;
             OriginalImageSize = new Size(_bitmap.Width, _bitmap.Height);
             _cropRect = new SKRectI(0, 0, _bitmap.Width, _bitmap.Height);
-            Device.BeginInvokeOnMainThread(() => ImageLoaded?.Invoke(this, new ImageLoadedEventArgs()));
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                ImageLoaded?.Invoke(this, new ImageLoadedEventArgs());
+                var pendingSave = _pendingSave;
+                _pendingSave = null;
+                pendingSave?.Invoke();
+            });
         }
 
         /// <summary>Free cropping: the whole image.</summary>
@@ -111,7 +118,12 @@ namespace Syncfusion.SfImageEditor.XForms
         /// </summary>
         public void Save(string format = null, Size size = default)
         {
-            if (_bitmap == null) return;
+            // A save asked for while the image still loads runs once it has loaded.
+            if (_bitmap == null)
+            {
+                _pendingSave = () => Save(format, size);
+                return;
+            }
             using var cropped = new SKBitmap(_cropRect.Width, _cropRect.Height);
             _bitmap.ExtractSubset(cropped, _cropRect);
             int width = size.Width > 0 ? (int)size.Width : cropped.Width;
