@@ -69,13 +69,8 @@ namespace Pelnelio.Models.Handlers
                 case HomeMenuItemType.Search: return new SearchPatients();
                 case HomeMenuItemType.MyAgenda: return new Views.Components.AbsentDayAppointment();
                 case HomeMenuItemType.DoctorDetails: return new DoctorDetail(null, new ViewModels.DoctorDetailModel(Doctor));
-                case HomeMenuItemType.Chat: return new Views.Chat.ChatMainPage();
-                case HomeMenuItemType.Inbox: return new Views.Messages.MessagesPage();
-                case HomeMenuItemType.History: return new Views.History.HistoryMenuPage();
-                case HomeMenuItemType.Blog: return CreateWebPage("https://health.portal.example/", ResValues.HomeMenuItemType_Blog);
-                case HomeMenuItemType.Preferences: return new UserPreferences();
-                case HomeMenuItemType.Support: return new Views.Core.NewMessagePage();
-                default: return CreateWebPage(ResValues.SurveyUrlDoctor, ResValues.HomeMenuItemType_Survey);
+                case HomeMenuItemType.Survey: return CreateWebPage(ResValues.SurveyUrlDoctor, ResValues.HomeMenuItemType_Survey);
+                default: return base.CreatePage(menuItemType);
             }
         }
     }

@@ -33,13 +33,8 @@ namespace Pelnelio.Models.Handlers
             {
                 case HomeMenuItemType.Search: return new SearchDoctors();
                 case HomeMenuItemType.MyDoctors: return new SearchDoctors(SearchDoctors.SearchMode.MyDoctors, false);
-                case HomeMenuItemType.Chat: return new Views.Chat.ChatMainPage();
-                case HomeMenuItemType.Inbox: return new Views.Messages.MessagesPage();
-                case HomeMenuItemType.History: return new Views.History.HistoryMenuPage();
-                case HomeMenuItemType.Blog: return CreateWebPage("https://health.portal.example/", ResValues.HomeMenuItemType_Blog);
-                case HomeMenuItemType.Preferences: return new UserPreferences();
-                case HomeMenuItemType.Support: return new Views.Core.NewMessagePage();
-                default: return CreateWebPage(ResValues.SurveyUrlPatient, ResValues.HomeMenuItemType_Survey);
+                case HomeMenuItemType.Survey: return CreateWebPage(ResValues.SurveyUrlPatient, ResValues.HomeMenuItemType_Survey);
+                default: return base.CreatePage(menuItemType);
             }
         }
     }

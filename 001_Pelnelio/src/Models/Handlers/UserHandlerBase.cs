@@ -74,8 +74,19 @@ namespace Pelnelio.Models.Handlers
             return LoadItemMenu((int)menuItemType);
         }
 
-        /// <summary>The page that a menu item of this role opens.</summary>
-        protected abstract Page CreatePage(HomeMenuItemType menuItemType);
+        /// <summary>The page that a menu item opens: here those both roles share.</summary>
+        protected virtual Page CreatePage(HomeMenuItemType menuItemType)
+        {
+            switch (menuItemType)
+            {
+                case HomeMenuItemType.Chat: return new Views.Chat.ChatMainPage();
+                case HomeMenuItemType.Inbox: return new Views.Messages.MessagesPage();
+                case HomeMenuItemType.History: return new Views.History.HistoryMenuPage();
+                case HomeMenuItemType.Blog: return CreateWebPage("https://health.portal.example/", ResValues.HomeMenuItemType_Blog);
+                case HomeMenuItemType.Preferences: return new UserPreferences();
+                default: return new Views.Core.NewMessagePage();
+            }
+        }
 
         protected static Page CreateWebPage(string url, string title) => new DefaultWebViewPage(url, title, false);
 
