@@ -43,6 +43,20 @@ namespace Pelnelio.Tests
         }
 
         [Fact]
+        public void ChatListSendsADoctorWithoutTheChatTypeToTheOptionsAndAPatientToTheSearch()
+        {
+            _fixture.SignIn("sofia@example.com", "Doctor#123", doctor: true, keepDialogs: true);
+            _fixture.WaitForText(nameof(ResValues.VirtualAppointmentIsDisabledMessage));
+            _fixture.Answer(nameof(ResValues.ConfirmYes));
+            _fixture.WaitForScreen("== ChatOptions");
+
+            _fixture.SignIn("ana@example.com", "Paciente#123");
+            _fixture.OpenMenu(nameof(ResValues.HomeMenuItemType_Chat));
+            _fixture.Run("tap SearchButton");
+            _fixture.WaitForScreen("== SearchDoctors");
+        }
+
+        [Fact]
         public void DoctorFinishesTheChat()
         {
             AnaAndCarlos.Status = "Activo";

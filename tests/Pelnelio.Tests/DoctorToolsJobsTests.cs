@@ -75,6 +75,13 @@ namespace Pelnelio.Tests
             _fixture.Run("type SenderFullNameEntry Invitado Gil", "type SenderEmailEntry invitado@example.com", "type MessageSubjectEntry Ayuda",
                 "type MessageTextEditor No puedo entrar", "tap SendMessageButton");
             Assert.True(_fixture.Phone.WaitFor(x => _fixture.Api.Outbox.Any(m => m.Subject == "Ayuda" && m.Body.Contains("invitado@example.com"))));
+
+            _fixture.SignIn("ana@example.com", "Paciente#123");
+            _fixture.OpenMenu(nameof(ResValues.HomeMenuItemType_Support));
+            _fixture.WaitForScreen("MessageSubjectEntry");
+            _fixture.DismissDialogs();
+            _fixture.Run("type MessageSubjectEntry Consulta", "type MessageTextEditor Gracias", "tap SendMessageButton");
+            Assert.True(_fixture.Phone.WaitFor(x => _fixture.Api.Outbox.Any(m => m.Subject == "Consulta" && m.Body.Contains("ana@example.com"))));
         }
 
         [Fact]

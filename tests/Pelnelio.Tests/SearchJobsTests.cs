@@ -40,6 +40,16 @@ namespace Pelnelio.Tests
         }
 
         [Fact]
+        public void SimpleSearchBySpecialty()
+        {
+            _fixture.SignIn("ana@example.com", "Paciente#123");
+            _fixture.Run("pick Specialty Pediatría", "tap ExternalChatOrPhysicalRadio", "tap ButtonSearchAppointmentType");
+            _fixture.WaitForScreen("Dra. Lucía Fernández Soto");
+            Assert.Equal(3, Rows);
+            Assert.DoesNotContain("Cardiología", _fixture.Phone.Screen.Text);
+        }
+
+        [Fact]
         public void MyDoctorsListsTheDoctorsThePatientKnows()
         {
             _fixture.SignIn("ana@example.com", "Paciente#123");
