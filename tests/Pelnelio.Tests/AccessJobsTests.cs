@@ -31,6 +31,16 @@ namespace Pelnelio.Tests
         }
 
         [Fact]
+        public void AnExpiredSessionSignsOut()
+        {
+            _fixture.SignIn("ana@example.com", "Paciente#123");
+            lock (_fixture.Api) _fixture.Api.Sessions.Clear();
+            _fixture.OpenMenu(nameof(ResValues.HomeMenuItemType_Inbox));
+            _fixture.WaitForScreen("== LoginPage");
+            Assert.True(_fixture.ToastShown(nameof(ResValues.Error_SESSION_EXPIRED)));
+        }
+
+        [Fact]
         public void VersionCheckAsksForTheUpdateAndClosesWhenRequired()
         {
             _fixture.SignedOut();
