@@ -29,7 +29,11 @@ namespace Pelnelio.Tests
         }
 
         private static readonly Lazy<Phone> SharedPhone = new Lazy<Phone>(() =>
-            Phone.Boot(typeof(Pelnelio.Droid.MainActivity).Assembly, Path.Combine(Path.GetTempPath(), "pelnelio-phone-" + Guid.NewGuid().ToString("N"))));
+        {
+            var phone = Phone.Boot(typeof(Pelnelio.Droid.MainActivity).Assembly, Path.Combine(Path.GetTempPath(), "pelnelio-phone-" + Guid.NewGuid().ToString("N")));
+            phone.WaitUntilLaunched();
+            return phone;
+        });
 
         public Phone Phone => SharedPhone.Value;
 
@@ -117,7 +121,7 @@ namespace Pelnelio.Tests
         {
             SignedOut();
             // The login page may still be replaced by one in the phone's language: type again then.
-            for (var attempt = 0; attempt < 3 && !Phone.Screen.Text.Contains($"EmailEntry (Email) : {email}") && !Phone.Screen.Text.Contains($": {email}"); attempt++)
+            for (var attempt = 0; attempt < 3 && (attempt == 0 || !Phone.Screen.Text.Contains($": {email}")); attempt++)
             {
                 Run($"type EmailEntry {email}", $"type PasswordEntry {password}");
                 Phone.WaitForQuiet(800);

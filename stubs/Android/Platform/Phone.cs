@@ -107,7 +107,13 @@ namespace AndroidStandIn
             WaitForQuiet();
             var launcher = AppAssembly.GetTypes().First(x => x.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
             StartActivity(new Intent(ApplicationContext, launcher));
-            // The launcher's splash hands over to the app's own activity.
+            WaitUntilLaunched();
+        }
+
+        /// <summary>Waits until the launcher's splash has handed over to the app's own activity.</summary>
+        public void WaitUntilLaunched()
+        {
+            var launcher = AppAssembly.GetTypes().First(x => x.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
             var watch = System.Diagnostics.Stopwatch.StartNew();
             while ((CurrentActivity == null || CurrentActivity.GetType() == launcher) && watch.ElapsedMilliseconds < 20000) Thread.Sleep(50);
             WaitForQuiet();
