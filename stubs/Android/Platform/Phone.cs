@@ -69,6 +69,9 @@ namespace AndroidStandIn
 
         public void DeleteToken() => File.Delete(Path.Combine(DataFolder, "firebase-token.json"));
         public Activity CurrentActivity => _activities.LastOrDefault();
+
+        /// <summary>The app's launcher activity, the one marked MainLauncher.</summary>
+        public Type LauncherType => AppAssembly.GetTypes().First(x => x.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
         public bool IsAppClosed { get; private set; }
         public IReadOnlyList<Page> VisiblePages => _visiblePages;
 
@@ -93,8 +96,7 @@ namespace AndroidStandIn
         public static Phone Boot(Assembly appAssembly, string dataFolder)
         {
             Current = new Phone(appAssembly, dataFolder);
-            var launcher = appAssembly.GetTypes().First(x => x.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
-            Current.StartActivity(new Intent(Current.ApplicationContext, launcher));
+            Current.StartActivity(new Intent(Current.ApplicationContext, Current.LauncherType));
             return Current;
         }
 
@@ -105,15 +107,14 @@ namespace AndroidStandIn
         {
             FinishAll();
             WaitForQuiet();
-            var launcher = AppAssembly.GetTypes().First(x => x.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
-            StartActivity(new Intent(ApplicationContext, launcher));
+            StartActivity(new Intent(ApplicationContext, LauncherType));
             WaitUntilLaunched();
         }
 
         /// <summary>Waits until the launcher's splash has handed over to the app's own activity.</summary>
         public void WaitUntilLaunched()
         {
-            var launcher = AppAssembly.GetTypes().First(x => x.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
+            var launcher = LauncherType;
             var watch = System.Diagnostics.Stopwatch.StartNew();
             while ((CurrentActivity == null || CurrentActivity.GetType() == launcher) && watch.ElapsedMilliseconds < 20000) Thread.Sleep(50);
             WaitForQuiet();
