@@ -25,7 +25,8 @@ namespace PelnelioApi
                 case "VideoLlamada": return VideoCall(request);
                 case "Tomar-Foto":
                 {
-                    var me = request.Session();
+                    // The site's own page: the doctor is named in the address, no session comes with it.
+                    var me = store.Find(request.QueryInt("IdDoctor")) ?? throw new ApiError(404, "NOT_FOUND");
                     if (!me.Documents.TryGetValue("OfficialPhotoDoctor", out var document)) me.Documents["OfficialPhotoDoctor"] = document = new Document();
                     document.FrontStatus = 1;
                     document.FrontFile = "foto-oficial.jpg";

@@ -94,6 +94,45 @@ namespace Pelnelio.Tests
         }
 
         [Fact]
+        public void IncomingCallClosedByTheCallerThenAnsweredAndHungUp()
+        {
+            _fixture.SignIn("ana@example.com", "Paciente#123");
+            var address = Environment.GetEnvironmentVariable("PELNELIO_API_URL");
+            void Ring()
+            {
+                lock (_fixture.Api) _fixture.Api.Calls.Add(new Call { Caller = 1, Callee = 101 });
+                _fixture.Run($"push START_ACTIVITY=1 CallUrl={address}VideoLlamada CallerUserId=1 \"title=Dr. Carlos Méndez\"");
+                _fixture.WaitForScreen("== Dialer");
+            }
+            // The caller hangs up: the dialer sees it within a few seconds and closes.
+            Ring();
+            _fixture.Api.Calls.Last().State = "LlamadaCerrada";
+            Assert.True(_fixture.Phone.WaitFor(x => !x.Contains("== Dialer"), 15000));
+
+            Ring();
+            _fixture.Run("tap AnswerButton");
+            Assert.True(_fixture.Phone.WaitFor(x => _fixture.Api.Calls.Last().State == "Si"));
+            _fixture.Phone.WaitForQuiet();
+            if (_fixture.Phone.Screen.TopDialog?.Text.StartsWith("permission") == true) _fixture.Run("answer allow");
+            _fixture.WaitForScreen("VideoLlamada?IDDP=1&IDPD=101");
+            _fixture.Run("back");
+            _fixture.Answer(nameof(ResValues.ConfirmYes));
+            Assert.True(_fixture.Phone.WaitFor(x => _fixture.Api.Calls.Last().State == "LlamadaCerrada"));
+            _fixture.WaitForScreen("== ChatMainPage");
+        }
+
+        [Fact]
+        public void NewAppointmentFromTheChat()
+        {
+            AnaAndCarlos.Status = "Activo";
+            OpenChatWithCarlos();
+            _fixture.Run("tap NewAppointmentToolbar");
+            _fixture.WaitForScreen("== NewAppointment");
+            Assert.True(_fixture.ToastShown(nameof(ResValues.NewVirtualAppointment)));
+            Assert.Contains(PhoneFixture.Texts(nameof(ResValues.Virtual)), _fixture.Phone.Screen.Text.Contains);
+        }
+
+        [Fact]
         public void PushMessagesNotifyOrAreDroppedAndTheTokenReachesTheApi()
         {
             _fixture.SignIn("ana@example.com", "Paciente#123");

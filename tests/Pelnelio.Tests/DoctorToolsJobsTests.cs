@@ -31,6 +31,33 @@ namespace Pelnelio.Tests
         }
 
         [Fact]
+        public void PaymentChannelsNeedAVerifiedLicenceThenAVerifiedPayPalEmail()
+        {
+            var pablo = _fixture.Api.FindByEmail("pablo@example.com", true).Doctor;
+            void ChatOptionsOfPablo()
+            {
+                _fixture.SignIn("pablo@example.com", "Doctor#123", doctor: true);
+                _fixture.OpenMenu(nameof(ResValues.HomeMenuItemType_Preferences));
+                _fixture.TapText(nameof(ResValues.UserPreferencesMenuItemType_ChatOptions));
+                _fixture.WaitForScreen("switch EnableVirtualAppointment");
+                _fixture.DismissDialogs();
+            }
+            pablo.CedulaVerificada = "No";
+            ChatOptionsOfPablo();
+            _fixture.Run("toggle EnableVirtualAppointment");
+            _fixture.WaitForText(nameof(ResValues.Error_CannotEnablePayService_LicenseNotVerified));
+            _fixture.DismissDialogs();
+            Assert.Matches("switch EnableVirtualAppointment[^\n]*: off", _fixture.Phone.Screen.Text);
+
+            pablo.CedulaVerificada = "Si";
+            pablo.EmailPayPalVerificado = "No";
+            ChatOptionsOfPablo();
+            _fixture.Run("toggle EnableVirtualAppointment");
+            _fixture.Answer(nameof(ResValues.ConfirmOK));
+            _fixture.WaitForScreen("== ChangeUserEmail");
+        }
+
+        [Fact]
         public void DaysOfMedicalCareAreSaved()
         {
             _fixture.SignIn("carlos@example.com", "Doctor#123", doctor: true);
@@ -60,7 +87,22 @@ namespace Pelnelio.Tests
             _fixture.DismissDialogs();
             PickBothSides();
             _fixture.Run("tap SendDocuments", "answer Doctor#123");
-            Assert.True(_fixture.Phone.WaitFor(x => _fixture.Api.FindByEmail("carlos@example.com", true).Documents.Values.Any(d => d.FrontStatus == 1 && d.BackStatus == 1)));
+            var documents = _fixture.Api.FindByEmail("carlos@example.com", true).Documents;
+            Assert.True(_fixture.Phone.WaitFor(x => documents.Values.Any(d => d.FrontStatus == 1 && d.BackStatus == 1)));
+
+            // A side under review is removed with the password.
+            _fixture.DismissDialogs();
+            _fixture.Run("tap ButtonRemoveBackDocument", "answer Doctor#123");
+            Assert.True(_fixture.Phone.WaitFor(x => documents.Values.Any(d => d.FrontStatus == 1 && d.BackStatus == 0)));
+
+            // The official photo is taken on the web while it is not accepted.
+            _fixture.DismissDialogs();
+            _fixture.Run("tap GoToTakePhoto");
+            _fixture.Phone.WaitForQuiet();
+            if (_fixture.Phone.Screen.TopDialog?.Text.StartsWith("permission") == true) _fixture.Run("answer allow");
+            _fixture.DismissDialogs();
+            _fixture.WaitForScreen("Tomar-Foto?IdDoctor=1");
+            Assert.True(_fixture.Phone.WaitFor(x => documents.TryGetValue("OfficialPhotoDoctor", out var photo) && photo.FrontStatus == 1));
         }
 
         [Fact]

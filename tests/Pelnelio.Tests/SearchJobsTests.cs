@@ -50,6 +50,57 @@ namespace Pelnelio.Tests
         }
 
         [Fact]
+        public void AdvancedSearchByCountryAndRegion()
+        {
+            _fixture.SignIn("ana@example.com", "Paciente#123");
+            _fixture.Run("tap AdvancedSearchButton", "pick Country España", "tap ButtonSearchAppointmentType");
+            _fixture.WaitForScreen("Dra. Elena García Pardo");
+            Assert.Equal(1, Rows);
+
+            _fixture.Run("tap ShowCollapseSearchLayoutButton", "pick Country México", "tap ExternalChatOrPhysicalRadio", "pick CountryRegion Jalisco", "tap ButtonSearchAppointmentType");
+            _fixture.WaitForScreen("Dra. Lucía Fernández Soto");
+            Assert.DoesNotContain("Dr. Carlos Méndez Ruiz", _fixture.Phone.Screen.Text);
+        }
+
+        [Fact]
+        public void NewMessagesToADoctorUntilTheLimitWithoutAnAppointment()
+        {
+            _fixture.SignIn("hugo@example.com", "Paciente#123");
+            _fixture.OpenMenu(nameof(ResValues.HomeMenuItemType_Inbox));
+            _fixture.Run("tap icon f303");
+            _fixture.Answer(nameof(ResValues.SearchDoctorType_SearchOther));
+            _fixture.Run("tap SearchByNameButton", "type FirstName Elena", "tap ButtonSearchByName", "tap Dra. Elena García Pardo");
+            _fixture.Run("type MessageTextEditor Buenas tardes, doctora.", "tap SendMessageButton");
+            _fixture.TapText(nameof(ResValues.SentMessages));
+            _fixture.WaitForScreen("Buenas tardes, doctora.");
+
+            // My doctors of the last month: Elena now; a second message to her needs an appointment.
+            _fixture.Run("tap icon f303");
+            _fixture.Answer(nameof(ResValues.SearchDoctorType_MyDoctors));
+            _fixture.Run("tap Dra. Elena García Pardo");
+            _fixture.WaitForText(nameof(ResValues.Message_LimitationWithoutAppointment));
+            _fixture.DismissDialogs();
+            _fixture.Run("type MessageTextEditor Otra pregunta.", "tap SendMessageButton");
+            _fixture.WaitForText(nameof(ResValues.Error_TAKE_A_APPOINTMENT_FOR_MORE_MESSAGES_TO_DOCTORS));
+            Assert.DoesNotContain(_fixture.Api.Messages, x => x.Text == "Otra pregunta.");
+        }
+
+        [Fact]
+        public void FromAMessageTheDoctorsPageAndANewAppointment()
+        {
+            _fixture.SignIn("ana@example.com", "Paciente#123");
+            _fixture.OpenMenu(nameof(ResValues.HomeMenuItemType_Inbox));
+            _fixture.WaitForScreen("Sí, a partir de las 9.");
+            _fixture.Run("tap ShowDoctorPage");
+            _fixture.WaitForScreen("Consultorio Méndez");
+            _fixture.Run("back", "tap NewAppointmentButton");
+            // Carlos, in Ana's country, takes all three kinds: she is asked.
+            _fixture.Answer(nameof(ResValues.Physical));
+            _fixture.WaitForScreen("== NewAppointment");
+            Assert.Contains(PhoneFixture.Texts(nameof(ResValues.Physical)), _fixture.Phone.Screen.Text.Contains);
+        }
+
+        [Fact]
         public void MyDoctorsListsTheDoctorsThePatientKnows()
         {
             _fixture.SignIn("ana@example.com", "Paciente#123");
@@ -81,7 +132,10 @@ namespace Pelnelio.Tests
             _fixture.SignIn("carlos@example.com", "Doctor#123", doctor: true);
             _fixture.OpenMenu(nameof(ResValues.HomeMenuItemType_Search));
             _fixture.WaitForScreen("== SearchPatients");
-            _fixture.Run("tap SearchByNameButton", "type FirstName Elisa", "tap ButtonSearchByName");
+            _fixture.Run("tap AdvancedSearchButton", "pick Country España", "pick CountryRegion Madrid", "pick City Madrid", "tap ButtonSearch");
+            _fixture.WaitForScreen("Luis Martín Gómez");
+            Assert.Equal(1, Rows);
+            _fixture.Run("tap ShowCollapseSearchLayoutButton", "tap SearchByNameButton", "type FirstName Elisa", "tap ButtonSearchByName");
             _fixture.WaitForScreen("Elisa Mora");
             _fixture.Run("tap NewMessageButton");
             _fixture.Run("type MessageTextEditor Hola Elisa, le escribe el doctor.", "tap SendMessageButton");
@@ -106,6 +160,20 @@ namespace Pelnelio.Tests
         }
 
         [Fact]
+        public void DoctorPicksThePatientOfANewMessage()
+        {
+            _fixture.SignIn("carlos@example.com", "Doctor#123", doctor: true);
+            _fixture.OpenMenu(nameof(ResValues.HomeMenuItemType_Inbox));
+            _fixture.WaitForText(nameof(ResValues.Messages_DoctorInformationMessage));
+            _fixture.DismissDialogs();
+            _fixture.Run("tap icon f303", "type MessageTextEditor Recuerde su cita del lunes.", "tap SendMessageButton");
+            _fixture.WaitForText(nameof(ResValues.MessageSelectAPatientRecipient));
+            _fixture.DismissDialogs();
+            _fixture.Run("pick PacientePicker Ana Pérez Luna", "tap SendMessageButton");
+            Assert.True(_fixture.Phone.WaitFor(x => _fixture.Api.Messages.Any(m => m.From == 1 && m.To == 101 && m.Text == "Recuerde su cita del lunes.")));
+        }
+
+        [Fact]
         public void HistoryOfEachKindAndDeleteAnEntry()
         {
             _fixture.SignIn("ana@example.com", "Paciente#123");
@@ -113,6 +181,12 @@ namespace Pelnelio.Tests
             _fixture.TapText(nameof(ResValues.HistoryMenuItemType_VideochatHistory));
             _fixture.WaitForScreen("Videollamada con Dr. Carlos Méndez");
             _fixture.Run("back");
+            _fixture.TapText(nameof(ResValues.HistoryMenuItemType_AppointmentHistory));
+            _fixture.Run("tap NewAppointmentButton");
+            _fixture.Answer(nameof(ResValues.Virtual));
+            _fixture.WaitForScreen("== NewAppointment");
+            Assert.Contains(PhoneFixture.Texts(nameof(ResValues.Virtual)), _fixture.Phone.Screen.Text.Contains);
+            _fixture.Run("back", "back");
             _fixture.TapText(nameof(ResValues.HistoryMenuItemType_PaymentsHistory));
             _fixture.WaitForScreen("Pago de cita");
             _fixture.Run("tap DeleteMessageButton");

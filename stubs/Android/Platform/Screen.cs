@@ -189,7 +189,7 @@ namespace AndroidStandIn
                 case Editor editor:
                     return $"editor {name}{hintText}: {editor.Text}" + Invalid(editor);
                 case Button button:
-                    return $"[{name}{WithoutIcons(button.Text)}]".Replace(" ]", "]") + (button.IsEnabled ? "" : " (disabled)");
+                    return $"[{name}{(name.Length == 0 ? TextOf(button) : WithoutIcons(button.Text))}]".Replace(" ]", "]") + (button.IsEnabled ? "" : " (disabled)");
                 case ImageButton imageButton:
                     return $"[{name}image]";
                 case Picker picker:
@@ -377,7 +377,8 @@ namespace AndroidStandIn
 
         private static string TextOf(Element element) => element switch
         {
-            Button button => button.Text,
+            // An icon alone is known by its glyph's code, "icon f303".
+            Button button => string.IsNullOrEmpty(WithoutIcons(button.Text)) && !string.IsNullOrEmpty(button.Text) ? $"icon {(int)button.Text[0]:x}" : button.Text,
             Label label => label.FormattedText != null ? string.Concat(label.FormattedText.Spans.Select(x => x.Text)) : label.Text,
             RadioButton radio => radio.Content?.ToString(),
             _ => null,
