@@ -72,6 +72,7 @@ namespace Pelnelio.Tests
         public void VideoCallFromTheChatAsksForTheCamera()
         {
             AnaAndCarlos.Status = "Activo";
+            _fixture.Phone.RevokePermissions();
             OpenChatWithCarlos();
             _fixture.Run("tap VideoCallToolbar");
             _fixture.Run("answer allow");

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Text.RegularExpressions;
 using ResXFileCodeGenerator;
@@ -66,7 +67,19 @@ namespace Pelnelio.Tests
         public void NewMessagesToADoctorUntilTheLimitWithoutAnAppointment()
         {
             _fixture.SignIn("hugo@example.com", "Paciente#123");
+            _fixture.OpenMenu(nameof(ResValues.HomeMenuItemType_MyDoctors));
+            _fixture.WaitForText(nameof(ResValues.NoResults));
+
+            // Received messages come ten at a time.
+            lock (_fixture.Api)
+                for (var i = 1; i <= 11; i++)
+                    _fixture.Api.Messages.Add(new PelnelioApi.Message { Id = _fixture.Api.NextId(), From = 10, To = 109, Text = $"Aviso {i}", Date = DateTime.Now.AddMinutes(-i) });
             _fixture.OpenMenu(nameof(ResValues.HomeMenuItemType_Inbox));
+            _fixture.WaitForScreen("Aviso 10");
+            Assert.Equal(10, Rows);
+            _fixture.Run("tap Load more");
+            Assert.True(_fixture.Phone.WaitFor(x => x.Contains("Aviso 11") && Rows == 11));
+
             _fixture.Run("tap icon f303");
             _fixture.Answer(nameof(ResValues.SearchDoctorType_SearchOther));
             _fixture.Run("tap SearchByNameButton", "type FirstName Elena", "tap ButtonSearchByName", "tap Dra. Elena García Pardo");

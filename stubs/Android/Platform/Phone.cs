@@ -291,6 +291,13 @@ namespace AndroidStandIn
 
         public Permission CheckPermission(string permission) => _grantedPermissions.Contains(permission) ? Permission.Granted : Permission.Denied;
 
+        /// <summary>What the phone's settings do when the app's permissions are reset: it asks again.</summary>
+        public void RevokePermissions()
+        {
+            _grantedPermissions.Clear();
+            WriteData("permissions.json", new string[0]);
+        }
+
         internal void RequestPermissions(Activity activity, string[] permissions, int requestCode) =>
             Screen.Open(new PermissionRequest(permissions, granted => UiThread.Post(() =>
             {

@@ -43,6 +43,9 @@ namespace Pelnelio.Views.Chat
 			// The page is its own binding source, so Messages, IsBusy and LoadMoreItemsCommand in
 			// the XAML bind to members of this class.
 			BindingContext = this;
+			// The command must exist before the list binds to it and before LoadCurrentMessages
+			// executes it. Its CanExecute reads canLoadMore, so an empty page stops further paging.
+			LoadMoreItemsCommand = new Command<object>(x => LoadMoreItems(x), x => CanLoadMoreItems());
 			InitializeComponent();
 			SendMessageCommand = new Command(async () => await SendMessageAsync());
 
@@ -69,10 +72,6 @@ namespace Pelnelio.Views.Chat
 			var audioFile = this.GetType().Assembly.GetManifestResourceStream(ContentReader.GetFilePath("SonidoDeChat1.mp3"));
 			bool loadResult = _simpleAudioPlayer.Load(audioFile);
 
-
-			// The command must exist before LoadCurrentMessages executes it. Its CanExecute reads
-			// canLoadMore, so an empty page stops further paging.
-			LoadMoreItemsCommand = new Command<object>(x => LoadMoreItems(x), x => CanLoadMoreItems());
 
 			LoadCurrentMessages();
 

@@ -40,11 +40,12 @@ namespace Pelnelio.Views.Messages
             // The page binds to itself so the XAML bindings to Messages, LoadMoreItemsCommand and
             // IsBusy resolve against these members.
             BindingContext = this;
+            // The command must exist before the list binds to it and before LoadCurrentMessages,
+            // which executes it directly.
+            LoadMoreItemsCommand = new Command<object>(x => LoadMoreItems(x), x => CanLoadMoreItems(x));
             InitializeComponent();
             SetActiveButton(ReceivedMessagesButton, B_ReceivedMessagesButton);
             IsBusy = true;
-            // The command must exist before LoadCurrentMessages, which executes it directly.
-            LoadMoreItemsCommand = new Command<object>(x => LoadMoreItems(x), x => CanLoadMoreItems(x));
             ToolbarItems.Clear();
             if (App.AuthenticatedUser.User.IsDoctor())
             {
