@@ -57,6 +57,27 @@ namespace Pelnelio.Tests
         }
 
         [Fact]
+        public void ChatListRefreshesTheUnreadCountAndTheOnlineState()
+        {
+            AnaAndCarlos.Status = "Activo";
+            _fixture.SignIn("carlos@example.com", "Doctor#123", doctor: true);
+            _fixture.Run("tap VirtualChatButton");
+            _fixture.WaitForScreen("Ana Pérez Luna");
+            var ana = _fixture.Api.FindByEmail("ana@example.com", false);
+            int unread;
+            lock (_fixture.Api)
+            {
+                // Ana, signed in on another phone, writes.
+                ana.Absent = false;
+                _fixture.Api.Sessions["ana-other-phone"] = 101;
+                AnaAndCarlos.Messages.Add(new ChatLine { Id = _fixture.Api.NextId(), From = 101, Message = "¿Sigue ahí, doctor?", Date = DateTime.Now });
+                unread = AnaAndCarlos.Messages.Count(x => x.From == 101 && !x.Viewed);
+            }
+            Assert.True(_fixture.Phone.WaitFor(x => x.Contains($"Ana Pérez Luna\n") && x.Contains($"●\n{unread}\n"), 15000), _fixture.Phone.Screen.Text);
+            lock (_fixture.Api) _fixture.Api.Sessions.Remove("ana-other-phone");
+        }
+
+        [Fact]
         public void DoctorFinishesTheChat()
         {
             AnaAndCarlos.Status = "Activo";

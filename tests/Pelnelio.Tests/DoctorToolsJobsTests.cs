@@ -26,7 +26,9 @@ namespace Pelnelio.Tests
         {
             DoctorPreferences(nameof(ResValues.UserPreferencesMenuItemType_ChatOptions));
             _fixture.WaitForScreen("ExternalChatPrice");
-            _fixture.Run("type ExternalChatPrice 210", "tap icon 1");
+            _fixture.Run("type ExternalChatPrice 210");
+            Assert.Matches("ExternalChatPriceCommission[^\n]*: 21.0", _fixture.Phone.Screen.Text);
+            _fixture.Run("tap icon 1");
             Assert.True(_fixture.Phone.WaitFor(x => _fixture.Api.FindByEmail("carlos@example.com", true).Doctor.PrecioDeChat == "210"));
         }
 
@@ -65,6 +67,9 @@ namespace Pelnelio.Tests
             _fixture.WaitForScreen("switch Enable_Saturday");
             _fixture.Run("toggle Enable_Saturday", "tap icon 1");
             Assert.True(_fixture.Phone.WaitFor(x => _fixture.Api.FindByEmail("carlos@example.com", true).Doctor.At_Sabado == "on"));
+            _fixture.WaitForText(nameof(ResValues.UpdateAccount_SuccessMessage));
+            _fixture.DismissDialogs();
+            _fixture.WaitForScreen("== ChatMainPage");
         }
 
         [Fact]

@@ -193,6 +193,15 @@ namespace Pelnelio.Tests
             _fixture.OpenMenu(nameof(ResValues.HomeMenuItemType_History));
             _fixture.TapText(nameof(ResValues.HistoryMenuItemType_VideochatHistory));
             _fixture.WaitForScreen("Videollamada con Dr. Carlos Méndez");
+            // An entry the server no longer has is refused.
+            lock (_fixture.Api) _fixture.Api.History.RemoveAll(x => x.Title == "Videollamada con Dr. Carlos Méndez");
+            _fixture.Run("tap DeleteMessageButton");
+            _fixture.Answer(nameof(ResValues.ConfirmYes));
+            _fixture.WaitForText(nameof(ResValues.DeleteHistory_Error));
+            _fixture.DismissDialogs();
+            _fixture.Run("back");
+            _fixture.TapText(nameof(ResValues.HistoryMenuItemType_DoctorServicesHistory));
+            _fixture.WaitForScreen("Chat externo");
             _fixture.Run("back");
             _fixture.TapText(nameof(ResValues.HistoryMenuItemType_AppointmentHistory));
             _fixture.Run("tap NewAppointmentButton");

@@ -3,7 +3,7 @@ using Xamarin.Forms;
 namespace Pelnelio.Views.Components
 {
     /// <summary>
-    /// A UserListItem row: photo, name, description and the unread badge.
+    /// A UserListItem row: photo, name, description, the online dot and the unread badge.
     /// </summary>
     public class SimpleUserItemView : ContentView
     {
@@ -17,13 +17,15 @@ namespace Pelnelio.Views.Components
             description.SetBinding(Label.TextProperty, "ShortDescription");
             description.SetBinding(Label.MaxLinesProperty, "MaxDescriptionLines");
             description.SetBinding(Label.LineBreakModeProperty, "DescriptionLineBreakMode");
+            var online = new Label { Text = "\u25CF", TextColor = AppColors.SuccessColor };
+            online.SetBinding(IsVisibleProperty, "ConnectionStatus", converter: new CountToVisibleConverter());
             var badge = new Label { TextColor = Color.White, BackgroundColor = AppColors.DangerColor };
             badge.SetBinding(Label.TextProperty, "ChatCount");
             badge.SetBinding(IsVisibleProperty, "ChatCount", converter: new CountToVisibleConverter());
             Content = new StackLayout
             {
                 Orientation = StackOrientation.Horizontal,
-                Children = { photo, new StackLayout { HorizontalOptions = LayoutOptions.FillAndExpand, Children = { name, description } }, badge }
+                Children = { photo, new StackLayout { HorizontalOptions = LayoutOptions.FillAndExpand, Children = { name, description } }, online, badge }
             };
         }
 
