@@ -126,7 +126,15 @@ namespace Pelnelio.Tests
         public void BookAnAppointmentThenLeaveThePaymentPage()
         {
             _fixture.SignIn("ana@example.com", "Paciente#123");
-            _fixture.Run("tap SearchByNameButton", "type FirstName Carlos", "tap ButtonSearchByName", "tap Dr. Carlos Méndez Ruiz");
+            // A doctor in another country who takes only virtual appointments: virtual, unasked.
+            _fixture.Run("tap SearchByNameButton", "type FirstName Elena", "tap ButtonSearchByName", "tap Dra. Elena García Pardo");
+            _fixture.TapText(nameof(ResValues.ScheduleAppointment));
+            _fixture.WaitForScreen("== NewAppointment");
+            Assert.Null(_fixture.Phone.Screen.TopDialog);
+            Assert.Contains(PhoneFixture.Texts(nameof(ResValues.Virtual)), _fixture.Phone.Screen.Text.Contains);
+            _fixture.Run("back", "back");
+
+            _fixture.Run("tap ShowCollapseSearchLayoutButton", "type FirstName Carlos", "tap ButtonSearchByName", "tap Dr. Carlos Méndez Ruiz");
             _fixture.TapText(nameof(ResValues.ScheduleAppointment));
             _fixture.Answer(nameof(ResValues.Virtual));
             _fixture.WaitForScreen("== NewAppointment");
