@@ -110,8 +110,10 @@ namespace Pelnelio.Tests
             _fixture.Run($"push START_ACTIVITY=1 CallUrl={address}VideoLlamada CallerUserId=1 \"title=Dr. Carlos Méndez\"");
             _fixture.WaitForScreen("== Dialer");
             Assert.Contains("Dr. Carlos Méndez", _fixture.Phone.Screen.Text);
+            Assert.True(Plugin.SimpleAudioPlayer.CrossSimpleAudioPlayer.Current.IsPlaying && Xamarin.Essentials.Vibration.IsVibrating);
             _fixture.Run("tap CancelButton");
             Assert.True(_fixture.Phone.WaitFor(x => _fixture.Api.Calls.Last().State == "LlamadaCerrada"));
+            Assert.False(Plugin.SimpleAudioPlayer.CrossSimpleAudioPlayer.Current.IsPlaying || Xamarin.Essentials.Vibration.IsVibrating);
             _fixture.WaitForScreen("== SearchDoctors");
         }
 
