@@ -171,6 +171,10 @@ namespace Pelnelio.Tests
             _fixture.SignIn("ana@example.com", "Paciente#123");
             _fixture.OpenMenu(nameof(ResValues.HomeMenuItemType_Inbox));
             _fixture.WaitForScreen("Sí, a partir de las 9.");
+            _fixture.Run("tap Sí, a partir de las 9.");
+            _fixture.WaitForScreen("editor MessageTextEditor");
+            Assert.Matches("editor MessageTextEditor[^\n]*: Sí, a partir de las 9.", _fixture.Phone.Screen.Text);
+            _fixture.Run("back");
             _fixture.Run("tap AnswerMessageButton");
             _fixture.Run("type MessageTextEditor Gracias, ahí estaré.", "tap SendMessageButton");
             _fixture.TapText(nameof(ResValues.SentMessages));
