@@ -40,6 +40,10 @@ namespace Pelnelio.Tests
             _fixture.WaitForText(nameof(ResValues.UserIsWriting));
             lock (_fixture.Api) AnaAndCarlos.Messages.Add(new ChatLine { Id = _fixture.Api.NextId(), From = 1, Message = "Perfecto, la llamo enseguida", Date = DateTime.Now });
             _fixture.WaitForScreen("Perfecto, la llamo enseguida", 5000);
+            // The chat sound played for the sent and for the received message.
+            var chatPage = _fixture.Phone.UiThread.Invoke(() => _fixture.Phone.VisiblePages.Last());
+            var sound = (Plugin.SimpleAudioPlayer.SimpleAudioPlayer)chatPage.GetType().GetField("_simpleAudioPlayer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(chatPage);
+            Assert.Equal(2, sound.PlayCount);
         }
 
         [Fact]
