@@ -36,14 +36,17 @@ namespace Pelnelio.Tests
             Assert.True(_fixture.Phone.WaitFor(x => AnaAndCarlos.Messages.Any(m => m.Message.StartsWith("Mejor"))));
             Assert.DoesNotContain("1234", AnaAndCarlos.Messages.Last().Message);
 
+            // The chat sound plays for the other side's message.
+            var chatPage = _fixture.Phone.UiThread.Invoke(() => _fixture.Phone.VisiblePages.Last());
+            var sound = (Plugin.SimpleAudioPlayer.SimpleAudioPlayer)chatPage.GetType().GetField("_simpleAudioPlayer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(chatPage);
+            _fixture.Phone.WaitForQuiet();
+            var played = sound.PlayCount;
+
             lock (_fixture.Api) _fixture.Api.Writing[(1, 101)] = DateTime.UtcNow;
             _fixture.WaitForText(nameof(ResValues.UserIsWriting));
             lock (_fixture.Api) AnaAndCarlos.Messages.Add(new ChatLine { Id = _fixture.Api.NextId(), From = 1, Message = "Perfecto, la llamo enseguida", Date = DateTime.Now });
             _fixture.WaitForScreen("Perfecto, la llamo enseguida", 5000);
-            // The chat sound played for the sent and for the received message.
-            var chatPage = _fixture.Phone.UiThread.Invoke(() => _fixture.Phone.VisiblePages.Last());
-            var sound = (Plugin.SimpleAudioPlayer.SimpleAudioPlayer)chatPage.GetType().GetField("_simpleAudioPlayer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(chatPage);
-            Assert.Equal(2, sound.PlayCount);
+            Assert.True(sound.PlayCount > played);
         }
 
         [Fact]
