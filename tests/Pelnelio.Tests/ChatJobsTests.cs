@@ -17,6 +17,15 @@ namespace Pelnelio.Tests
 
         private Chat AnaAndCarlos => _fixture.Api.Chats.First(x => x.Doctor == 1 && x.Paciente == 101 && x.ChatType == 1);
 
+        /// <summary>Carlos calls: the push of the call starts the app's Dialer.</summary>
+        private void CarlosCallsAna()
+        {
+            lock (_fixture.Api) _fixture.Api.Calls.Add(new Call { Caller = 1, Callee = 101 });
+            var address = Environment.GetEnvironmentVariable("PELNELIO_API_URL");
+            _fixture.Run($"push START_ACTIVITY=1 CallUrl={address}VideoLlamada CallerUserId=1 \"title=Dr. Carlos Méndez\"");
+            _fixture.WaitForScreen("== Dialer");
+        }
+
         private void OpenChatWithCarlos()
         {
             _fixture.SignIn("ana@example.com", "Paciente#123");
@@ -80,7 +89,7 @@ namespace Pelnelio.Tests
                 AnaAndCarlos.Messages.Add(new ChatLine { Id = _fixture.Api.NextId(), From = 101, Message = "¿Sigue ahí, doctor?", Date = DateTime.Now });
                 unread = AnaAndCarlos.Messages.Count(x => x.From == 101 && !x.Viewed);
             }
-            Assert.True(_fixture.Phone.WaitFor(x => x.Contains($"Ana Pérez Luna\n") && x.Contains($"●\n{unread}\n"), 15000), _fixture.Phone.Screen.Text);
+            Assert.True(_fixture.Phone.WaitFor(x => x.Contains("Ana Pérez Luna\n") && x.Contains($"●\n{unread}\n"), 15000), _fixture.Phone.Screen.Text);
             lock (_fixture.Api) _fixture.Api.Sessions.Remove("ana-other-phone");
         }
 
@@ -112,10 +121,7 @@ namespace Pelnelio.Tests
         public void IncomingCallRingsAndIsRejected()
         {
             _fixture.SignIn("ana@example.com", "Paciente#123");
-            lock (_fixture.Api) _fixture.Api.Calls.Add(new Call { Caller = 1, Callee = 101 });
-            var address = Environment.GetEnvironmentVariable("PELNELIO_API_URL");
-            _fixture.Run($"push START_ACTIVITY=1 CallUrl={address}VideoLlamada CallerUserId=1 \"title=Dr. Carlos Méndez\"");
-            _fixture.WaitForScreen("== Dialer");
+            CarlosCallsAna();
             Assert.Contains("Dr. Carlos Méndez", _fixture.Phone.Screen.Text);
             Assert.True(Plugin.SimpleAudioPlayer.CrossSimpleAudioPlayer.Current.IsPlaying && Xamarin.Essentials.Vibration.IsVibrating);
             _fixture.Run("tap CancelButton");
@@ -128,23 +134,15 @@ namespace Pelnelio.Tests
         public void IncomingCallClosedByTheCallerThenAnsweredAndHungUp()
         {
             _fixture.SignIn("ana@example.com", "Paciente#123");
-            var address = Environment.GetEnvironmentVariable("PELNELIO_API_URL");
-            void Ring()
-            {
-                lock (_fixture.Api) _fixture.Api.Calls.Add(new Call { Caller = 1, Callee = 101 });
-                _fixture.Run($"push START_ACTIVITY=1 CallUrl={address}VideoLlamada CallerUserId=1 \"title=Dr. Carlos Méndez\"");
-                _fixture.WaitForScreen("== Dialer");
-            }
             // The caller hangs up: the dialer sees it within a few seconds and closes.
-            Ring();
+            CarlosCallsAna();
             _fixture.Api.Calls.Last().State = "LlamadaCerrada";
             Assert.True(_fixture.Phone.WaitFor(x => !x.Contains("== Dialer"), 15000));
 
-            Ring();
+            CarlosCallsAna();
             _fixture.Run("tap AnswerButton");
             Assert.True(_fixture.Phone.WaitFor(x => _fixture.Api.Calls.Last().State == "Si"));
-            _fixture.Phone.WaitForQuiet();
-            if (_fixture.Phone.Screen.TopDialog?.Text.StartsWith("permission") == true) _fixture.Run("answer allow");
+            _fixture.AllowIfAsked();
             _fixture.WaitForScreen("VideoLlamada?IDDP=1&IDPD=101");
             _fixture.Run("back");
             _fixture.Answer(nameof(ResValues.ConfirmYes));
@@ -158,9 +156,8 @@ namespace Pelnelio.Tests
             AnaAndCarlos.Status = "Activo";
             OpenChatWithCarlos();
             _fixture.Run("tap NewAppointmentToolbar");
-            _fixture.WaitForScreen("== NewAppointment");
+            _fixture.WaitForNewAppointment(nameof(ResValues.Virtual));
             Assert.True(_fixture.ToastShown(nameof(ResValues.NewVirtualAppointment)));
-            Assert.Contains(PhoneFixture.Texts(nameof(ResValues.Virtual)), _fixture.Phone.Screen.Text.Contains);
         }
 
         [Fact]

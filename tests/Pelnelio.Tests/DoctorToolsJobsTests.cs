@@ -103,8 +103,7 @@ namespace Pelnelio.Tests
             // The official photo is taken on the web while it is not accepted.
             _fixture.DismissDialogs();
             _fixture.Run("tap GoToTakePhoto");
-            _fixture.Phone.WaitForQuiet();
-            if (_fixture.Phone.Screen.TopDialog?.Text.StartsWith("permission") == true) _fixture.Run("answer allow");
+            _fixture.AllowIfAsked();
             _fixture.DismissDialogs();
             _fixture.WaitForScreen("Tomar-Foto?IdDoctor=1");
             Assert.True(_fixture.Phone.WaitFor(x => documents.TryGetValue("OfficialPhotoDoctor", out var photo) && photo.FrontStatus == 1));

@@ -80,6 +80,20 @@ namespace Pelnelio.Tests
             while (Phone.Screen.TopDialog != null) Run("back");
         }
 
+        /// <summary>Allows the phone's permission question when the app asks one (it asks only once).</summary>
+        public void AllowIfAsked()
+        {
+            Phone.WaitForQuiet();
+            if (Phone.Screen.TopDialog?.Text.StartsWith("permission") == true) Run("answer allow");
+        }
+
+        /// <summary>Waits for the new appointment page with the appointment type decided for it.</summary>
+        public void WaitForNewAppointment(string typeKey)
+        {
+            WaitForScreen("== NewAppointment");
+            Assert.Contains(Texts(typeKey), Phone.Screen.Text.Contains);
+        }
+
         public bool ToastShown(string key) => Phone.Screen.ToastHistory.Any(x => Texts(key).Contains(x));
 
         /// <summary>Runs console commands; each must be understood by the screen.</summary>

@@ -109,8 +109,7 @@ namespace Pelnelio.Tests
             _fixture.Run("back", "tap NewAppointmentButton");
             // Carlos, in Ana's country, takes all three kinds: she is asked.
             _fixture.Answer(nameof(ResValues.Physical));
-            _fixture.WaitForScreen("== NewAppointment");
-            Assert.Contains(PhoneFixture.Texts(nameof(ResValues.Physical)), _fixture.Phone.Screen.Text.Contains);
+            _fixture.WaitForNewAppointment(nameof(ResValues.Physical));
         }
 
         [Fact]
@@ -129,9 +128,8 @@ namespace Pelnelio.Tests
             // A doctor in another country who takes only virtual appointments: virtual, unasked.
             _fixture.Run("tap SearchByNameButton", "type FirstName Elena", "tap ButtonSearchByName", "tap Dra. Elena García Pardo");
             _fixture.TapText(nameof(ResValues.ScheduleAppointment));
-            _fixture.WaitForScreen("== NewAppointment");
+            _fixture.WaitForNewAppointment(nameof(ResValues.Virtual));
             Assert.Null(_fixture.Phone.Screen.TopDialog);
-            Assert.Contains(PhoneFixture.Texts(nameof(ResValues.Virtual)), _fixture.Phone.Screen.Text.Contains);
             _fixture.Run("back", "back");
 
             _fixture.Run("tap ShowCollapseSearchLayoutButton", "type FirstName Carlos", "tap ButtonSearchByName", "tap Dr. Carlos Méndez Ruiz");
@@ -218,8 +216,7 @@ namespace Pelnelio.Tests
             _fixture.TapText(nameof(ResValues.HistoryMenuItemType_AppointmentHistory));
             _fixture.Run("tap NewAppointmentButton");
             _fixture.Answer(nameof(ResValues.Virtual));
-            _fixture.WaitForScreen("== NewAppointment");
-            Assert.Contains(PhoneFixture.Texts(nameof(ResValues.Virtual)), _fixture.Phone.Screen.Text.Contains);
+            _fixture.WaitForNewAppointment(nameof(ResValues.Virtual));
             _fixture.Run("back", "back");
             _fixture.TapText(nameof(ResValues.HistoryMenuItemType_PaymentsHistory));
             _fixture.WaitForScreen("Pago de cita");

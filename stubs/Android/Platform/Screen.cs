@@ -189,7 +189,7 @@ namespace AndroidStandIn
                 case Editor editor:
                     return $"editor {name}{hintText}: {editor.Text}" + Invalid(editor);
                 case Button button:
-                    return $"[{name}{(name.Length == 0 ? TextOf(button) : WithoutIcons(button.Text))}]".Replace(" ]", "]") + (button.IsEnabled ? "" : " (disabled)");
+                    return $"[{name}{WithoutIcons(name.Length == 0 ? TextOf(button) : button.Text)}]".Replace(" ]", "]") + (button.IsEnabled ? "" : " (disabled)");
                 case ImageButton imageButton:
                     return $"[{name}image]";
                 case Picker picker:
