@@ -106,7 +106,7 @@ namespace Pelnelio
         }
 
         /// <summary>
-        /// Finds the visible page. A modal on top always wins. Then the current page of a
+        /// Finds the visible page. A modal on top always wins (the current page of a modal NavigationPage). Then the current page of a
         /// NavigationPage root, then the Detail page of a flyout root, then the last page on the
         /// plain navigation stack. Returns null only when none of these yields a page.
         /// </summary>
@@ -114,6 +114,7 @@ namespace Pelnelio
         {
             // m√°ximo prioritaria
             var page = Current.MainPage?.Navigation?.ModalStack?.LastOrDefault();
+            if (page is NavigationPage modal) page = modal.CurrentPage;
             if (page == null) page = (Current.MainPage as NavigationPage)?.CurrentPage;
             if (page == null) page = ((Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage;
             if (page == null) page = Current.MainPage?.Navigation?.NavigationStack?.LastOrDefault();

@@ -34,8 +34,10 @@ namespace Pelnelio.Tests
         public void AnExpiredSessionSignsOut()
         {
             _fixture.SignIn("ana@example.com", "Paciente#123");
+            // The menu opens first: the main page's own requests would otherwise meet the expired session before it.
+            _fixture.OpenMenu();
             lock (_fixture.Api) _fixture.Api.Sessions.Clear();
-            _fixture.OpenMenu(nameof(ResValues.HomeMenuItemType_Inbox));
+            _fixture.TapText(nameof(ResValues.HomeMenuItemType_Inbox));
             _fixture.WaitForScreen("== LoginPage");
             Assert.True(_fixture.ToastShown(nameof(ResValues.Error_SESSION_EXPIRED)));
         }

@@ -114,7 +114,13 @@ namespace Pelnelio.Tests
             _fixture.Run("tap VideoCallToolbar");
             _fixture.Run("answer allow");
             _fixture.WaitForScreen("VideoLlamada?IDDP=1&IDPD=101");
-            Assert.Contains(_fixture.Api.Calls, x => x.Caller == 101 && x.Callee == 1 && x.State == "Pendiente");
+            var call = _fixture.Api.Calls.Last(x => x.Caller == 101 && x.Callee == 1);
+            Assert.Equal("Pendiente", call.State);
+
+            // Leaving the app ends the call.
+            _fixture.Run("home");
+            Assert.True(_fixture.Phone.WaitFor(x => call.State == "LlamadaCerrada"));
+            _fixture.Run("open");
         }
 
         [Fact]
@@ -163,11 +169,13 @@ namespace Pelnelio.Tests
         [Fact]
         public void PushMessagesNotifyOrAreDroppedAndTheTokenReachesTheApi()
         {
-            _fixture.SignIn("ana@example.com", "Paciente#123");
-            _fixture.Run("push PAGE_IS=ChatPage title=Oculto body=No");
-            _fixture.Run("push PAGE_IS_NOT=SearchDoctors title=Oculto2 body=No");
+            // The chat with Carlos (user 1) is open: the filters see ChatPage, not its modal NavigationPage.
+            OpenChatWithCarlos();
+            _fixture.Run("push PAGE_CONDITION=ChatPage|1 title=Oculto body=No");
+            _fixture.Run("push PAGE_IS_NOT=ChatPage title=Oculto2 body=No");
+            _fixture.Phone.WaitForQuiet();
             Assert.DoesNotContain("Oculto", _fixture.Phone.Screen.Text);
-            _fixture.Run("push title=Nuevo \"body=Tiene un mensaje\" android_channel_id=base_notification_channel");
+            _fixture.Run("push PAGE_IS=ChatPage title=Nuevo \"body=Tiene un mensaje\" android_channel_id=base_notification_channel");
             _fixture.WaitForScreen("notification: Nuevo: Tiene un mensaje");
             _fixture.Run("token phone-new-token");
             Assert.True(_fixture.Phone.WaitFor(x => _fixture.Api.FindByEmail("ana@example.com", false).FirebaseToken == "phone-new-token"));

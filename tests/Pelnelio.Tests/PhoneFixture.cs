@@ -56,7 +56,8 @@ namespace Pelnelio.Tests
         /// <summary>Answers the open dialog with the app's text.</summary>
         public void Answer(string key) => Run("answer " + Shown(key));
 
-        public void OpenMenu(string key)
+        /// <summary>Opens the menu, then taps its item when one is named.</summary>
+        public void OpenMenu(string key = null)
         {
             // The main page closes its menu once it has shown its first page: open it again then.
             for (var attempt = 0; attempt < 5 && !Phone.Screen.Text.StartsWith("== MenuPage"); attempt++)
@@ -64,7 +65,7 @@ namespace Pelnelio.Tests
                 if (Phone.Screen.TopDialog == null) Run("menu");
                 Phone.WaitForQuiet(500);
             }
-            TapText(key);
+            if (key != null) TapText(key);
         }
 
         private string Shown(string key)

@@ -196,31 +196,36 @@ namespace AndroidStandIn
         {
             var wasCurrent = activity == CurrentActivity;
             _activities.Remove(activity);
-            if (_activities.Count == 0) CloseApp();
+            if (_activities.Count == 0) CloseApp(activity);
             else if (wasCurrent) CurrentActivity.Resume();
         });
 
         public void FinishAll() => UiThread.Post(() =>
         {
+            var front = CurrentActivity;
             _activities.Clear();
-            CloseApp();
+            CloseApp(front);
         });
 
-        private void CloseApp()
+        private void CloseApp(Activity front)
         {
             IsAppClosed = true;
             Screen.CloseAll();
-            Sleep();
+            Sleep(front);
             Log("the app closed");
         }
 
-        /// <summary>The app goes to the background: its pages stop, then the app sleeps.</summary>
-        public void Sleep()
+        /// <summary>The app goes to the background: its pages stop, then the app sleeps and the activity in front stops.</summary>
+        public void Sleep() => Sleep(CurrentActivity);
+
+        private void Sleep(Activity front)
         {
             if (_asleep || _application == null) return;
             _asleep = true;
             ShowPages(new List<Page>());
             _application.SendSleep();
+            front?.Pause();
+            front?.Stop();
         }
 
         public void Resume()

@@ -50,6 +50,13 @@ namespace Pelnelio.Droid
             OpenDialerForIncomingCall(intent);
         }
 
+        /// <summary>Leaving the screen ends what waits for the app's stop, such as a video call.</summary>
+        protected override void OnStop()
+        {
+            base.OnStop();
+            App.NotifyStop(this);
+        }
+
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
         {
             base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
