@@ -61,6 +61,9 @@ namespace Pelnelio.Tests
         [Fact]
         public void ChatListSendsADoctorWithoutTheChatTypeToTheOptionsAndAPatientToTheSearch()
         {
+            // Sofía's PayPal e-mail is verified here, so its reminder does not show over the chat's question.
+            var sofia = _fixture.Api.FindByEmail("sofia@example.com", true).Doctor;
+            (sofia.EmailPayPal, sofia.EmailPayPalVerificado) = ("sofia.pay@example.com", "Si");
             _fixture.SignIn("sofia@example.com", "Doctor#123", doctor: true, keepDialogs: true);
             _fixture.WaitForText(nameof(ResValues.VirtualAppointmentIsDisabledMessage));
             _fixture.Answer(nameof(ResValues.ConfirmYes));

@@ -36,24 +36,26 @@ namespace Pelnelio.Tests
         public void PaymentChannelsNeedAVerifiedLicenceThenAVerifiedPayPalEmail()
         {
             var pablo = _fixture.Api.FindByEmail("pablo@example.com", true).Doctor;
-            void ChatOptionsOfPablo()
+            void ChatOptionsOf(string email)
             {
-                _fixture.SignIn("pablo@example.com", "Doctor#123", doctor: true);
+                _fixture.SignIn(email, "Doctor#123", doctor: true);
                 _fixture.OpenMenu(nameof(ResValues.HomeMenuItemType_Preferences));
                 _fixture.TapText(nameof(ResValues.UserPreferencesMenuItemType_ChatOptions));
                 _fixture.WaitForScreen("switch EnableVirtualAppointment");
                 _fixture.DismissDialogs();
             }
             pablo.CedulaVerificada = "No";
-            ChatOptionsOfPablo();
+            ChatOptionsOf("pablo@example.com");
             _fixture.Run("toggle EnableVirtualAppointment");
             _fixture.WaitForText(nameof(ResValues.Error_CannotEnablePayService_LicenseNotVerified));
             _fixture.DismissDialogs();
             Assert.Matches("switch EnableVirtualAppointment[^\n]*: off", _fixture.Phone.Screen.Text);
 
             pablo.CedulaVerificada = "Si";
-            pablo.EmailPayPalVerificado = "No";
-            ChatOptionsOfPablo();
+            // Sofía has no PayPal e-mail at all.
+            var sofia = _fixture.Api.FindByEmail("sofia@example.com", true).Doctor;
+            (sofia.EmailPayPal, sofia.EmailPayPalVerificado) = (null, "No");
+            ChatOptionsOf("sofia@example.com");
             _fixture.Run("toggle EnableVirtualAppointment");
             _fixture.Answer(nameof(ResValues.ConfirmOK));
             _fixture.WaitForScreen("== ChangeUserEmail");

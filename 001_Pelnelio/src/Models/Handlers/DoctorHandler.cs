@@ -40,7 +40,7 @@ namespace Pelnelio.Models.Handlers
 
         public override Task GoToChatOptionsAsync(INavigation navigation) => navigation.PushAsync(new ChatOptions());
 
-        public override bool MustValidatePayPalEmail() => !string.IsNullOrEmpty(Doctor.EmailPayPal) && !Doctor.EmailPayPalVerificado.ToBool();
+        public override bool MustValidatePayPalEmail() => !Doctor.EmailPayPalVerificado.ToBool();
 
         public override bool RequiresLicenseVerification() => !Doctor.IsCedulaVerificada;
 
