@@ -89,9 +89,12 @@ namespace Pelnelio.Tests
                 _fixture.WaitForScreen("ButtonRemoveBackDocument");
             }
             PickBothSides();
-            _fixture.Run("tap SendDocuments", "answer wrong");
+            _fixture.Run("tap SendDocuments");
+            // One prompt a request; once the error is answered, nothing is left over the page.
+            Assert.Single(_fixture.Phone.Screen.Text.Split('\n'), x => x.StartsWith("--- ") && PhoneFixture.Texts(nameof(ResValues.Preferences_Password)).Any(x.Contains));
+            _fixture.Run("answer wrong");
             _fixture.WaitForText(nameof(ResValues.Error_UNKNOWN_CREDENTIALS));
-            _fixture.DismissDialogs();
+            _fixture.Answer(nameof(ResValues.ConfirmOK));
             PickBothSides();
             _fixture.Run("tap SendDocuments", "answer Doctor#123");
             var documents = _fixture.Api.FindByEmail("carlos@example.com", true).Documents;

@@ -11,10 +11,13 @@ namespace Pelnelio.Droid.Components
     /// </summary>
     public static class CustomPrompt
     {
+        /// <summary>One subscription for the app: the activity that subscribed last, the one in front, shows each prompt.</summary>
+        private static readonly object Subscriber = new object();
+
         public static void Subscribe(Activity activity)
         {
-            MessagingCenter.Unsubscribe<Page, CustomPromptArguments>(activity, Views.Components.CustomPrompt.CustomPromptSignalName);
-            MessagingCenter.Subscribe<Page, CustomPromptArguments>(activity, Views.Components.CustomPrompt.CustomPromptSignalName, (page, arguments) =>
+            MessagingCenter.Unsubscribe<Page, CustomPromptArguments>(Subscriber, Views.Components.CustomPrompt.CustomPromptSignalName);
+            MessagingCenter.Subscribe<Page, CustomPromptArguments>(Subscriber, Views.Components.CustomPrompt.CustomPromptSignalName, (page, arguments) =>
             {
                 var input = new EditText(activity)
                 {
