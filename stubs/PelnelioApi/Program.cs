@@ -1,4 +1,4 @@
-// The replacement web API's start: dotnet run --project stubs/PelnelioApi -- PORT
+// The replacement web API's start: dotnet run --project stubs/PelnelioApi -- PORT [DATA_FILE]
 using System;
 using Microsoft.Extensions.Hosting;
 

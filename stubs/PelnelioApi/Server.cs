@@ -85,10 +85,13 @@ namespace PelnelioApi
     {
         private static readonly JsonSerializerSettings JsonSettings = new JsonSerializerSettings { DateTimeZoneHandling = DateTimeZoneHandling.Unspecified };
 
-        /// <summary>Starts the API on 127.0.0.1 at the port (0 takes a free one), with the data of the seed file.</summary>
-        public static (WebApplication App, Store Store, string Address) Start(int port, string seedPath = null)
+        /// <summary>
+        /// Starts the API on 127.0.0.1 at the port (0 takes a free one), with the data of the seed
+        /// file, or of the data file when one is given and exists; changes are then written to it.
+        /// </summary>
+        public static (WebApplication App, Store Store, string Address) Start(int port, string dataPath = null)
         {
-            var store = Store.Load(seedPath ?? Path.Combine(AppContext.BaseDirectory, "seed.json"));
+            var store = Store.Open(Path.Combine(AppContext.BaseDirectory, "seed.json"), dataPath);
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();
             builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
@@ -109,7 +112,16 @@ namespace PelnelioApi
                 object result;
                 lock (store)
                 {
-                    result = DispatchAsync(request, path, action).GetAwaiter().GetResult();
+                    // One line a request: what was asked and by whom, without tokens or passwords.
+                    Console.WriteLine($"/{path} {action} (user {(request.Token != null && store.Sessions.TryGetValue(request.Token, out var id) ? id.ToString() : "-")})");
+                    try
+                    {
+                        result = DispatchAsync(request, path, action).GetAwaiter().GetResult();
+                    }
+                    finally
+                    {
+                        store.Save();
+                    }
                 }
                 switch (result)
                 {

@@ -1,4 +1,5 @@
-// Part of the replacement web API: its data, kept in memory and seeded from seed.json.
+// Part of the replacement web API: its data, kept in memory and seeded from seed.json; given a
+// data file, loaded from it at start when it exists and written to it after each change.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,6 +16,14 @@ namespace PelnelioApi
     {
         public string Password;
         [JsonIgnore] public UserEntityBase User;
+
+        /// <summary>The user as the seed and the data file hold it: a doctor or a patient by its UserType.</summary>
+        [JsonProperty("User")]
+        private JObject StoredUser
+        {
+            get => JObject.FromObject(User);
+            set => User = (int)value["UserType"] == 0 ? value.ToObject<DoctorEntity>() : (UserEntityBase)value.ToObject<PacienteEntity>();
+        }
         public string FirebaseToken;
         public bool Absent = true;
         public bool PendingAppointments;
@@ -96,12 +105,34 @@ namespace PelnelioApi
         public List<Call> Calls = new List<Call>();
         public Dictionary<string, int> Sessions = new Dictionary<string, int>();
         public Dictionary<string, Pending> PendingTokens = new Dictionary<string, Pending>();
-        public Dictionary<(int, int), DateTime> Writing = new Dictionary<(int, int), DateTime>();
+        [JsonIgnore] public Dictionary<(int, int), DateTime> Writing = new Dictionary<(int, int), DateTime>();
         /// <summary>The e-mails the API would have sent, newest last; each is printed too.</summary>
         public List<(string To, string Subject, string Body)> Outbox = new List<(string, string, string)>();
-        private int _nextId = 1000;
+        [JsonProperty] private int _nextId = 1000;
+        private string _dataPath, _saved;
 
         public int NextId() => ++_nextId;
+
+        /// <summary>The data of the file when it exists, else of the seed; every later change is written to the file.</summary>
+        public static Store Open(string seedPath, string dataPath)
+        {
+            var store = dataPath != null && File.Exists(dataPath)
+                ? JsonConvert.DeserializeObject<Store>(File.ReadAllText(dataPath), new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace })
+                : Load(seedPath);
+            store._dataPath = dataPath;
+            store.Save();
+            return store;
+        }
+
+        /// <summary>Writes the data file when the data changed since the last write.</summary>
+        public void Save()
+        {
+            if (_dataPath == null) return;
+            var text = JsonConvert.SerializeObject(this);
+            if (text == _saved) return;
+            File.WriteAllText(_dataPath, text);
+            _saved = text;
+        }
 
         public static Store Load(string path)
         {
@@ -117,9 +148,7 @@ namespace PelnelioApi
             };
             foreach (JObject item in seed["Accounts"])
             {
-                var user = (JObject)item["User"];
                 var account = item.ToObject<Account>(JsonSerializer.Create(new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace }));
-                account.User = (int)user["UserType"] == 0 ? user.ToObject<DoctorEntity>() : (UserEntityBase)user.ToObject<PacienteEntity>();
                 store.Accounts.Add(account);
             }
             foreach (var message in seed["Messages"])
