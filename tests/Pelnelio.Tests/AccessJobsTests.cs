@@ -133,6 +133,8 @@ namespace Pelnelio.Tests
             _fixture.Run("pick Prefix Dra.", "type FirstName Nora", "type LastName1 Paz", "type License CED777", "type Email nora@example.com",
                 "type PasswordEntry Nora#1234", "type \"" + ResValues.AccountCreation_PasswordRepeat + "\" Nora#1234", "pick Specialty Pediatría", "type Phone 5511112222",
                 "type AppointmentTime 30", "tap " + ResValues.Send);
+            // The terms show over the page, which keeps what was picked when they are declined.
+            _fixture.Run("tap " + ResValues.ConfirmCancel, "tap " + ResValues.Send);
             _fixture.Run("tap " + ResValues.ConfirmOK);
             _fixture.WaitForScreen(ResValues.NewAccount_CreateSuccessMessage);
             var doctor = (Pelnelio.Data.Doctor.DoctorEntity)_fixture.Api.Accounts.Last().User;

@@ -120,12 +120,14 @@ namespace Syncfusion.XForms.PopupLayout
     }
 
     /// <summary>
-    /// Shows its PopupView over the current page as a modal page, outside the page's own tree;
-    /// the accept and decline buttons run their commands, close it and raise Closed.
+    /// Shows its PopupView (header, template and buttons) over the current page's content, inside
+    /// the page, which stays on the screen; the accept and decline buttons run their commands,
+    /// close it and raise Closed.
     /// </summary>
     public class SfPopupLayout : ContentView
     {
-        private ContentPage _popupPage;
+        private ContentPage _page;
+        private View _pageContent;
 
         public PopupView PopupView { get; } = new PopupView();
 
@@ -137,29 +139,30 @@ namespace Syncfusion.XForms.PopupLayout
             buttons.Children.Add(CreateButton(PopupView.AcceptButtonText, PopupView.AcceptCommand));
             if (PopupView.AppearanceMode == AppearanceMode.TwoButton)
                 buttons.Children.Add(CreateButton(PopupView.DeclineButtonText, PopupView.DeclineCommand));
-
-            _popupPage = new ContentPage
+            Content = new StackLayout
             {
-                Title = PopupView.HeaderTitle,
-                Content = new StackLayout
-                {
-                    Children = { (View)PopupView.ContentTemplate?.CreateContent() ?? new StackLayout(), buttons }
-                }
+                BackgroundColor = Color.White,
+                Children = { new Label { Text = PopupView.HeaderTitle }, (View)PopupView.ContentTemplate?.CreateContent() ?? new StackLayout(), buttons }
             };
-            Application.Current.MainPage.Navigation.PushModalAsync(_popupPage, false);
+
+            // The visible page: the top modal, else the main page, through its navigation and flyout pages.
+            Page page = System.Linq.Enumerable.LastOrDefault(Application.Current.MainPage.Navigation.ModalStack) ?? Application.Current.MainPage;
+            while (page is NavigationPage || page is FlyoutPage) page = (page as NavigationPage)?.CurrentPage ?? ((FlyoutPage)page).Detail;
+            _page = (ContentPage)page;
+            _pageContent = _page.Content;
+            _page.Content = new Grid { Children = { _pageContent, this } };
         }
 
         private Button CreateButton(string text, ICommand command)
         {
             var button = new Button { Text = text };
-            button.Clicked += async (s, e) =>
+            button.Clicked += (s, e) =>
             {
                 if (command?.CanExecute(null) != false) command?.Execute(null);
-                if (_popupPage == null) return;
-                var page = _popupPage;
-                _popupPage = null;
-                var navigation = Application.Current.MainPage.Navigation;
-                if (System.Linq.Enumerable.Contains(navigation.ModalStack, page)) await navigation.PopModalAsync(false);
+                if (_page == null) return;
+                ((Grid)_page.Content).Children.Clear();
+                _page.Content = _pageContent;
+                _page = null;
                 Closed?.Invoke(this, EventArgs.Empty);
             };
             return button;
