@@ -34,8 +34,12 @@ namespace Pelnelio.Tests
             Assert.DoesNotContain("500 MXN", _fixture.Phone.Screen.Text);
 
             _fixture.Run("tap ShowCollapseSearchLayoutButton", "tap SearchByNameButton", "type FirstName Zoe", "tap ButtonSearchByName");
-            Assert.True(_fixture.Phone.WaitFor(x => Rows == 0));
-            _fixture.Run("tap ShowCollapseSearchLayoutButton", "type FirstName Carlos", "tap ButtonSearchByName", "tap Dr. Carlos Méndez Ruiz");
+            _fixture.WaitForText(nameof(ResValues.NoResults));
+            Assert.Equal(0, Rows);
+            _fixture.Run("tap ShowCollapseSearchLayoutButton", "type FirstName Carlos", "tap ButtonSearchByName");
+            _fixture.WaitForScreen("Dr. Carlos Méndez Ruiz");
+            Assert.DoesNotContain(PhoneFixture.Texts(nameof(ResValues.NoResults)), _fixture.Phone.Screen.Text.Contains);
+            _fixture.Run("tap Dr. Carlos Méndez Ruiz");
             _fixture.WaitForScreen("== DoctorDetail");
             Assert.Contains("Consultorio Méndez", _fixture.Phone.Screen.Text);
         }
@@ -154,8 +158,11 @@ namespace Pelnelio.Tests
             _fixture.Run("tap AdvancedSearchButton", "pick Country España", "pick CountryRegion Madrid", "pick City Madrid", "tap ButtonSearch");
             _fixture.WaitForScreen("Luis Martín Gómez");
             Assert.Equal(1, Rows);
-            _fixture.Run("tap ShowCollapseSearchLayoutButton", "tap SearchByNameButton", "type FirstName Elisa", "tap ButtonSearchByName");
+            _fixture.Run("tap ShowCollapseSearchLayoutButton", "tap SearchByNameButton", "type FirstName Zoe", "tap ButtonSearchByName");
+            _fixture.WaitForText(nameof(ResValues.NoResults));
+            _fixture.Run("tap ShowCollapseSearchLayoutButton", "type FirstName Elisa", "tap ButtonSearchByName");
             _fixture.WaitForScreen("Elisa Mora");
+            Assert.DoesNotContain(PhoneFixture.Texts(nameof(ResValues.NoResults)), _fixture.Phone.Screen.Text.Contains);
             _fixture.Run("tap NewMessageButton");
             _fixture.Run("type MessageTextEditor Hola Elisa, le escribe el doctor.", "tap SendMessageButton");
             _fixture.SignIn("elisa@example.com", "Paciente#123");

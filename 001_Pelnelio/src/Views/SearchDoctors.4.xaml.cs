@@ -154,6 +154,8 @@ namespace Pelnelio.Views
             Analytics.TrackEvent(nameof(SearchDoctors), telemetryProperties);
 
             await LoadMoreItemsAsync(ListViewResults);
+            // As in UpdateDoctorsList: the no-results panel shows instead of an empty list.
+            NoResultsLayout.IsVisible = !(ListViewResults.IsVisible = SearchResultItems.Any());
 
             ListViewResults.DataSource.EndInit();
         }

@@ -87,6 +87,7 @@ namespace Pelnelio.Views
 
                 // Reads _lastSearchModel, so it must be filled before this call.
                 await LoadMoreItemsAsync(ListViewResults);
+                NoResultsLayout.IsVisible = !(ListViewResults.IsVisible = SearchResultItems.Any());
 
                 ListViewResults.DataSource.EndInit();
             }
