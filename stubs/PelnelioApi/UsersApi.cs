@@ -50,7 +50,7 @@ namespace PelnelioApi
                 }
             }
             var me = request.Session();
-            if (me.IsDoctor != isDoctor && action != "getPaciente" && action != "getDoctor" && action != "getPatientsForDoctor" && action != "doctorsForPatient") throw new ApiError(403, "ACCESS_DENIED");
+            if (me.IsDoctor != isDoctor && action != "getPaciente" && action != "getDoctor" && action != "getDoctorRating" && action != "getPatientsForDoctor" && action != "doctorsForPatient") throw new ApiError(403, "ACCESS_DENIED");
             switch (action)
             {
                 case "getPaciente":

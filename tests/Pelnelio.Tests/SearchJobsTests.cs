@@ -110,10 +110,15 @@ namespace Pelnelio.Tests
             _fixture.WaitForScreen("Sí, a partir de las 9.");
             _fixture.Run("tap ShowDoctorPage");
             _fixture.WaitForScreen("Consultorio Méndez");
+            // The page loads Carlos's rating, which the message does not carry, and prices read as prices.
+            _fixture.WaitForScreen("(11) votos 4");
+            Assert.DoesNotContain("(busy)", _fixture.Phone.Screen.Text);
+            Assert.Contains("Presencial: 500 MXN", _fixture.Phone.Screen.Text);
             _fixture.Run("back", "tap NewAppointmentButton");
             // Carlos, in Ana's country, takes all three kinds: she is asked.
             _fixture.Answer(nameof(ResValues.Physical));
-            _fixture.WaitForNewAppointment(nameof(ResValues.Physical));
+            _fixture.WaitForScreen("== NewAppointment: Solicitar una cita");
+            Assert.Contains("Tipo de cita: Presencial", _fixture.Phone.Screen.Text);
         }
 
         [Fact]

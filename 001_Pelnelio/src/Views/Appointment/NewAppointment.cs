@@ -23,7 +23,7 @@ namespace Pelnelio.Views.Appointment
         {
             _model = model;
             _appointmentType = appointmentType;
-            Title = ResValues.AddAppointmentLabel;
+            Title = ResValues.ScheduleAppointment;
             var scheduleButton = new Button { Text = ResValues.ScheduleAppointment };
             scheduleButton.Clicked += ScheduleButton_Clicked;
             Content = new StackLayout
@@ -35,7 +35,7 @@ namespace Pelnelio.Views.Appointment
         }
 
         private void ShowAppointmentType() =>
-            _typeLabel.Text = ResValues.AppointmentType + ": " + (_appointmentType == null ? string.Empty : ResValues.ResourceManager.GetString(_appointmentType.ToString()));
+            _typeLabel.Text = ResValues.AppointmentType + ": " + (_appointmentType == null ? string.Empty : ResValues.ResourceManager.GetString(_appointmentType.ToString(), ResValues.Culture));
 
         private async void ScheduleButton_Clicked(object sender, EventArgs e)
         {

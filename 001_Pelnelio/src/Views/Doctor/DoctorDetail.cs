@@ -15,6 +15,7 @@ namespace Pelnelio.Views.Doctor
     {
         private readonly AppointmentType? _appointmentType;
         private readonly DoctorDetailModel _model;
+        private readonly Label _ratingLabel = new Label();
 
         public DoctorDetail(AppointmentType? appointmentType, DoctorDetailModel model)
         {
@@ -26,9 +27,10 @@ namespace Pelnelio.Views.Doctor
             layout.Children.Add(new Image { Source = UserService.Instance.GetCachedPhoto(doctor, false), HeightRequest = 120 });
             layout.Children.Add(new Label { Text = doctor.FullName, FontAttributes = FontAttributes.Bold });
             layout.Children.Add(new Label { Text = doctor.Specialities });
-            layout.Children.Add(new Label { Text = string.Format(ResValues.RatingTotalVotesFormat, model.Rating.VotesCount) + " " + model.Rating.ExactBalance.ToString("0.#", CultureInfo.CurrentCulture) });
-            AddLine(layout, ResValues.PhysicalAppointmentPrice, doctor.AceptaCitaFisica ? doctor.Costo + " " + doctor.Divisa : null);
-            AddLine(layout, ResValues.VirtualAppointmentPrice, doctor.AceptaCitaVirtual ? doctor.PrecioDeCita + " " + doctor.Divisa : null);
+            ShowRating(model.Rating);
+            layout.Children.Add(_ratingLabel);
+            AddLine(layout, ResValues.Physical, doctor.AceptaCitaFisica ? doctor.Costo + " " + doctor.Divisa : null);
+            AddLine(layout, ResValues.Virtual, doctor.AceptaCitaVirtual ? doctor.PrecioDeCita + " " + doctor.Divisa : null);
             AddLine(layout, ResValues.ExternalChatPrice, doctor.AceptaChatExterno ? doctor.PrecioDeChat + " " + doctor.Divisa : null);
             AddLine(layout, ResValues.ConsultingRoom_Name, doctor.NombreConsultorio);
             AddLine(layout, ResValues.Address, string.Join(" ", doctor.Calle, doctor.NumeroExterior, doctor.CiudadCapitalDelegacion, doctor.Pais).Trim());
@@ -41,6 +43,18 @@ namespace Pelnelio.Views.Doctor
                 layout.Children.Add(bookButton);
             }
             Content = new ScrollView { Content = layout };
+            // Opened without the doctor's rating (from a message, say), the page loads it.
+            if (model.Rating.VotesCount == 0) LoadRatingAsync(doctor.Id);
+        }
+
+        private void ShowRating(RatingModel rating) =>
+            _ratingLabel.Text = string.Format(ResValues.RatingTotalVotesFormat, rating.VotesCount) + " " + rating.ExactBalance.ToString("0.#", CultureInfo.CurrentCulture);
+
+        private async void LoadRatingAsync(int doctorId)
+        {
+            var rating = await UserService.Instance.GetDoctorRatingAsync(doctorId);
+            if (rating.Exception == null && rating.Result != null) ShowRating(rating.Result);
+            IsBusy = false;
         }
 
         private static void AddLine(StackLayout layout, string label, string value)
