@@ -65,9 +65,11 @@ namespace PelnelioApi
             var to = store.Find(message.To);
             var doctor = from?.IsDoctor == true ? from : to;
             var paciente = from?.IsDoctor == true ? to : from;
+            // The names stand the other way round, as NewMessagePage reads them: Recipient names the
+            // writer of a received message, Sender the addressee of a sent one, the other side both times.
             return new JObject
             {
-                ["Id"] = message.Id, ["Type"] = message.From == reader ? 0 : 1, ["Message"] = message.Text, ["Sender"] = from?.User.FullName?.Trim(), ["Recipient"] = to?.User.FullName?.Trim(),
+                ["Id"] = message.Id, ["Type"] = message.From == reader ? 0 : 1, ["Message"] = message.Text, ["Sender"] = to?.User.FullName?.Trim(), ["Recipient"] = from?.User.FullName?.Trim(),
                 ["Email"] = from?.User.Email, ["Date"] = message.Date, ["Fk_Id_Doctor"] = doctor?.User.Id ?? 0, ["Fk_Id_Paciente"] = paciente?.User.Id ?? 0,
                 ["CuentaActivada"] = doctor?.Doctor.CuentaActivada ?? false,
                 ["AllowNewAppointment"] = doctor != null && doctor.Doctor.CuentaActivada && (doctor.Doctor.AceptaCitaFisica || doctor.Doctor.AceptaCitaVirtual || doctor.Doctor.AceptaChatExterno),

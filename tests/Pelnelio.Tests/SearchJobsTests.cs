@@ -184,11 +184,15 @@ namespace Pelnelio.Tests
             _fixture.Run("tap Sí, a partir de las 9.");
             _fixture.WaitForScreen("editor MessageTextEditor");
             Assert.Matches("editor MessageTextEditor[^\n]*: Sí, a partir de las 9.", _fixture.Phone.Screen.Text);
+            // The details, the answer and the rows name the other side, never the reader.
+            Assert.Matches("RecipientLabel Dr. Carlos Méndez Ruiz\n", _fixture.Phone.Screen.Text);
             _fixture.Run("back");
             _fixture.Run("tap AnswerMessageButton");
+            Assert.Matches("RecipientLabel Dr. Carlos Méndez Ruiz\n", _fixture.Phone.Screen.Text);
             _fixture.Run("type MessageTextEditor Gracias, ahí estaré.", "tap SendMessageButton");
             _fixture.TapText(nameof(ResValues.SentMessages));
             _fixture.WaitForScreen("Gracias, ahí estaré.");
+            Assert.DoesNotContain("Ana Pérez Luna", _fixture.Phone.Screen.Text);
             _fixture.Run("tap DeleteMessageButton");
             _fixture.Answer(nameof(ResValues.ConfirmYes));
             Assert.True(_fixture.Phone.WaitFor(x => !x.Contains("Gracias, ahí estaré.")));
@@ -206,6 +210,9 @@ namespace Pelnelio.Tests
             _fixture.DismissDialogs();
             _fixture.Run("pick PacientePicker Ana Pérez Luna", "tap SendMessageButton");
             Assert.True(_fixture.Phone.WaitFor(x => _fixture.Api.Messages.Any(m => m.From == 1 && m.To == 101 && m.Text == "Recuerde su cita del lunes.")));
+            _fixture.TapText(nameof(ResValues.SentMessages));
+            _fixture.Run("tap Recuerde su cita del lunes.");
+            Assert.Matches("RecipientLabel Ana Pérez Luna\n", _fixture.Phone.Screen.Text);
         }
 
         [Fact]

@@ -27,7 +27,8 @@ namespace Pelnelio.Models
         /// <summary>The role of the other side of the conversation.</summary>
         public string RecipientTypeToDisplay => ReaderIsDoctor ? ResValues.Paciente : ResValues.Doctor;
 
-        public string RecipientToDisplay => Type == MessageType.Received ? Sender : Recipient;
+        /// <summary>The other side: the API's Recipient of a received message, its Sender of a sent one.</summary>
+        public string RecipientToDisplay => Type == MessageType.Received ? Recipient : Sender;
 
         public bool ShowDoctorPageButton => !ReaderIsDoctor;
 
