@@ -1,5 +1,6 @@
 // Stand-in for Plugin.SimpleAudioPlayer, which is not served. The phone here has no speaker: the
-// player keeps the loaded sound and its playing state, with only the members Pelnelio uses.
+// player keeps the loaded sound and its playing state, with only the members Pelnelio uses, and
+// says when a sound starts and stops (the phone's screen shows it).
 using System;
 using System.IO;
 using System.Threading.Tasks;
@@ -34,6 +35,9 @@ namespace Plugin.SimpleAudioPlayer
         /// <summary>How often Play started the sound.</summary>
         public int PlayCount => _playCount;
 
+        /// <summary>A line each time a sound starts or stops.</summary>
+        public static event Action<string> SoundChanged;
+
         public bool Load(Stream audioStream)
         {
             if (audioStream == null) return false;
@@ -49,11 +53,16 @@ namespace Plugin.SimpleAudioPlayer
             if (_sound == null) return;
             _playCount++;
             IsPlaying = true;
+            SoundChanged?.Invoke("sound playing" + (Loop ? " (loop)" : ""));
             int playing = _playCount;
             if (!Loop)
-                Task.Delay(1000).ContinueWith(t => { if (playing == _playCount) IsPlaying = false; });
+                Task.Delay(1000).ContinueWith(t => { if (playing == _playCount) Stop(); });
         }
 
-        public void Stop() => IsPlaying = false;
+        public void Stop()
+        {
+            if (IsPlaying) SoundChanged?.Invoke("sound stopped");
+            IsPlaying = false;
+        }
     }
 }

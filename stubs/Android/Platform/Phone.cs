@@ -37,6 +37,7 @@ namespace AndroidStandIn
             PackageInfo = new PackageInfo { PackageName = PackageName, VersionName = (string)manifest.Attribute(android + "versionName"), LongVersionCode = (long?)manifest.Attribute(android + "versionCode") ?? 1 };
             _grantedPermissions = new HashSet<string>(ReadData<string[]>("permissions.json") ?? new string[0]);
             UiThread.Idle += OnIdle;
+            Plugin.SimpleAudioPlayer.SimpleAudioPlayer.SoundChanged += Log;
         }
 
         public static Phone Current { get; private set; }
@@ -173,6 +174,8 @@ namespace AndroidStandIn
                 foreach (var above in _activities.SkipWhile(x => x != running).Skip(1).ToList()) FinishActivity(above);
                 running.Intent = intent;
                 running.NewIntent(intent);
+                // The app's task comes to the front, as on Android.
+                Resume();
                 return;
             }
             var previous = CurrentActivity;

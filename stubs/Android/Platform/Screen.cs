@@ -114,7 +114,7 @@ namespace AndroidStandIn
                 var toolbar = pages.SelectMany(x => x.ToolbarItems).Select((x, i) => $"[{Name(x, names)}{WithoutIcons(x.Text)}]".Replace(" ]", "]").Replace("[]", $"[icon {i + 1}]")).ToList();
                 if (toolbar.Any()) output.AppendLine("toolbar: " + string.Join(" ", toolbar));
                 if (page.IsBusy) output.AppendLine("(busy)");
-                foreach (var element in VisibleElements(page))
+                foreach (var element in PageElements(page))
                 {
                     var line = Describe(element, names);
                     if (line != null) output.AppendLine(line);
@@ -126,6 +126,11 @@ namespace AndroidStandIn
             lock (_log) foreach (var line in _log) output.AppendLine("--- " + line);
             return output.ToString();
         }
+
+        /// <summary>The elements of the page's title view (in the navigation bar, with the toolbar), then those of the page.</summary>
+        internal static IEnumerable<Element> PageElements(Page page) =>
+            (NavigationPage.GetTitleView(page) is View titleView && titleView.IsVisible ? new Element[] { titleView }.Concat(VisibleElements(titleView)) : Enumerable.Empty<Element>())
+            .Concat(VisibleElements(page));
 
         /// <summary>Every visible element under the page, in order, inside the rows of lists too.</summary>
         internal static IEnumerable<Element> VisibleElements(Element root)
@@ -365,7 +370,7 @@ namespace AndroidStandIn
             var hash = key.LastIndexOf('#');
             if (hash > 0 && int.TryParse(key.Substring(hash + 1), out var n)) { index = n; key = key.Substring(0, hash); }
             var names = ElementNames(page);
-            var elements = VisibleElements(page).ToList();
+            var elements = PageElements(page).ToList();
             // By name first, then by the hint of an input, then by visible text or list row.
             var matches = elements.Where(x => names.TryGetValue(x, out var name) && name == key).Select(x => (x, -1))
                 .Concat(elements.Where(x => (x is InputView || x is Picker || x is DatePicker || x is TimePicker) && Hint(x) == key).Select(x => (x, -1)))

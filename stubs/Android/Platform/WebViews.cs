@@ -85,7 +85,8 @@ namespace AndroidStandIn
                 var html = success ? await response.Content.ReadAsStringAsync() : "";
                 state.Title = Regex.Match(html, "<title>(.*?)</title>", RegexOptions.Singleline | RegexOptions.IgnoreCase).Groups[1].Value.Trim();
                 state.Status = success ? "loaded" : response == null ? "cannot reach the page" : "error " + (int)response.StatusCode;
-                controller.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, source, url, success ? WebNavigationResult.Success : WebNavigationResult.Failure));
+                // The load finishes later, on the UI thread's queue, as a phone's web view does.
+                Phone.Current.UiThread.Post(() => controller.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, source, url, success ? WebNavigationResult.Success : WebNavigationResult.Failure)));
                 return;
             }
         }

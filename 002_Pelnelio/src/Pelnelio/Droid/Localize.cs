@@ -15,6 +15,13 @@ namespace Pelnelio.Droid
         {
             Thread.CurrentThread.CurrentCulture = ci;
             Thread.CurrentThread.CurrentUICulture = ci;
+            // Here the culture flows with async work and ends with it: set on the main thread's own
+            // queue, it stays for all later work there, as on a phone.
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
+            {
+                Thread.CurrentThread.CurrentCulture = ci;
+                Thread.CurrentThread.CurrentUICulture = ci;
+            });
         }
     }
 }
