@@ -3,6 +3,7 @@ using Pelnelio.Services.Users;
 using Pelnelio.Views.Helpers;
 using ResXFileCodeGenerator;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 
 namespace Pelnelio.Views
 {
@@ -28,10 +29,11 @@ namespace Pelnelio.Views
                 })
             };
             _menuList.ItemTapped += MenuList_ItemTapped;
-            // Loading the menu sets the texts' language to the user's, so it comes first.
-            ReloadMenuItems();
-            var logoutButton = new Button { Text = ResValues.Login_Logout };
+            // The first text comes through TranslateExtension, as the XAML pages' texts do: it sets
+            // the user's language and, when that changed, drops the cached pages of the old one.
+            var logoutButton = new Button { Text = (string)((IMarkupExtension)new TranslateExtension { Text = nameof(ResValues.Login_Logout) }).ProvideValue(null) };
             logoutButton.Clicked += LogoutButton_Clicked;
+            ReloadMenuItems();
             Content = new StackLayout { Children = { _userPhoto, _userName, _menuList, logoutButton } };
             UserUpdated();
         }
