@@ -92,6 +92,9 @@ namespace Pelnelio.Tests
             _fixture.Run("pick Language English", "tap SaveToolbarItem");
             _fixture.WaitForScreen(ResValues.ResourceManager.GetString("UpdateLanguage_SuccessMessage", new System.Globalization.CultureInfo("en")));
             Assert.Equal(2, _fixture.Api.FindByEmail("elisa@example.com", false).User.Idioma);
+            // Every page reached afterwards speaks English, the search page she saw in Spanish too.
+            _fixture.DismissDialogs();
+            _fixture.WaitForScreen("== SearchDoctors: " + PhoneFixture.Texts(nameof(ResValues.SearchDoctors_Title))[0]);
         }
 
         [Fact]
@@ -167,6 +170,9 @@ namespace Pelnelio.Tests
             _fixture.Answer(nameof(ResValues.ConfirmOK));
             _fixture.WaitForScreen("== DefaultWebViewPage");
             _fixture.WaitForScreen("PagoPayPal?IdDoctor=2");
+            // One payment page, though the payment check and the payment-state refresh both lead there.
+            _fixture.Phone.WaitForQuiet();
+            Assert.Equal(1, _fixture.Phone.UiThread.Invoke(() => Pelnelio.App.RootPage.Detail.Navigation.NavigationStack.Count(x => x is Pelnelio.Views.DefaultWebViewPage)));
             _fixture.Run("back");
             _fixture.WaitForText(nameof(ResValues.ConfirmCloseDoctorPaymentPage));
             _fixture.Answer(nameof(ResValues.ConfirmYes));

@@ -55,7 +55,8 @@ namespace Pelnelio.Models.Handlers
             var currentPage = navigation.NavigationStack.LastOrDefault() ?? App.GetCurrentPage();
             if (information.Exception != null)
                 await currentPage.DisplayAlert(ResValues.ErrorLabel, ResValues.Error_LoadingPaymentInformation, ResValues.ConfirmOK);
-            else
+            // As the payment-state refresh does: no second payment page over one that is showing.
+            else if (App.GetCurrentPageType() != typeof(DefaultWebViewPage))
                 await GoToServicePaymentAsync(currentPage);
         }
 
