@@ -173,6 +173,7 @@ namespace Pelnelio.Tests
         public void PushMessagesNotifyOrAreDroppedAndTheTokenReachesTheApi()
         {
             // The chat with Carlos (user 1) is open: the filters see ChatPage, not its modal NavigationPage.
+            AnaAndCarlos.Status = "Activo";
             OpenChatWithCarlos();
             _fixture.Run("push PAGE_CONDITION=ChatPage|1 title=Oculto body=No");
             _fixture.Run("push PAGE_IS_NOT=ChatPage title=Oculto2 body=No");
