@@ -13,15 +13,15 @@ namespace Pelnelio.Droid
 
         public void SetLocale(CultureInfo ci)
         {
-            Thread.CurrentThread.CurrentCulture = ci;
-            Thread.CurrentThread.CurrentUICulture = ci;
-            // Here the culture flows with async work and ends with it: set on the main thread's own
-            // queue, it stays for all later work there, as on a phone.
-            Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
+            void SetOnThisThread()
             {
                 Thread.CurrentThread.CurrentCulture = ci;
                 Thread.CurrentThread.CurrentUICulture = ci;
-            });
+            }
+            SetOnThisThread();
+            // Here the culture flows with async work and ends with it: set on the main thread's own
+            // queue, it stays for all later work there, as on a phone.
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(SetOnThisThread);
         }
     }
 }
