@@ -111,7 +111,7 @@ namespace Pelnelio.Tests
             _fixture.Run("tap ShowDoctorPage");
             _fixture.WaitForScreen("Consultorio Méndez");
             // The page loads Carlos's rating, which the message does not carry, and prices read as prices.
-            Assert.True(_fixture.Phone.WaitFor(x => x.Contains("(11) votos 4") && !x.Contains("(busy)")));
+            Assert.True(_fixture.Phone.WaitFor(x => x.Contains("(11) votos 4") && !x.Contains("(busy)")), _fixture.Phone.Screen.Text);
             Assert.Contains("Presencial: 500 MXN", _fixture.Phone.Screen.Text);
             _fixture.Run("back", "tap NewAppointmentButton");
             // Carlos, in Ana's country, takes all three kinds: she is asked.

@@ -43,8 +43,14 @@ namespace Pelnelio.Views.Doctor
                 layout.Children.Add(bookButton);
             }
             Content = new ScrollView { Content = layout };
-            // Opened without the doctor's rating (from a message, say), the page loads it.
-            if (model.Rating.VotesCount == 0) LoadRatingAsync(doctor.Id);
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            // Opened without the doctor's rating (from a message, say), the page loads it once
+            // shown, after its opener has set IsBusy.
+            if (_model.Rating.VotesCount == 0) LoadRatingAsync(_model.Doctor.Id);
         }
 
         private void ShowRating(RatingModel rating) =>
