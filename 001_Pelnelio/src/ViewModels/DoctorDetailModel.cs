@@ -19,6 +19,6 @@ namespace Pelnelio.ViewModels
         }
 
         public DoctorEntity Doctor { get; }
-        public RatingModel Rating { get; }
+        public RatingModel Rating { get; set; }
     }
 }

@@ -48,8 +48,8 @@ namespace Pelnelio.Views.Doctor
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            // Opened without the doctor's rating (from a message, say), the page loads it once
-            // shown, after its opener has set IsBusy.
+            // Opened without the doctor's rating (from a message, say), the page loads it into the
+            // model once shown, after its opener has set IsBusy.
             if (_model.Rating.VotesCount == 0) LoadRatingAsync(_model.Doctor.Id);
         }
 
@@ -59,7 +59,7 @@ namespace Pelnelio.Views.Doctor
         private async void LoadRatingAsync(int doctorId)
         {
             var rating = await UserService.Instance.GetDoctorRatingAsync(doctorId);
-            if (rating.Exception == null && rating.Result != null) ShowRating(rating.Result);
+            if (rating.Exception == null && rating.Result != null) ShowRating(_model.Rating = rating.Result);
             IsBusy = false;
         }
 
