@@ -149,6 +149,8 @@ namespace Pelnelio
 
         public async void UpdateAuthenticatedUser()
         {
+            // The cached user is serialized again, so changes made to it since it was stored are saved.
+            Current.Properties["AuthenticatedUser"] = JsonConvert.SerializeObject(AuthenticatedUser, new UserEntityBaseClassConverter());
             await Current.SavePropertiesAsync();
         }
 
@@ -229,21 +231,22 @@ namespace Pelnelio
             {
                 if (Current.Properties.TryGetValue("PendingValidationByToken", out var stored))
                 {
-                    // Stored as the pair object itself, not as JSON. When nothing is stored, both
-                    // parts come back null.
-                    return (KeyValuePair<ValidationByTokenType?, string>)stored;
+                    // Stored as JSON, as the properties store keeps only simple values. When
+                    // nothing is stored, both parts come back null.
+                    return JsonConvert.DeserializeObject<KeyValuePair<ValidationByTokenType?, string>>((string)stored);
                 }
                 return default;
             }
             set
             {
+                var asJson = JsonConvert.SerializeObject(value);
                 if (!Current.Properties.ContainsKey("PendingValidationByToken"))
                 {
-                    Current.Properties.Add("PendingValidationByToken", value);
+                    Current.Properties.Add("PendingValidationByToken", asJson);
                 }
                 else
                 {
-                    Current.Properties["PendingValidationByToken"] = value;
+                    Current.Properties["PendingValidationByToken"] = asJson;
                 }
                 Current.SavePropertiesAsync();
             }
@@ -431,6 +434,13 @@ namespace Pelnelio
             if (!AuthenticatedUser.User.IsDoctor())
             {
                 var getPacienteResult = await UserService.Instance.GetPacienteAsync(AuthenticatedUser.User.Id);
+                // Without the patient's country no choice can be offered: the error is shown and
+                // nothing is chosen.
+                if (getPacienteResult.Exception != null)
+                {
+                    await Current.MainPage.DisplayAlert(ResValues.ErrorLabel, getPacienteResult.Exception.Message, ResValues.ConfirmOK);
+                    return null;
+                }
 
                 if (doctor.AceptaCitaVirtual == false && doctor.AceptaChatExterno == false && getPacienteResult.Result.Fk_Id_Pais == doctor.Fk_Id_Pais)
                 {

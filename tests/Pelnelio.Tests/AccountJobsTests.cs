@@ -23,15 +23,18 @@ namespace Pelnelio.Tests
         [Fact]
         public void ChangePasswordWithTheMailedTokenAfterARestart()
         {
-            Preferences("pablo.ortiz@example.com");
+            // An address with a plus sign, not yet verified: the pending change still comes first.
+            var pablo = _fixture.Api.FindByEmail("pablo.ortiz@example.com", false).User;
+            (pablo.Email, pablo.EmailVerificado) = ("pablo.ortiz+citas@example.com", "No");
+            Preferences("pablo.ortiz+citas@example.com");
             _fixture.TapText(nameof(ResValues.UserPreferencesMenuItemType_ChangePassword));
             _fixture.Run("type OldPasswordEntry Paciente#123", "type NewPasswordEntry Pablo#2027", "type NewPasswordRepeatEntry Pablo#2027", "tap SaveToolbarItem");
             _fixture.Answer(nameof(ResValues.ConfirmOK));
             _fixture.Phone.RestartApp();
             _fixture.WaitForScreen("TokenEntry");
-            _fixture.Run("type TokenEntry " + _fixture.LastToken("pablo.ortiz@example.com"), "tap ValidateTokenButton");
+            _fixture.Run("type TokenEntry " + _fixture.LastToken("pablo.ortiz+citas@example.com"), "tap ValidateTokenButton");
             _fixture.WaitForScreen("== LoginPage");
-            _fixture.SignIn("pablo.ortiz@example.com", "Pablo#2027");
+            _fixture.SignIn("pablo.ortiz+citas@example.com", "Pablo#2027");
         }
 
         [Fact]
@@ -81,6 +84,19 @@ namespace Pelnelio.Tests
             _fixture.Answer(nameof(ResValues.ConfirmOK));
             Assert.Matches("picker Country .*: México", _fixture.Phone.Screen.Text);
             Assert.Equal(1, _fixture.Api.FindByEmail("teresa@example.com", true).User.Fk_Id_Pais);
+
+            // A refused region change leaves Mateo's Spain and region as they were for the next save.
+            Preferences("mateo@example.com", "Doctor#123", doctor: true);
+            _fixture.TapText(nameof(ResValues.UserPreferencesMenuItemType_UpdateUserAccountInformation));
+            _fixture.WaitForScreen("Cataluña");
+            _fixture.Run("pick CountryRegion Madrid");
+            _fixture.TapText(nameof(ResValues.Send));
+            _fixture.WaitForText(nameof(ResValues.Error_CANNOT_CHANGE_LOCATION));
+            _fixture.Answer(nameof(ResValues.ConfirmOK));
+            _fixture.TapText(nameof(ResValues.Send));
+            _fixture.WaitForText(nameof(ResValues.UpdateAccount_SuccessMessage));
+            var mateo = _fixture.Api.FindByEmail("mateo@example.com", true).User;
+            Assert.Equal((2, 4), (mateo.Fk_Id_Pais, mateo.Fk_Id_EstadoProvinciaDepartamento));
         }
 
         [Fact]

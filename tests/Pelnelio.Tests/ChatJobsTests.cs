@@ -56,6 +56,15 @@ namespace Pelnelio.Tests
             lock (_fixture.Api) AnaAndCarlos.Messages.Add(new ChatLine { Id = _fixture.Api.NextId(), From = 1, Message = "Perfecto, la llamo enseguida", Date = DateTime.Now });
             _fixture.WaitForScreen("Perfecto, la llamo enseguida", 5000);
             Assert.True(sound.PlayCount > played);
+
+            // Closed, the chat no longer reads Carlos's new messages for Ana.
+            _fixture.Run("tap CancelToolbarItem");
+            _fixture.WaitForScreen("== ChatMainPage");
+            _fixture.Phone.WaitForQuiet(1500);
+            var later = new ChatLine { Id = _fixture.Api.NextId(), From = 1, Message = "¿Me oye?", Date = DateTime.Now };
+            lock (_fixture.Api) AnaAndCarlos.Messages.Add(later);
+            System.Threading.Thread.Sleep(3000);
+            Assert.False(later.Viewed);
         }
 
         [Fact]

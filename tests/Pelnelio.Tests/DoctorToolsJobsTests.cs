@@ -26,6 +26,11 @@ namespace Pelnelio.Tests
         {
             DoctorPreferences(nameof(ResValues.UserPreferencesMenuItemType_ChatOptions));
             _fixture.WaitForScreen("ExternalChatPrice");
+            // A partly typed price counts as 0, which the save refuses.
+            _fixture.Run("type ExternalChatPrice .");
+            Assert.Matches("ExternalChatPriceCommission[^\n]*: 0 ", _fixture.Phone.Screen.Text);
+            _fixture.Run("tap icon 1");
+            Assert.True(_fixture.Phone.WaitFor(x => _fixture.ToastShown(nameof(ResValues.Validation_InvalidPriceValue))));
             _fixture.Run("type ExternalChatPrice 210");
             Assert.Matches("ExternalChatPriceCommission[^\n]*: 21.0", _fixture.Phone.Screen.Text);
             _fixture.Run("tap icon 1");
@@ -131,8 +136,8 @@ namespace Pelnelio.Tests
             _fixture.OpenMenu(nameof(ResValues.HomeMenuItemType_Support));
             _fixture.WaitForScreen("MessageSubjectEntry");
             _fixture.DismissDialogs();
-            _fixture.Run("type MessageSubjectEntry Consulta", "type MessageTextEditor Gracias", "tap SendMessageButton");
-            Assert.True(_fixture.Phone.WaitFor(x => _fixture.Api.Outbox.Any(m => m.Subject == "Consulta" && m.Body.Contains("ana@example.com"))));
+            _fixture.Run("type MessageSubjectEntry Consulta & cita", "type MessageTextEditor Gracias 100% #1", "tap SendMessageButton");
+            Assert.True(_fixture.Phone.WaitFor(x => _fixture.Api.Outbox.Any(m => m.Subject == "Consulta & cita" && m.Body.StartsWith("Gracias 100% #1 (") && m.Body.Contains("ana@example.com"))));
         }
 
         [Fact]

@@ -58,13 +58,18 @@ namespace Pelnelio.Tests
         public void AdvancedSearchByCountryAndRegion()
         {
             _fixture.SignIn("ana@example.com", "Paciente#123");
-            _fixture.Run("tap AdvancedSearchButton", "pick Country España", "tap ButtonSearchAppointmentType");
+            // The price range shows in the country's currency; text that is not a number sets no bound.
+            var (min, max) = (PhoneFixture.Texts(nameof(ResValues.MinPrice)), PhoneFixture.Texts(nameof(ResValues.MaxPrice)));
+            _fixture.Run("tap AdvancedSearchButton", "pick Country España");
+            _fixture.Run($"type \"{min.First(x => _fixture.Phone.Screen.Text.Contains(x + " (EUR)"))} (EUR)\" abc", "tap ButtonSearchAppointmentType");
             _fixture.WaitForScreen("Dra. Elena García Pardo");
             Assert.Equal(1, Rows);
 
-            _fixture.Run("tap ShowCollapseSearchLayoutButton", "pick Country México", "tap ExternalChatOrPhysicalRadio", "pick CountryRegion Jalisco", "tap ButtonSearchAppointmentType");
+            _fixture.Run("tap ShowCollapseSearchLayoutButton", "pick Country México", "tap ExternalChatOrPhysicalRadio", "pick CountryRegion Jalisco");
+            _fixture.Run($"type \"{max.First(x => _fixture.Phone.Screen.Text.Contains(x + " (MXN)"))} (MXN)\" 450", "tap ButtonSearchAppointmentType");
             _fixture.WaitForScreen("Dra. Lucía Fernández Soto");
             Assert.DoesNotContain("Dr. Carlos Méndez Ruiz", _fixture.Phone.Screen.Text);
+            Assert.Equal(1, Rows);
         }
 
         [Fact]

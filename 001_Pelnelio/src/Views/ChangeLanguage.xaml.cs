@@ -13,6 +13,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Pelnelio.ViewModels;
 using Pelnelio.Views.Components;
+using Pelnelio.Views.Behaviors;
 
 namespace Pelnelio.Views
 {
@@ -59,7 +60,13 @@ namespace Pelnelio.Views
 
         async void SaveToolbarItem_Clicked(object sender, EventArgs e)
         {
-            // Expects a selected item; the picker carries a required-value validation behavior.
+            // The picker carries a required-value validation behavior: with no language selected,
+            // nothing is saved.
+            if (ValidationHelper.ValidateAll(Content).Any())
+            {
+                DependencyService.Get<IToast>().Show(ResXFileCodeGenerator.ResValues.Validation_CheckRequiredFields);
+                return;
+            }
             var LanguageDefault = ((SimpleItemModel)Language.SelectedItem).Key;
 
             MethodResult<bool> result = await UserService.Instance.UpdateLanguageAsync(

@@ -51,7 +51,8 @@ namespace Pelnelio.Views
             {
                 await App.AuthenticatedUser.GetUserHandler().GoToChangeEmailAsync(Detail.Navigation, EmailType.Paypal);
             }
-            else if (App.AuthenticatedUser.GetUserHandler().IsEmailVerified() == false)
+            // A pending password change skips the two reminders below and reaches its own branch.
+            else if (App.AuthenticatedUser.GetUserHandler().IsEmailVerified() == false && !App.PendingValidationByToken.Key.HasValue)
             {
                 // The reminder is skipped while any token, such as a password change, is pending.
                 if (!App.PendingValidationByToken.Key.HasValue)
@@ -64,7 +65,7 @@ namespace Pelnelio.Views
                     });
                 }
             }
-            else if (App.AuthenticatedUser.GetUserHandler().MustValidatePayPalEmail())
+            else if (App.AuthenticatedUser.GetUserHandler().MustValidatePayPalEmail() && !App.PendingValidationByToken.Key.HasValue)
             {
                 if (!App.PendingValidationByToken.Key.HasValue)
                 {

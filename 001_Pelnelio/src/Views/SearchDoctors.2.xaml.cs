@@ -106,8 +106,8 @@ namespace Pelnelio.Views
 
                 this.MinPriceLayout.Hint = ResValues.MinPrice + $" ({divisa})";
                 this.MaxPriceLayout.Hint = ResValues.MaxPrice + $" ({divisa})";
-                // Both branches hide the price range; only the hints differ.
-                this.PriceRangeLayout.IsVisible = false;
+                // The price range shows only in advanced search with a country, in its currency.
+                this.PriceRangeLayout.IsVisible = true;
             }
             else
             {
@@ -125,7 +125,7 @@ namespace Pelnelio.Views
             Device.BeginInvokeOnMainThread(() =>
             {
                 this.CountriesRegions.Clear();
-                this.CountryRegion.Items?.Clear();
+                if (this.CountryRegion.ItemsSource == null) this.CountryRegion.Items?.Clear();
                 this.CountryRegion.SelectedIndex = -1;
                 // Clearing the country as well leaves the form in its no-country state, matching
                 // the null branch of CountryChangedAsync.

@@ -531,6 +531,8 @@ namespace Pelnelio.Views
             mainLayout.Children.Add(ListViewResults);
 
             rootGrid.Children.Add(mainLayout);
+            // The busy indicator shares the cell with the layout and is drawn over it.
+            rootGrid.RaiseChild(busyIndicator);
             this.Content = rootGrid;
         }
     }

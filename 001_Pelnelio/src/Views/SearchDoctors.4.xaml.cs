@@ -140,10 +140,9 @@ namespace Pelnelio.Views
 
             if (PriceRangeLayout.IsVisible)
             {
-                // Text that is non-empty but not a number makes Convert.ToDecimal throw, which
-                // leaves IsBusy set and the DataSource batch open. Empty text means no bound.
-                _lastSearchModel.MinPrice = !string.IsNullOrEmpty(PriceMin.Text) ? Convert.ToDecimal(PriceMin.Text) : (decimal?)null;
-                _lastSearchModel.MaxPrice = !string.IsNullOrEmpty(PriceMax.Text) ? Convert.ToDecimal(PriceMax.Text) : (decimal?)null;
+                // Empty text, or text that is not a number, means no bound.
+                _lastSearchModel.MinPrice = decimal.TryParse(PriceMin.Text, out var minPrice) ? minPrice : (decimal?)null;
+                _lastSearchModel.MaxPrice = decimal.TryParse(PriceMax.Text, out var maxPrice) ? maxPrice : (decimal?)null;
 
                 telemetryProperties.Add("MinPrice", PriceMin.Text);
                 telemetryProperties.Add("MaxPrice", PriceMax.Text);

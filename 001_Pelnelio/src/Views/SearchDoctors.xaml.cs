@@ -105,7 +105,7 @@ namespace Pelnelio.Views
                 // off.
                 ListViewResults.LoadMoreOption = LoadMoreOption.None;
                 // Not awaited inside the constructor; IsBusy stays true until UpdateDoctorsList
-                // clears it. A null result returns early and leaves IsBusy set.
+                // clears it, or until a failed load shows its error.
                 LoadMyDoctors(onlyLastMonth);
             }
             else
@@ -159,7 +159,11 @@ namespace Pelnelio.Views
         {
             var result = await SearchService.Instance.GetDoctorsForPatientAsync(onlyLastMonth);
             if (result.Result == null)
+            {
+                IsBusy = false;
+                await DisplayAlert(ResValues.ErrorLabel, string.IsNullOrEmpty(result.Exception?.Message) ? ResValues.CannotLoadDoctors : result.Exception.Message, ResValues.ConfirmOK);
                 return;
+            }
 
             UpdateDoctorsList(result);
         }
@@ -285,7 +289,7 @@ namespace Pelnelio.Views
                 Device.BeginInvokeOnMainThread(async () =>
                 {
                     await this.DisplayAlert(ResValues.ErrorLabel, ResValues.Error_CannotLoadCities, ResValues.ConfirmOK);
-                    await this.Navigation.PopAsync();
+                    if (this.Navigation.NavigationStack.Contains(this)) await this.Navigation.PopAsync();
                 });
             }
             else
@@ -319,7 +323,7 @@ namespace Pelnelio.Views
                 Device.BeginInvokeOnMainThread(async () =>
                 {
                     await this.DisplayAlert(ResValues.ErrorLabel, ResValues.Error_CannotLoadSpecialties, ResValues.ConfirmOK);
-                    await this.Navigation.PopAsync();
+                    if (this.Navigation.NavigationStack.Contains(this)) await this.Navigation.PopAsync();
                 });
             }
             else
@@ -371,8 +375,8 @@ namespace Pelnelio.Views
             {
                 var IdCountry = await UserService.Instance.GetIdCountryGeoAsync();
 
-                // If several entries come back, the last key wins.
-                foreach (var item in IdCountry.Result)
+                // If several entries come back, the last key wins; a failed request brings none.
+                foreach (var item in IdCountry.Result ?? Enumerable.Empty<SimpleItemModel>())
                     Id_Pais_User = item.Key;
 
                 if (IdCountry.Exception != null)
@@ -396,7 +400,7 @@ namespace Pelnelio.Views
                 Device.BeginInvokeOnMainThread(async () =>
                 {
                     await this.DisplayAlert(ResValues.ErrorLabel, ResValues.Error_CannotLoadCountries, ResValues.ConfirmOK);
-                    await this.Navigation.PopAsync();
+                    if (this.Navigation.NavigationStack.Contains(this)) await this.Navigation.PopAsync();
                 });
             }
             else

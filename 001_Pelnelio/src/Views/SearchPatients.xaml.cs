@@ -89,9 +89,9 @@ namespace Pelnelio.Views
             if(App.AuthenticatedUser.User.Fk_Id_Pais == 0)
             {
                 var IdCountry = await UserService.Instance.GetIdCountryGeoAsync();
-                // If several keys come back, the last one wins. If none come back, Id_Pais_User
-                // stays 0 and no country is preselected.
-                foreach (var _idCountry in IdCountry.Result)
+                // If several keys come back, the last one wins. If none come back, or the request
+                // fails, Id_Pais_User stays 0 and no country is preselected.
+                foreach (var _idCountry in IdCountry.Result ?? Enumerable.Empty<SimpleItemModel>())
                 {
                     Id_Pais_User = _idCountry.Key;
                 }
@@ -114,13 +114,12 @@ namespace Pelnelio.Views
 
         async Task PerformSearchAsync(bool autoToggleSearchLayout)
         {
-            // The casts assume every picker has a selection. The blank first entries added in
-            // LoadCities and LoadCountries give each picker a selectable empty value.
+            // A picker with nothing selected sends the empty value of its blank first entry.
             var newModel = new SearchModel()
             {
-                Country = ((SimpleItemModel)this.Country.SelectedItem).Key,
-                Region = ((SimpleItemModel)this.CountryRegion.SelectedItem).Key,
-                City = ((SimpleItemModelString)this.City.SelectedItem).Key,
+                Country = ((SimpleItemModel)this.Country.SelectedItem)?.Key ?? 0,
+                Region = ((SimpleItemModel)this.CountryRegion.SelectedItem)?.Key ?? 0,
+                City = ((SimpleItemModelString)this.City.SelectedItem)?.Key ?? string.Empty,
             };
 
             // The first page always starts at offset 0. Later pages are fetched by
@@ -146,6 +145,8 @@ namespace Pelnelio.Views
             // therefore costs one more request that comes back empty.
             canLoadMore = result.Result.Any();
 
+            // A new search replaces the rows of the last one, so paging counts only its own rows.
+            SearchResultItems.Clear();
             this.UpdateSearchResults(result.Result);
             IsBusy = false;
 
@@ -388,7 +389,7 @@ namespace Pelnelio.Views
         {
             Device.BeginInvokeOnMainThread(() => {
                 CountriesRegions.Clear();
-                CountryRegion.Items?.Clear();
+                if (CountryRegion.ItemsSource == null) CountryRegion.Items?.Clear();
                 CountryRegion.SelectedIndex = -1;
                 Country.SelectedIndex = -1;
             });

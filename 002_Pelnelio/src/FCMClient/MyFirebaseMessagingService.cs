@@ -109,8 +109,9 @@ namespace FCMClient
                 }
                 else
                 {
-                    // Request code 0 and OneShot mean the pending intent can be used once only.
-                    var pendingIntent = PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.OneShot);
+                    // Request code 0 and OneShot mean the pending intent can be used once only;
+                    // UpdateCurrent puts this push's extras in it, as its notification replaces the last.
+                    var pendingIntent = PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.OneShot | PendingIntentFlags.UpdateCurrent);
 
                     var notification = message.GetNotification();
                     // Fields in the notification payload take precedence over those in the data

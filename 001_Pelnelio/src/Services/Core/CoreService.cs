@@ -4,6 +4,7 @@ using Pelnelio.Services.Analytics;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using System.Web;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
@@ -58,7 +59,8 @@ namespace Pelnelio.Services.Core
                 Crashes.TrackError(ex, new Dictionary<string, string> { { "AuthenticatedUser", App.AuthenticatedUser?.Identity }, { "Action", "SentSupportMessageAsync" } });
             }
 
-            string sendSupportMessageUrl = string.Format(SendSupportMessageUrl, subject, message, userEmail, userFirstName, userLastName1, userLastName2);
+            // Each value is escaped, so an ampersand, hash or percent sign stays part of its text.
+            string sendSupportMessageUrl = string.Format(SendSupportMessageUrl, HttpUtility.UrlEncode(subject), HttpUtility.UrlEncode(message), HttpUtility.UrlEncode(userEmail), HttpUtility.UrlEncode(userFirstName), HttpUtility.UrlEncode(userLastName1), HttpUtility.UrlEncode(userLastName2));
             MethodResult<bool> getLastVersion = await ApiClient.Instance.GetAsync<bool>(sendSupportMessageUrl, false);
             return getLastVersion;
         }

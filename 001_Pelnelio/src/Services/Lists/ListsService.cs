@@ -191,7 +191,7 @@ namespace Pelnelio.Services.Lists
                     // Zones are sorted by UTC offset, so for example an offset of -05:00 comes
                     // before +01:00; the list is materialised once so the sort is not repeated on
                     // each enumeration.
-                    _timeZones = getTimeZones.Result.Select(x => new TimeZoneItem(x.Key, x.Value)).OrderBy(x => x.UtcOffset.TotalMilliseconds).ToList();
+                    _timeZones = (getTimeZones.Result ?? Enumerable.Empty<SimpleItemModel>()).Select(x => new TimeZoneItem(x.Key, x.Value)).OrderBy(x => x.UtcOffset.TotalMilliseconds).ToList();
                 }
                 else
                     return new MethodResult<IEnumerable<TimeZoneItem>>(Enumerable.Empty<TimeZoneItem>()) { Exception = getTimeZones.Exception };

@@ -16,6 +16,7 @@ using System.Net.Http.Headers;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
+using System.Web;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
@@ -162,12 +163,11 @@ namespace Pelnelio.Services.Users
 
         public string GetDateOfBirth(IDateOfBirth x)         // Calculo de la edad
         {
-            // Age in whole years, using 365.25 days per year to average in leap years. For
-            // example, 10000 days gives 10000 / 365.25 = 27.38, which truncates to "27". A missing
-            // or minimum date gives "N/A".
+            // Age in whole years: the difference of the years, less one while this year's
+            // birthday is still to come. A missing or minimum date gives "N/A".
             return !x.FechaNacimiento.HasValue || x.FechaNacimiento.Value <= DateTime.MinValue
                 ? "N/A"
-                : $"{Math.Truncate((DateTime.Now - x.FechaNacimiento.Value).TotalDays / 365.25)}";
+                : $"{DateTime.Today.Year - x.FechaNacimiento.Value.Year - (x.FechaNacimiento.Value.Date.AddYears(DateTime.Today.Year - x.FechaNacimiento.Value.Year) > DateTime.Today ? 1 : 0)}";
         }
 
 
@@ -433,8 +433,9 @@ namespace Pelnelio.Services.Users
         {
 
             string changePasswordUrl = isDoctor ? ChangePasswordDoctorUrl : ChangePasswordPacienteUrl;
-            // The e-mail and token go into the query string unescaped through string.Format.
-            var result = await ApiClient.Instance.GetAsync<string>(string.Format(changePasswordUrl, email, token), false);
+            // The e-mail and token are escaped, so a plus sign or other reserved character reaches
+            // the server as typed.
+            var result = await ApiClient.Instance.GetAsync<string>(string.Format(changePasswordUrl, HttpUtility.UrlEncode(email), HttpUtility.UrlEncode(token)), false);
 
             if (result.Exception is null)
             {

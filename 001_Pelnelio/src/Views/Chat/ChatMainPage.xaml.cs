@@ -59,6 +59,9 @@ namespace Pelnelio.Views.Chat
     private async Task RunLoadUsersAsync()
     {
       ChatUsers.IsEnabled = true;
+      // A refresh loop still running stops before its source is replaced, so only one loop runs.
+      if (_loadUsersCancellation != null && !_loadUsersCancellation.IsCancellationRequested)
+        _loadUsersCancellation.Cancel();
       _loadUsersCancellation = new CancellationTokenSource();
       CancellationToken ct = _loadUsersCancellation.Token;
       // The loop runs on a pool thread, so every UI change inside LoadUsersAsync is marshalled to

@@ -277,11 +277,13 @@ namespace Pelnelio.Views.Chat
 			{
 				Device.BeginInvokeOnMainThread(() => NewMessageEntry.Text = String.Empty);
 				newMessage.Id = result.Result;
-				Messages.Add(new ChatMessageViewModel
-				{
-					Message = newMessage,
-					OtherUser = _user.User,
-				});
+				// A poll that was already running may have brought the sent message first.
+				if (!Messages.Any(x => x.Message.Id == newMessage.Id))
+					Messages.Add(new ChatMessageViewModel
+					{
+						Message = newMessage,
+						OtherUser = _user.User,
+					});
 				ScrollToEnd();
 				_simpleAudioPlayer.Play();
 			}
@@ -327,6 +329,9 @@ namespace Pelnelio.Views.Chat
 		protected override void OnDisappearing()
 		{
 			base.OnDisappearing();
+			// Once the chat's modal page is closed, the writing and message polls end with it.
+			if (!Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.Contains(Parent))
+				_loadOtherUserIsWritingAsync = _loadNewMessagesAsync = false;
 			Xamarin.Forms.Application.Current.On<Xamarin.Forms.PlatformConfiguration.Android>().UseWindowSoftInputModeAdjust(WindowSoftInputModeAdjust.Pan);
 		}
 

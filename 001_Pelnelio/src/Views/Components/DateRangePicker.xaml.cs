@@ -65,11 +65,9 @@ namespace Pelnelio.Views.Components
             }
             else
             {
-                // The hour picker has not been assigned yet for doctors, so this combines
-                // startDate's date with the picker's current time, not with startDate's own time
-                // of day.
+                // The start is startDate with its own time of day; the hour pickers are set below.
                 DateTime DateNow = DateTime.Now;
-                TimeSpan startTime = StartDateHourPicker.Time;
+                TimeSpan startTime = startDate.TimeOfDay;
                 DateTime startDateTime = startDate.Date.Add(startTime);
 
                 if (startDateTime < DateNow)
@@ -146,6 +144,13 @@ namespace Pelnelio.Views.Components
                 else
                 {
                     var hours = timePickerMinutes > 30 ? timePicker.Time.Hours + 1 : timePicker.Time.Hours;
+                    // From 23:45 the next hour is midnight of the next day.
+                    if (hours == 24)
+                    {
+                        var datePicker = timePicker == StartDateHourPicker ? StartDatePicker : EndDatePicker;
+                        datePicker.Date = datePicker.Date.AddDays(1);
+                        hours = 0;
+                    }
                     timePicker.Time = new TimeSpan(
                         hours,
                         0,

@@ -121,6 +121,8 @@ namespace Pelnelio.Views.Components
 
         private void WebView_Navigated(object sender, WebNavigatedEventArgs e)
         {
+            // The test page loaded first outside production is not the target.
+            if (e.Url == Pelnelio.API.ApiClient.Instance.ResolveRelativeUrl("test.php")) return;
             _targetUrlLoaded = true;
             HideLoadingIndicator();
         }

@@ -60,7 +60,7 @@ namespace Pelnelio.Views.Doctor
             Enable_PhysicalAppointment.IsToggled = PhysicalAppointment.IsVisible = _chatOptions.AdmiteCitaFisica.ToBool();
             // A channel stored as enabled is shown off if payment options are not allowed right
             // now. Each check may show its own alert.
-            if (_chatOptions.AdmiteChatExterno.ToBool() && !await CanEnablePaymentOption())
+            if (_chatOptions.AdmiteChatExterno.ToBool() && !await CanEnablePaymentOption(EnableExternalChat))
             {
                 EnableExternalChat.IsToggled = false;
             }
@@ -68,7 +68,7 @@ namespace Pelnelio.Views.Doctor
             {
                 EnableExternalChat.IsToggled = _chatOptions.AdmiteChatExterno.ToBool();
             }
-            if (_chatOptions.AdmiteCitaVirtual.ToBool() && !await CanEnablePaymentOption())
+            if (_chatOptions.AdmiteCitaVirtual.ToBool() && !await CanEnablePaymentOption(EnableVirtualAppointment))
             {
                 EnableVirtualAppointment.IsToggled = false;
             }
@@ -81,7 +81,7 @@ namespace Pelnelio.Views.Doctor
             EnablePhysicalAppointmentLayout.IsVisible = PhysicalAppointmentOptions.IsVisible = Doctor.IsAceptaDivisaPayPal;
             if (EnablePhysicalAppointmentLayout.IsVisible)
             {
-                if (_chatOptions.AdmiteCitaFisicaConPayPal.ToBool() && !await CanEnablePaymentOption())
+                if (_chatOptions.AdmiteCitaFisicaConPayPal.ToBool() && !await CanEnablePaymentOption(EnablePhysicalAppointment))
                 {
                     EnablePhysicalAppointment.IsToggled = false;
                 }
@@ -125,23 +125,24 @@ namespace Pelnelio.Views.Doctor
         private async void SaveToolbarItem_Clicked(object sender, EventArgs e)
         {
             IsBusy = true;
-            var checkDouble = Math.Round(Convert.ToDecimal(PricePhysicalAppointment.Text, _ci), 2);
+            var checkDouble = Math.Round(ToPrice(PricePhysicalAppointment.Text), 2);
             var chatOptions = new DoctorChatOptions
             {
                 AdmiteCitaFisica = Enable_PhysicalAppointment.IsToggled.ToBoolString(),
-                PrecioDeCitaFisica = Math.Round(Convert.ToDecimal(PricePhysicalAppointment.Text, _ci), 2),
+                PrecioDeCitaFisica = Math.Round(ToPrice(PricePhysicalAppointment.Text), 2),
                 AdmiteChatExterno = EnableExternalChat.IsToggled.ToBoolString(),
-                PrecioDeChat = Math.Round(Convert.ToDecimal(ExternalChatPrice.Text, _ci), 2),
+                PrecioDeChat = Math.Round(ToPrice(ExternalChatPrice.Text), 2),
                 TipoDeConsulta = (Specialty.SelectedItem as SimpleItemModelString)?.Value,
                 AdmiteCitaVirtual = EnableVirtualAppointment.IsToggled.ToBoolString(),
                 TipoDeConsultaCitaVirtual = (VirtualChatSpecialty.SelectedItem as SimpleItemModelString)?.Value,
-                PrecioDeCitaVirtual = Math.Round(Convert.ToDecimal(VirtualChatPrice.Text, _ci), 2)
+                PrecioDeCitaVirtual = Math.Round(ToPrice(VirtualChatPrice.Text), 2)
             };
             // The PayPal physical flag is sent only for doctors who accept PayPal currency,
             // otherwise it keeps its default.
             if (Doctor.IsAceptaDivisaPayPal) chatOptions.AdmiteCitaFisicaConPayPal = EnablePhysicalAppointment.IsToggled.ToBoolString();
 
-            // Every enabled channel must have a price of at least 1 before anything is sent.
+            // Every enabled channel must have a price of at least 1 before anything is sent; text
+            // that is not a number counts as 0.
             if ((chatOptions.AdmiteChatExterno.ToBool() && chatOptions.PrecioDeChat < 1) ||
                 (chatOptions.AdmiteCitaVirtual.ToBool() && chatOptions.PrecioDeCitaVirtual < 1) ||
                 (chatOptions.AdmiteCitaFisica.ToBool() && chatOptions.PrecioDeCitaFisica < 1))
@@ -203,7 +204,7 @@ namespace Pelnelio.Views.Doctor
         {
             // If payment options are not allowed, the switch is turned back off and the panel
             // keeps its previous visibility.
-            if (EnableExternalChat.IsToggled && !await CanEnablePaymentOption())
+            if (EnableExternalChat.IsToggled && !await CanEnablePaymentOption(EnableExternalChat))
             {
                 EnableExternalChat.IsToggled = false;
                 return;
@@ -220,7 +221,7 @@ namespace Pelnelio.Views.Doctor
 
         private async void HandleVirtualAppointmentEnabledChange()
         {
-            if (EnableVirtualAppointment.IsToggled && !await CanEnablePaymentOption())
+            if (EnableVirtualAppointment.IsToggled && !await CanEnablePaymentOption(EnableVirtualAppointment))
             {
                 EnableVirtualAppointment.IsToggled = false;
                 return;
@@ -246,7 +247,7 @@ namespace Pelnelio.Views.Doctor
         {
             // The commission reloads even when the switch was just reverted, so the panel follows
             // the final switch state.
-            if (EnablePhysicalAppointment.IsToggled && !await CanEnablePaymentOption())
+            if (EnablePhysicalAppointment.IsToggled && !await CanEnablePaymentOption(EnablePhysicalAppointment))
             {
                 EnablePhysicalAppointment.IsToggled = false;
             }
@@ -270,7 +271,7 @@ namespace Pelnelio.Views.Doctor
             // parsed.
             decimal result = string.IsNullOrWhiteSpace(VirtualChatPrice.Text)
                     ? decimal.Zero
-                    : (Math.Round(Convert.ToDecimal(VirtualChatPrice.Text, _ci), 2) / new decimal(100) * new decimal(10));
+                    : (Math.Round(ToPrice(VirtualChatPrice.Text), 2) / new decimal(100) * new decimal(10));
             VirtualChatPriceCommission.Text = Math.Round(result, 2).ToString(_ci);
         }
 
@@ -278,9 +279,14 @@ namespace Pelnelio.Views.Doctor
         {
             decimal result = string.IsNullOrWhiteSpace(ExternalChatPrice.Text)
                     ? decimal.Zero
-                    : (Math.Round(Convert.ToDecimal(ExternalChatPrice.Text, _ci), 2) / new decimal(100) * new decimal(10));
+                    : (Math.Round(ToPrice(ExternalChatPrice.Text), 2) / new decimal(100) * new decimal(10));
             ExternalChatPriceCommission.Text = Math.Round(result, 2).ToString(_ci);
         }
+
+        /// <summary>
+        /// A price typed in the en-US form; blank or partial text such as "." counts as 0.
+        /// </summary>
+        private decimal ToPrice(string text) => decimal.TryParse(text, NumberStyles.Number, _ci, out var price) ? price : decimal.Zero;
 
         private void LoadPhysicalAppointmentPrice(decimal _PrecioDeCitaFisica)
         {
@@ -296,7 +302,7 @@ namespace Pelnelio.Views.Doctor
             {
                 decimal result = string.IsNullOrWhiteSpace(PricePhysicalAppointment.Text)
                         ? decimal.Zero
-                        : (Math.Round(Convert.ToDecimal(PricePhysicalAppointment.Text, _ci), 2) / new decimal(100) * new decimal(10));
+                        : (Math.Round(ToPrice(PricePhysicalAppointment.Text), 2) / new decimal(100) * new decimal(10));
                 PhysicalAppointmentPriceCommission.Text = Math.Round(result, 2).ToString(_ci);
             }
             else
@@ -305,7 +311,7 @@ namespace Pelnelio.Views.Doctor
             }
         }
 
-        private async Task<bool> CanEnablePaymentOption()
+        private async Task<bool> CanEnablePaymentOption(Switch requester)
         {
             // Payment channels can only be turned on when the licence status is exactly "Si" or
             // "Preverificada". Any other value, including null, shows an alert and returns false.
@@ -317,7 +323,7 @@ namespace Pelnelio.Views.Doctor
             }
             else if (App.AuthenticatedUser.GetUserHandler().MustValidatePayPalEmail())
             {
-                EnableVirtualAppointment.IsToggled = false;
+                requester.IsToggled = false;
                 var confirm = await DisplayAlert(ResValues.Account_EmailNotConfirmed, ResValues.Account_PayPalEmailNotConfirmedError, ResValues.ConfirmOK, ResValues.ConfirmLater);
                 if (confirm)
                 {

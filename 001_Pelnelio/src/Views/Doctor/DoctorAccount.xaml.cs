@@ -211,7 +211,7 @@ namespace Pelnelio.Views.Doctor
                 return;
             }
 
-            IsBusy = false;
+            IsBusy = true;
 
             // Load the doctor
             var doctor = LoadDoctor();
@@ -225,6 +225,7 @@ namespace Pelnelio.Views.Doctor
             {
                 DependencyService.Get<IToast>().Show(ResValues.Validation_LocationRequired);
                 ((ToolbarItem)sender).IsEnabled = true;
+                IsBusy = false;
                 return;
             }
 
@@ -307,12 +308,14 @@ namespace Pelnelio.Views.Doctor
                         CurrentDoctor.Fk_Id_Pais = Fk_Id_Pais2;
                         CurrentDoctor.Fk_Id_EstadoProvinciaDepartamento = Fk_Id_EstadoProvinciaDepartamento2;
 
-                        ((SimpleItemModel)Country.SelectedItem).Key = 1; // One, to say the combo is changed, because, the view is binding twice.
+                        // Only the items captured at load carry the original ids; the items the
+                        // user picked keep their own.
+                        Country2?.Key = Fk_Id_Pais2;
                         // Country2 is the item captured at load. Selecting it again starts a new
                         // region and currency reload for the original country.
                         Country.SelectedItem = Country2;
 
-                        ((SimpleItemModel)CountryRegion.SelectedItem).Key = Fk_Id_EstadoProvinciaDepartamento2;
+                        CountryRegion2?.Key = Fk_Id_EstadoProvinciaDepartamento2;
 
                         CountryRegion.SelectedItem = CountryRegion2;
                         PriceCurrency.SelectedItem = PriceCurrency2;
@@ -555,7 +558,8 @@ namespace Pelnelio.Views.Doctor
         private void ResetCountryRegionsPicker()
         {
             CountriesRegions.Clear();
-            CountryRegion.Items?.Clear();
+            // Items is locked once ItemsSource is set; clearing the bound list empties the picker then.
+            if (CountryRegion.ItemsSource == null) CountryRegion.Items?.Clear();
             CountryRegion.SelectedIndex = -1;
             // The country selection is cleared too, so the user has to pick a country again after
             // a failed region load.
@@ -565,7 +569,7 @@ namespace Pelnelio.Views.Doctor
         private void ResetCountryCurrenciesPicker()
         {
             Currencies.Clear();
-            PriceCurrency.Items?.Clear();
+            if (PriceCurrency.ItemsSource == null) PriceCurrency.Items?.Clear();
             PriceCurrency.SelectedIndex = -1;
             // The country is cleared here too, so a failed currency load also requires choosing
             // the country again.

@@ -40,6 +40,8 @@ namespace Pelnelio.Views.Documents
 
             if (result.Exception != null)
             {
+                // No status is known, so the take-photo flow does not go on.
+                frontDocumentStatus = null;
                 await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, ResXFileCodeGenerator.ResValues.Document_ErrorGettingStatusMessage, ResXFileCodeGenerator.ResValues.ConfirmOK);
                 await page.Navigation.PopAsync();
             }
@@ -72,9 +74,10 @@ namespace Pelnelio.Views.Documents
                     }
                 });
             }
-            // This notice runs after either branch, including after the page has been popped on
-            // error.
-            await DisplayAlert(ResXFileCodeGenerator.ResValues.InformationLabel, ResXFileCodeGenerator.ResValues.SendDocumentsMessage, ResXFileCodeGenerator.ResValues.ConfirmOK);
+            // The notice follows a status that came back, unless the approval alert already
+            // answered the take-photo flow.
+            if (result.Exception == null && !(Load == 2 && frontDocumentStatus == GetDocumentStatus(DocumentStatus.Accepted)))
+                await DisplayAlert(ResXFileCodeGenerator.ResValues.InformationLabel, ResXFileCodeGenerator.ResValues.SendDocumentsMessage, ResXFileCodeGenerator.ResValues.ConfirmOK);
         }
 
         private async void GoToTakePhoto_Clicked(object sender, EventArgs e)
@@ -82,7 +85,9 @@ namespace Pelnelio.Views.Documents
             var videochatService = DependencyService.Get<ICameraService>();
             if (!videochatService.HasCapturePermission)
             {
-                // Navigation then waits for the permission event instead of continuing here.
+                // Navigation then waits for the permission event instead of continuing here; one
+                // subscription whatever the number of taps.
+                videochatService.PermissionAcquired -= CameraService_PermissionAcquired;
                 videochatService.PermissionAcquired += CameraService_PermissionAcquired;
                 videochatService.RequestCapturePermission();
             }
@@ -94,6 +99,7 @@ namespace Pelnelio.Views.Documents
 
         private async void CameraService_PermissionAcquired(object sender, EventArgs e)
         {
+            DependencyService.Get<ICameraService>().PermissionAcquired -= CameraService_PermissionAcquired;
             await GoToTakePhotoPageAsync();
         }
 
@@ -103,7 +109,7 @@ namespace Pelnelio.Views.Documents
             // capture page.
             await LoadDocumentAsync(2);
 
-            if (frontDocumentStatus != GetDocumentStatus(DocumentStatus.Accepted))
+            if (frontDocumentStatus != null && frontDocumentStatus != GetDocumentStatus(DocumentStatus.Accepted))
             {
                 var takePhotoUrl = ApiClient.Instance.ResolveRelativeUrl($"Tomar-Foto?IdDoctor={ (App.AuthenticatedUser.UserId) }");
                 var testUrl = ApiClient.Instance.ResolveRelativeUrl($"test.php");

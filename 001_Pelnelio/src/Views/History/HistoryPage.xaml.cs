@@ -223,8 +223,8 @@ namespace Pelnelio.Views.History
             else
             {
                 await DisplayAlert(
-                        ResXFileCodeGenerator.ResValues.Account_EmailNotConfirmed
-                        , ResXFileCodeGenerator.ResValues.Account_EmailNotConfirmedError
+                        ResXFileCodeGenerator.ResValues.ErrorLabel
+                        , string.IsNullOrEmpty(doctor.Exception?.Message) ? ResXFileCodeGenerator.ResValues.CannotLoadDoctors : doctor.Exception.Message
                         , ResXFileCodeGenerator.ResValues.ConfirmOK);
 
                 return;

@@ -95,7 +95,10 @@ namespace Pelnelio.Views.Messages
             // page size of 10, the next request asks for 10 starting at 20. A null ItemsSource
             // counts as zero, so the first call starts at offset 0.
             var lastItems = ((IEnumerable<MessageModel>)listView.ItemsSource ?? Enumerable.Empty<MessageModel>()).ToList();
-            var result = await ServiceBase<MessageService>.Instance.GetMessagesAsync(SearchResultsPageSize, lastItems.Count, _messageType, null);
+            var messageType = _messageType;
+            var result = await ServiceBase<MessageService>.Instance.GetMessagesAsync(SearchResultsPageSize, lastItems.Count, messageType, null);
+            // A page of a tab the user has left is dropped; the new tab's own load fills the list.
+            if (messageType != _messageType) return;
             // On a load failure the user is sent to the default page instead of seeing an empty
             // list. Then the method returns without changing canLoadMore, so the list's busy state
             // is cleared here.
@@ -279,9 +282,9 @@ namespace Pelnelio.Views.Messages
             // activated; doctors can always answer.
             if (!App.AuthenticatedUser.User.IsDoctor() && !originalMessageModel.CuentaActivada)
             {
-                // When the user is not a DoctorEntity the cast yields null, and the male wording
-                // is the default.
-                string message = (App.AuthenticatedUser.User as DoctorEntity)?.IsMale() ?? true
+                // The wording follows the doctor's gender; male is the default when the doctor
+                // cannot be loaded.
+                string message = (await ServiceBase<UserService>.Instance.GetDoctorAsync(originalMessageModel.Fk_Id_Doctor)).Result?.IsMale() ?? true
                     ? ResXFileCodeGenerator.ResValues.CannotAsnwer_DoctorMale_NotAvailable
                     : ResXFileCodeGenerator.ResValues.CannotAsnwer_DoctorFemale_NotAvailable;
                 await DisplayAlert(ResXFileCodeGenerator.ResValues.CannotAnswer_Title, message, ResXFileCodeGenerator.ResValues.ConfirmOK);
@@ -328,7 +331,7 @@ namespace Pelnelio.Views.Messages
                 }
                 else
                 {
-                    await DisplayAlert(ResXFileCodeGenerator.ResValues.Account_EmailNotConfirmed, ResXFileCodeGenerator.ResValues.Account_EmailNotConfirmedError, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                    await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, string.IsNullOrEmpty(doctor.Exception?.Message) ? ResXFileCodeGenerator.ResValues.CannotLoadDoctors : doctor.Exception.Message, ResXFileCodeGenerator.ResValues.ConfirmOK);
                 }
             }
             else
@@ -351,7 +354,7 @@ namespace Pelnelio.Views.Messages
             }
             else
             {
-                await DisplayAlert(ResXFileCodeGenerator.ResValues.Account_EmailNotConfirmed, ResXFileCodeGenerator.ResValues.Account_EmailNotConfirmedError, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, string.IsNullOrEmpty(doctor.Exception?.Message) ? ResXFileCodeGenerator.ResValues.CannotLoadDoctors : doctor.Exception.Message, ResXFileCodeGenerator.ResValues.ConfirmOK);
             }
             IsBusy = false;
         }

@@ -48,7 +48,7 @@ namespace Pelnelio.Views.Messages {
 				this.PacienteLayout.IsVisible = true;
 				// The patient picker is 70 high, so the text area shrinks from, for example, 700
 				// to 630 to keep both on screen.
-				this.MessageTextInputLayout.HeightRequest -= this.PacienteLayout.HeightRequest;
+				this.MessageTextEditor.HeightRequest = this.MessageTextInputLayout.HeightRequest -= this.PacienteLayout.HeightRequest;
 				this.LoadPatients ();
 			}
 			if (this._newMessageMode && !App.AuthenticatedUser.User.IsDoctor () && !isAnswer) {

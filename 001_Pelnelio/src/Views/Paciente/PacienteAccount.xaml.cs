@@ -317,7 +317,7 @@ namespace Pelnelio.Views.Paciente
         private void ResetCountryRegionsPicker()
         {
             this.CountriesRegions.Clear();
-            this.CountryRegion.Items?.Clear();
+            if (this.CountryRegion.ItemsSource == null) this.CountryRegion.Items?.Clear();
             this.CountryRegion.SelectedIndex = -1;
             // Also clears the country. If a country was selected, this raises
             // Country_SelectedIndexChanged again. That pass finds no selection and resets once

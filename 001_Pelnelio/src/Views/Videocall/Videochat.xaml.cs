@@ -158,6 +158,7 @@ namespace Pelnelio.Views.Videocall
 
         private void VideochatService_PermissionAcquired(object sender, EventArgs e)
         {
+            DependencyService.Get<IVideochatService>().PermissionAcquired -= VideochatService_PermissionAcquired;
             InitializeWebviewAsync();
         }
 
@@ -188,6 +189,7 @@ namespace Pelnelio.Views.Videocall
 
         public void CloseVideocallPage()
         {
+            DependencyService.Get<IVideochatService>().PermissionAcquired -= VideochatService_PermissionAcquired;
             Device.InvokeOnMainThreadAsync(async () =>
             {
                 await Application.Current.MainPage.Navigation.PopModalAsync();

@@ -13,9 +13,8 @@ namespace Pelnelio.Droid
 
         public static Android.Graphics.Color ToAndroidColor(this Xamarin.Forms.Color color)
         {
-            // Xamarin.Forms.Color channels are doubles from 0 to 1, so this conversion yields only
-            // 0 or 1 per channel.
-            return Android.Graphics.Color.Rgb(System.Convert.ToInt16(color.R), System.Convert.ToInt16(color.G), System.Convert.ToInt16(color.B));
+            // Xamarin.Forms.Color channels are doubles from 0 to 1, so each is scaled to 0–255.
+            return Android.Graphics.Color.Rgb(System.Convert.ToInt16(color.R * 255), System.Convert.ToInt16(color.G * 255), System.Convert.ToInt16(color.B * 255));
         }
     }
 

@@ -119,9 +119,9 @@ namespace Pelnelio.Droid
                 #pragma warning restore CS0618 // Type or member is obsolete
             }
 
-            // SetFlags replaces every earlier flag, so after the next line only NewTask is left.
-            intent.SetFlags(ActivityFlags.ClearTop);
-            intent.SetFlags(ActivityFlags.NewTask);
+            // Added to the flags above, which SetFlags would replace.
+            intent.AddFlags(ActivityFlags.ClearTop);
+            intent.AddFlags(ActivityFlags.NewTask);
 
             return intent;
         }

@@ -56,7 +56,7 @@ namespace Pelnelio.Droid
             SetContentView(Resource.Layout.activity_loading);
 
             gifImageView = FindViewById<Felipecsl.GifImageViewLibrary.GifImageView>(Resource.Id.gifImage);
-            System.IO.Stream stream = this.Assets.Open("Loading.gif");
+            using System.IO.Stream stream = this.Assets.Open("Loading.gif");
             var bytes = ConvertFileToByteArray(stream);
 
             gifImageView.SetBytes(bytes);
