@@ -98,6 +98,8 @@ namespace Pelnelio.Views.Chat
     private async Task LoadUsersAsync()
     {
       List<UserListItem> result = new List<UserListItem>();
+      // A pass for a tab the user has left meanwhile is dropped; the new tab loads its own list.
+      var chatType = _chatType;
 
       if (App.AuthenticatedUser?.User == null)
       {
@@ -138,7 +140,8 @@ namespace Pelnelio.Views.Chat
         // Clearing the flag on the normal path too means a chat type enabled later from
         // ChatOptions never triggers the prompt on this page.
         _fisrtLoad[_chatType] = false;
-        patientsResult = await ChatService.Instance.GetPatientsForDoctorAsync(_chatType);
+        patientsResult = await ChatService.Instance.GetPatientsForDoctorAsync(chatType);
+        if (chatType != _chatType) return;
 
         if (patientsResult.Exception != null)
         {
@@ -154,7 +157,8 @@ namespace Pelnelio.Views.Chat
       else
       {
         Models.MethodResult<System.Collections.Generic.IList<DoctorResultItem>> doctorsResult =
-          await ChatService.Instance.GetDoctorsForPatientAsync(_chatType);
+          await ChatService.Instance.GetDoctorsForPatientAsync(chatType);
+        if (chatType != _chatType) return;
 
         if (doctorsResult.Exception != null)
         {
