@@ -149,8 +149,8 @@ namespace Pelnelio
 
         public async void UpdateAuthenticatedUser()
         {
-            // The cached user is serialized again, so changes made to it since it was stored are saved.
-            Current.Properties["AuthenticatedUser"] = JsonConvert.SerializeObject(AuthenticatedUser, new UserEntityBaseClassConverter());
+            // Storing the cached user again serializes it, so changes made to it since are saved.
+            AuthenticatedUser = AuthenticatedUser;
             await Current.SavePropertiesAsync();
         }
 
