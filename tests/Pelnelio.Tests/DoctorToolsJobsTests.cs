@@ -26,6 +26,7 @@ namespace Pelnelio.Tests
         {
             DoctorPreferences(nameof(ResValues.UserPreferencesMenuItemType_ChatOptions));
             _fixture.WaitForScreen("ExternalChatPrice");
+            Assert.True(_fixture.Phone.WaitFor(x => !x.Contains("(busy)")));
             // A partly typed price counts as 0, which the save refuses.
             _fixture.Run("type ExternalChatPrice .");
             Assert.Matches("ExternalChatPriceCommission[^\n]*: 0 ", _fixture.Phone.Screen.Text);
@@ -47,7 +48,8 @@ namespace Pelnelio.Tests
                 _fixture.OpenMenu(nameof(ResValues.HomeMenuItemType_Preferences));
                 _fixture.TapText(nameof(ResValues.UserPreferencesMenuItemType_ChatOptions));
                 _fixture.WaitForScreen("switch EnableVirtualAppointment");
-                _fixture.DismissDialogs();
+                // The stored options come after the page, each check's alert before them.
+                Assert.True(_fixture.Phone.WaitFor(x => { _fixture.DismissDialogs(); return !_fixture.Phone.Screen.Text.Contains("(busy)"); }));
             }
             pablo.CedulaVerificada = "No";
             ChatOptionsOf("pablo@example.com");
@@ -60,6 +62,12 @@ namespace Pelnelio.Tests
             // Sofía has no PayPal e-mail at all.
             var sofia = _fixture.Api.FindByEmail("sofia@example.com", true).Doctor;
             (sofia.EmailPayPal, sofia.EmailPayPalVerificado) = (null, "No");
+            // With no channel on, the refused switch is turned off once its alert is answered.
+            sofia.AdmiteCitaFisica = "No";
+            ChatOptionsOf("sofia@example.com");
+            _fixture.Run("toggle EnableVirtualAppointment");
+            _fixture.WaitForText(nameof(ResValues.Account_PayPalEmailNotConfirmedError));
+            sofia.AdmiteCitaFisica = "Si";
             ChatOptionsOf("sofia@example.com");
             _fixture.Run("toggle EnableVirtualAppointment");
             _fixture.Answer(nameof(ResValues.ConfirmOK));

@@ -323,8 +323,10 @@ namespace Pelnelio.Views.Doctor
             }
             else if (App.AuthenticatedUser.GetUserHandler().MustValidatePayPalEmail())
             {
-                requester.IsToggled = false;
                 var confirm = await DisplayAlert(ResValues.Account_EmailNotConfirmed, ResValues.Account_PayPalEmailNotConfirmedError, ResValues.ConfirmOK, ResValues.ConfirmLater);
+                // Turned off once the alert is answered: turned off inside its own Toggled handler
+                // with no other channel on, ValidateSwitch turned it on again, without end.
+                requester.IsToggled = false;
                 if (confirm)
                 {
                     await App.AuthenticatedUser.GetUserHandler().GoToChangeEmailAsync(Navigation, EmailType.Paypal);
