@@ -5,7 +5,7 @@ using Pelnelio.Services.Core;
 using Pelnelio.Services.Users;
 using Pelnelio.Views;
 using Newtonsoft.Json;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -85,7 +85,7 @@ namespace Pelnelio
                     {
                         var message = isUpToDate == UpToDateLevel.NotUpToDate ? ResValues.NewVersionRequiredMessage : ResValues.NewVersionOptionalMessage;
                         var title = isUpToDate == UpToDateLevel.NotUpToDate ? ResValues.NewVersionRequiredTitle : ResValues.NewVersionOptionalTitle;
-                        await Current.MainPage.DisplayAlert(title, message, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                        await Current.MainPage.DisplayAlert(title, message, ResValues.ConfirmOK);
                         if (isUpToDate == UpToDateLevel.NotUpToDate)
                         {
                             DependencyService.Get<IAppCoreService>().CloseApp();

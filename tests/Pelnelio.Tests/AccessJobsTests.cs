@@ -1,5 +1,5 @@
 using System.Linq;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using Xunit;
 
 namespace Pelnelio.Tests

@@ -1,6 +1,6 @@
 using System.Linq;
 using Pelnelio.Data.Doctor;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using Xunit;
 
 namespace Pelnelio.Tests

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using PelnelioApi;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using Xunit;
 
 namespace Pelnelio.Tests

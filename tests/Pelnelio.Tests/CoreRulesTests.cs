@@ -10,7 +10,7 @@ using Pelnelio.Data.Doctor;
 using Pelnelio.Data.Paciente;
 using Pelnelio.Models;
 using Pelnelio.Services.Users;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using Xunit;
 
 namespace Pelnelio.Tests

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using Xunit;
 
 namespace Pelnelio.Tests

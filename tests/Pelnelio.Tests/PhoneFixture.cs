@@ -4,6 +4,7 @@ using System.Linq;
 using AndroidStandIn;
 using PelnelioApi;
 using Xunit;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Tests
 {
@@ -44,7 +45,7 @@ namespace Pelnelio.Tests
 
         /// <summary>A text of the app in English and in Spanish, the two languages it speaks.</summary>
         public static string[] Texts(string key) => new[] { "en", "es" }
-            .Select(x => ResXFileCodeGenerator.ResValues.ResourceManager.GetString(key, new System.Globalization.CultureInfo(x))).ToArray();
+            .Select(x => ResValues.ResourceManager.GetString(key, new System.Globalization.CultureInfo(x))).ToArray();
 
         /// <summary>Waits until the screen shows the app's text, in either language.</summary>
         public void WaitForText(string key, int timeoutMilliseconds = 20000) =>

@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using Xunit;
 
 namespace Pelnelio.Tests

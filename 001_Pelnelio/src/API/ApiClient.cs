@@ -6,7 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Pelnelio.Models;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using Xamarin.Forms;
 
 namespace Pelnelio.API

@@ -5,7 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Pelnelio.Views;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using Xamarin.Forms;
 
 namespace Pelnelio.API

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using Pelnelio.Data;
 using Pelnelio.Data.Core;
 using Pelnelio.Services;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using Xamarin.Forms;
 
 namespace Pelnelio.Models

@@ -1,5 +1,5 @@
 using System;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Models
 {

@@ -1,4 +1,4 @@
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Models
 {

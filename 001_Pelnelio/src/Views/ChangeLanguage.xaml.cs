@@ -14,6 +14,7 @@ using Xamarin.Forms.Xaml;
 using Pelnelio.ViewModels;
 using Pelnelio.Views.Components;
 using Pelnelio.Views.Behaviors;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Views
 {
@@ -64,7 +65,7 @@ namespace Pelnelio.Views
             // nothing is saved.
             if (ValidationHelper.ValidateAll(Content).Any())
             {
-                DependencyService.Get<IToast>().Show(ResXFileCodeGenerator.ResValues.Validation_CheckRequiredFields);
+                DependencyService.Get<IToast>().Show(ResValues.Validation_CheckRequiredFields);
                 return;
             }
             var LanguageDefault = ((SimpleItemModel)Language.SelectedItem).Key;
@@ -73,7 +74,7 @@ namespace Pelnelio.Views
                 LanguageDefault);
             if (result.Exception != null)
             {
-                await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, ResXFileCodeGenerator.ResValues.Language_UpdateError, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                await DisplayAlert(ResValues.ErrorLabel, ResValues.Language_UpdateError, ResValues.ConfirmOK);
             }
             else
             {
@@ -104,7 +105,7 @@ namespace Pelnelio.Views
                 Application.Current.MainPage = new MainPage();
 
                 App.AuthenticatedUser.GetUserHandler().ResetMenuItem(HomeMenuItemType.Preferences);
-                await DisplayAlert(ResXFileCodeGenerator.ResValues.UpdateAccount_Title, ResXFileCodeGenerator.ResValues.UpdateLanguage_SuccessMessage, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                await DisplayAlert(ResValues.UpdateAccount_Title, ResValues.UpdateLanguage_SuccessMessage, ResValues.ConfirmOK);
                 await Navigation.PopAsync();
             }
         }
@@ -116,7 +117,7 @@ namespace Pelnelio.Views
             MethodResult<IEnumerable<SimpleItemModel>> languages = await ListsService.Instance.GetLanguagesAsync();
             if (languages.Exception != null)
             {
-                await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, ResXFileCodeGenerator.ResValues.Error_CannotLoadLanguages, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                await DisplayAlert(ResValues.ErrorLabel, ResValues.Error_CannotLoadLanguages, ResValues.ConfirmOK);
                 // If the languages cannot be loaded, the page closes instead of showing an empty
                 // picker.
                 await Navigation.PopAsync();

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Views
 {
@@ -18,7 +19,7 @@ namespace Pelnelio.Views
         {
             InitializeComponent();
 
-            Title = ResXFileCodeGenerator.ResValues.Preferences_ChangeEmailTitle;
+            Title = ResValues.Preferences_ChangeEmailTitle;
 
             TokenEntry.Keyboard = Keyboard.Create(KeyboardFlags.CapitalizeCharacter);
 
@@ -41,7 +42,7 @@ namespace Pelnelio.Views
 
                 if (!App.AuthenticatedUser.GetUserHandler().IsEmailVerified())
                 {
-                    Title = ResXFileCodeGenerator.ResValues.AccountEmailConfirmationTitle;
+                    Title = ResValues.AccountEmailConfirmationTitle;
                 }
 
                 ShowValidationCodeInput();
@@ -56,7 +57,7 @@ namespace Pelnelio.Views
             else if (_forcedEmailType == EmailType.Main && !App.AuthenticatedUser.GetUserHandler().IsEmailVerified())
             {
                 NewEmailEntry.Text = App.AuthenticatedUser.User.Email;
-                Title = ResXFileCodeGenerator.ResValues.AccountEmailConfirmationTitle;
+                Title = ResValues.AccountEmailConfirmationTitle;
 
                 ShowValidationCodeInput();
 
@@ -73,13 +74,13 @@ namespace Pelnelio.Views
                 if (saveEmailRequestResult.Exception != null)
                 {
                     var errorMessage = string.IsNullOrEmpty(saveEmailRequestResult.Exception?.Message)
-                        ? ResXFileCodeGenerator.ResValues.Preferences_ErrorChangingEmailMessage
+                        ? ResValues.Preferences_ErrorChangingEmailMessage
                         : saveEmailRequestResult.Exception?.Message;
 
                     await DisplayAlert(
-                        ResXFileCodeGenerator.ResValues.Preferences_ErrorChangingEmailTitle,
+                        ResValues.Preferences_ErrorChangingEmailTitle,
                         errorMessage,
-                        ResXFileCodeGenerator.ResValues.ConfirmOK);
+                        ResValues.ConfirmOK);
 
                     // On failure the page closes rather than falling back to the email form.
                     await this.Navigation.PopAsync();
@@ -87,15 +88,15 @@ namespace Pelnelio.Views
                 }
 
                 await DisplayAlert(
-                    ResXFileCodeGenerator.ResValues.Preferences_NewEmail,
-                    ResXFileCodeGenerator.ResValues.VerificationEmailSent,
-                    ResXFileCodeGenerator.ResValues.ConfirmOK);
+                    ResValues.Preferences_NewEmail,
+                    ResValues.VerificationEmailSent,
+                    ResValues.ConfirmOK);
             }
 
             EmailTypePicker.ItemsSource = new List<KeyValuePair<EmailType, string>>()
             {
-                new KeyValuePair<EmailType, string>(EmailType.Main, ResXFileCodeGenerator.ResValues.EmailType_Main),
-                new KeyValuePair<EmailType, string>(EmailType.Paypal, ResXFileCodeGenerator.ResValues.EmailType_Paypal)
+                new KeyValuePair<EmailType, string>(EmailType.Main, ResValues.EmailType_Main),
+                new KeyValuePair<EmailType, string>(EmailType.Paypal, ResValues.EmailType_Paypal)
             };
             EmailTypePicker.SelectedIndex = 0;
             // The type picker stays hidden whenever a type is forced, either by the caller or by a
@@ -115,10 +116,10 @@ namespace Pelnelio.Views
             if (SaveToolbarItem.FontIcon == "\uF00D")
             {
                 var cancelConfirmation = await DisplayAlert(
-                    ResXFileCodeGenerator.ResValues.ConfirmCancel,
-                    ResXFileCodeGenerator.ResValues.CancelEmailValidationMessage,
-                    ResXFileCodeGenerator.ResValues.ConfirmYes,
-                    ResXFileCodeGenerator.ResValues.ConfirmNo);
+                    ResValues.ConfirmCancel,
+                    ResValues.CancelEmailValidationMessage,
+                    ResValues.ConfirmYes,
+                    ResValues.ConfirmNo);
 
                 if (cancelConfirmation)
                 {
@@ -152,22 +153,22 @@ namespace Pelnelio.Views
                 if (saveEmailRequestResult.Result)
                 {
                     await this.DisplayAlert(
-                        ResXFileCodeGenerator.ResValues.Preferences_NewEmail,
-                        ResXFileCodeGenerator.ResValues.VerificationEmailSent,
-                        ResXFileCodeGenerator.ResValues.ConfirmOK);
+                        ResValues.Preferences_NewEmail,
+                        ResValues.VerificationEmailSent,
+                        ResValues.ConfirmOK);
 
                     ShowValidationCodeInput();
                 }
                 else
                 {
                     var errorMessage = string.IsNullOrEmpty(saveEmailRequestResult.Exception?.Message)
-                        ? ResXFileCodeGenerator.ResValues.Preferences_ErrorChangingEmailMessage
+                        ? ResValues.Preferences_ErrorChangingEmailMessage
                         : saveEmailRequestResult.Exception?.Message;
 
                     await this.DisplayAlert(
-                        ResXFileCodeGenerator.ResValues.Preferences_ErrorChangingEmailTitle,
+                        ResValues.Preferences_ErrorChangingEmailTitle,
                         errorMessage,
-                        ResXFileCodeGenerator.ResValues.ConfirmOK);
+                        ResValues.ConfirmOK);
 
                     // Returns to the form and clears any typed code so the user can correct the
                     // address or password.
@@ -203,21 +204,21 @@ namespace Pelnelio.Views
                 // payout email change only closes the page.
                 if (result.Result.ValidationType == ValidationByTokenType.Email)
                 {
-                    DependencyService.Get<IToast>().Show(ResXFileCodeGenerator.ResValues.UpdateAccountLoginRequired_SuccessMessage);
+                    DependencyService.Get<IToast>().Show(ResValues.UpdateAccountLoginRequired_SuccessMessage);
                     await LoginPage.LogoutAsync();
                 }
                 else
                 {
-                    DependencyService.Get<IToast>().Show(ResXFileCodeGenerator.ResValues.VerifyPayPalEmail_SuccessMessage);
+                    DependencyService.Get<IToast>().Show(ResValues.VerifyPayPalEmail_SuccessMessage);
                     await this.Navigation.PopAsync();
                 }
             }
             else
             {
                 await this.DisplayAlert(
-                    ResXFileCodeGenerator.ResValues.Preferences_ErrorChangingEmailTitle,
-                    ResXFileCodeGenerator.ResValues.Preferences_ErrorChangingEmailCheckTokenMessage,
-                    ResXFileCodeGenerator.ResValues.ConfirmOK);
+                    ResValues.Preferences_ErrorChangingEmailTitle,
+                    ResValues.Preferences_ErrorChangingEmailCheckTokenMessage,
+                    ResValues.ConfirmOK);
             }
         }
 

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Pelnelio.Views.Components;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Views
 {
@@ -130,7 +131,7 @@ namespace Pelnelio.Views
         {
 			if (Parameters.Text == "" || Parameters.Text == null) 
 			{
-				await DisplayAlert(ResXFileCodeGenerator.ResValues.InformationLabel, ResXFileCodeGenerator.ResValues.Error_CannotKeywords, ResXFileCodeGenerator.ResValues.ConfirmOK);
+				await DisplayAlert(ResValues.InformationLabel, ResValues.Error_CannotKeywords, ResValues.ConfirmOK);
 				return;
 			}
 			// The keywords are escaped so spaces and symbols stay inside the q value.

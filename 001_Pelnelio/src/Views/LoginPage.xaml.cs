@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Xamarin.CommunityToolkit.Markup;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Views
 {
@@ -70,7 +71,7 @@ namespace Pelnelio.Views
 
             Application.Current.MainPage = new MainPage();
 
-            string welcomeFormat = App.AuthenticatedUser.User.IsMale() ? ResXFileCodeGenerator.ResValues.Login_WelcomeMessageFormat_Male : ResXFileCodeGenerator.ResValues.Login_WelcomeMessageFormat_Female;
+            string welcomeFormat = App.AuthenticatedUser.User.IsMale() ? ResValues.Login_WelcomeMessageFormat_Male : ResValues.Login_WelcomeMessageFormat_Female;
             DependencyService.Get<IToast>().Show(string.Format(welcomeFormat, authenticatedUserResult.Result.User.Nombre, authenticatedUserResult.Result.User.ApellidoPaterno, authenticatedUserResult.Result.User.ApellidoMaterno));
 
             Services.Analytics.Analytics.TrackEvent("Login", new Dictionary<string, string> {
@@ -92,7 +93,7 @@ namespace Pelnelio.Views
             if (authenticatedUser == null)
                 authenticatedUser = App.AuthenticatedUser;
             await LogoutAsync(authenticatedUser);
-            DependencyService.Get<IToast>().Show(ResXFileCodeGenerator.ResValues.Error_LOCKED_ACCOUNT);
+            DependencyService.Get<IToast>().Show(ResValues.Error_LOCKED_ACCOUNT);
         }
         /// <summary>
         /// Page caches are always cleared for App.AuthenticatedUser, even when a different user is
@@ -148,20 +149,20 @@ namespace Pelnelio.Views
         {
 
             string choice = await DisplayActionSheet(
-                ResXFileCodeGenerator.ResValues.Login_CreateAccountTitle,
-                ResXFileCodeGenerator.ResValues.ConfirmCancel,
+                ResValues.Login_CreateAccountTitle,
+                ResValues.ConfirmCancel,
                 null,
-                ResXFileCodeGenerator.ResValues.Login_CreatePacienteAccount,
-                ResXFileCodeGenerator.ResValues.Login_CreateDoctorAccount
+                ResValues.Login_CreatePacienteAccount,
+                ResValues.Login_CreateDoctorAccount
             );
 
             // The choice is matched against the localized button text. Cancel, or dismissing the
             // sheet, matches neither branch and does nothing.
-            if (choice == ResXFileCodeGenerator.ResValues.Login_CreatePacienteAccount)
+            if (choice == ResValues.Login_CreatePacienteAccount)
             {
                 await Navigation.PushAsync(new Views.Paciente.PacienteAccount());
             }
-            else if (choice == ResXFileCodeGenerator.ResValues.Login_CreateDoctorAccount)
+            else if (choice == ResValues.Login_CreateDoctorAccount)
             {
                 await Navigation.PushAsync(new Views.Doctor.DoctorAccount());
             }
@@ -218,28 +219,28 @@ namespace Pelnelio.Views
 
         private void ImADoctorEntry_CheckedChanged(object sender, CheckedChangedEventArgs e)
         {
-            LoginButton.Text = ImADoctorEntry.IsChecked ? ResXFileCodeGenerator.ResValues.Login_LoginButton_Doctor : ResXFileCodeGenerator.ResValues.Login_LoginButton_Patient;
+            LoginButton.Text = ImADoctorEntry.IsChecked ? ResValues.Login_LoginButton_Doctor : ResValues.Login_LoginButton_Patient;
         }
 
         private async void ForgotPasswordButton_Clicked(object sender, EventArgs e)
         {
             string choice = await DisplayActionSheet(
-                ResXFileCodeGenerator.ResValues.Login_ForgotPasswordTitle,
-                ResXFileCodeGenerator.ResValues.ConfirmCancel,
+                ResValues.Login_ForgotPasswordTitle,
+                ResValues.ConfirmCancel,
                 null,
-                ResXFileCodeGenerator.ResValues.Paciente,
-                ResXFileCodeGenerator.ResValues.Doctor
+                ResValues.Paciente,
+                ResValues.Doctor
             );
 
             // The same password-recovery page is used for both roles and only isDoctor differs.
             // Cancel, or dismissing the sheet, does nothing.
-            if (choice == ResXFileCodeGenerator.ResValues.Paciente)
+            if (choice == ResValues.Paciente)
             {
                 var changePassword = new ChangeUserPassword(forgotPassword: true, isDoctor: false);
                 changePassword.BackgroundColor = changePassword.Content.BackgroundColor = Color.White;
                 await Navigation.PushModalAsync(new NavigationPage(changePassword));
             }
-            else if (choice == ResXFileCodeGenerator.ResValues.Doctor)
+            else if (choice == ResValues.Doctor)
             {
                 var changePassword = new ChangeUserPassword(forgotPassword: true, isDoctor: true);
                 changePassword.BackgroundColor = changePassword.Content.BackgroundColor = Color.White;

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Pelnelio.Models;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Views
 {
@@ -60,8 +61,8 @@ namespace Pelnelio.Views
                     // The alert is queued on the main thread and shows after OnAppearing returns.
                     Device.BeginInvokeOnMainThread(async () =>
                     {
-                        var reminderMessage = App.AuthenticatedUser.User.IsDoctor() ? ResXFileCodeGenerator.ResValues.DoctorAccount_EmailNotConfirmedReminder : ResXFileCodeGenerator.ResValues.PacienteAccount_EmailNotConfirmedReminder;
-                        await DisplayAlert(ResXFileCodeGenerator.ResValues.Account_EmailNotConfirmed, reminderMessage, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                        var reminderMessage = App.AuthenticatedUser.User.IsDoctor() ? ResValues.DoctorAccount_EmailNotConfirmedReminder : ResValues.PacienteAccount_EmailNotConfirmedReminder;
+                        await DisplayAlert(ResValues.Account_EmailNotConfirmed, reminderMessage, ResValues.ConfirmOK);
                     });
                 }
             }
@@ -71,10 +72,10 @@ namespace Pelnelio.Views
                 {
                     Device.BeginInvokeOnMainThread(async () =>
                     {
-                        var reminderMessage = ResXFileCodeGenerator.ResValues.DoctorAccount_PayPalEmailNotConfirmedReminder;
+                        var reminderMessage = ResValues.DoctorAccount_PayPalEmailNotConfirmedReminder;
                         // Choosing later only dismisses the alert; the reminder returns the next
                         // time this page appears.
-                        if (await DisplayAlert(ResXFileCodeGenerator.ResValues.Account_EmailNotConfirmed, reminderMessage, ResXFileCodeGenerator.ResValues.ConfirmYes, ResXFileCodeGenerator.ResValues.ConfirmLater))
+                        if (await DisplayAlert(ResValues.Account_EmailNotConfirmed, reminderMessage, ResValues.ConfirmYes, ResValues.ConfirmLater))
                         {
                             await App.AuthenticatedUser.GetUserHandler().GoToChangeEmailAsync(Detail.Navigation, EmailType.Paypal);
                         }
@@ -133,7 +134,7 @@ namespace Pelnelio.Views
             {
                 Services.Analytics.Crashes.TrackError(ex, new Dictionary<string, string> { { "AuthenticatedUser", App.AuthenticatedUser?.Identity }, { "Action", "NavigateFromMenuAsync" }, { "MenuItem", id.ToString() } });
 
-                await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, ResXFileCodeGenerator.ResValues.UnknownErrorMessage, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                await DisplayAlert(ResValues.ErrorLabel, ResValues.UnknownErrorMessage, ResValues.ConfirmOK);
             }
 
             // Reached when the menu item gives no page, the page is already the Detail, or loading

@@ -1,7 +1,7 @@
 using Pelnelio.Models;
 using Pelnelio.Services.Users;
 using Pelnelio.Views.Helpers;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

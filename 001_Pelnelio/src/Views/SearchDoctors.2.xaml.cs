@@ -1,5 +1,5 @@
 using Pelnelio.Models;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using Pelnelio.Services;
 using Pelnelio.Services.Lists;
 using Pelnelio.Services.Users;

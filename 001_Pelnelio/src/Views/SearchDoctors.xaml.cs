@@ -8,7 +8,7 @@ using Pelnelio.Services.Lists;
 using Pelnelio.Services.Search;
 using Pelnelio.Services.Users;
 using Pelnelio.ViewModels;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using Syncfusion.ListView.XForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -16,6 +16,7 @@ using Pelnelio.ViewModels;
 using Pelnelio.Views.Helpers;
 using Pelnelio.Views.Messages;
 using Syncfusion.ListView.XForms;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Views
 {
@@ -99,7 +100,7 @@ namespace Pelnelio.Views
                 // kept.
                 if (IdCountry.Exception != null)
                 {
-                    await DisplayAlert(ResXFileCodeGenerator.ResValues.InformationLabel, ResXFileCodeGenerator.ResValues.Error_Location_Not_Registered, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                    await DisplayAlert(ResValues.InformationLabel, ResValues.Error_Location_Not_Registered, ResValues.ConfirmOK);
                 }
             }
             else
@@ -128,10 +129,10 @@ namespace Pelnelio.Views
             if (result.Exception != null)
             {
                 // An empty exception message falls back to the generic search error text.
-                string message = String.IsNullOrEmpty(result.Exception.Message) ? ResXFileCodeGenerator.ResValues.Error_CannotPerformDoctorsSearch : result.Exception.Message;
+                string message = String.IsNullOrEmpty(result.Exception.Message) ? ResValues.Error_CannotPerformDoctorsSearch : result.Exception.Message;
                 Device.BeginInvokeOnMainThread(async () => {
                     IsBusy = false;
-                    await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, message, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                    await DisplayAlert(ResValues.ErrorLabel, message, ResValues.ConfirmOK);
                     this.UpdateSearchResults(Enumerable.Empty<PacienteEntity>());
                 });
                 return;
@@ -174,11 +175,11 @@ namespace Pelnelio.Views
             MethodResult<IEnumerable<PacienteEntity>> result = await SearchService.Instance.SearchPatientsAsync(_lastSearchModel, SearchResultsPageSize, lastItems.Count);
             if (result.Exception != null)
             {
-                string message = String.IsNullOrEmpty(result.Exception.Message) ? ResXFileCodeGenerator.ResValues.Error_CannotPerformDoctorsSearch : result.Exception.Message;
+                string message = String.IsNullOrEmpty(result.Exception.Message) ? ResValues.Error_CannotPerformDoctorsSearch : result.Exception.Message;
                 Device.BeginInvokeOnMainThread(async () => {
                     listView.IsBusy = false;
                     IsBusy = false;
-                    await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, message, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                    await DisplayAlert(ResValues.ErrorLabel, message, ResValues.ConfirmOK);
                     this.UpdateSearchResults(Enumerable.Empty<PacienteEntity>());
                 });
                 return;
@@ -234,7 +235,7 @@ namespace Pelnelio.Views
             {
                 Device.BeginInvokeOnMainThread(async() =>
                 {
-                    await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, ResXFileCodeGenerator.ResValues.Error_CannotLoadCities, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                    await DisplayAlert(ResValues.ErrorLabel, ResValues.Error_CannotLoadCities, ResValues.ConfirmOK);
                     await Navigation.PopAsync();
                 });
 
@@ -268,7 +269,7 @@ namespace Pelnelio.Views
             {
                 Device.BeginInvokeOnMainThread(async() =>
                 {
-                    await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, ResXFileCodeGenerator.ResValues.Error_CannotLoadCountries, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                    await DisplayAlert(ResValues.ErrorLabel, ResValues.Error_CannotLoadCountries, ResValues.ConfirmOK);
                     await Navigation.PopAsync();
                 });
 
@@ -333,9 +334,9 @@ namespace Pelnelio.Views
 
                 Device.BeginInvokeOnMainThread(async() =>
                 {
-                    string msg = string.IsNullOrWhiteSpace(countryRegions.Exception.Message) ? ResXFileCodeGenerator.ResValues.Error_CannotLoadRegionsForCountry : countryRegions.Exception.Message;
+                    string msg = string.IsNullOrWhiteSpace(countryRegions.Exception.Message) ? ResValues.Error_CannotLoadRegionsForCountry : countryRegions.Exception.Message;
 
-                    await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, msg, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                    await DisplayAlert(ResValues.ErrorLabel, msg, ResValues.ConfirmOK);
                 });
             }
             else

@@ -12,7 +12,7 @@ using Xamarin.Forms.Xaml;
 
 namespace Pelnelio.Views
 {
-    using ResXFileCodeGenerator;
+    using Pelnelio.Languages;
 
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class UserPreferences : ContentPage

@@ -6,7 +6,7 @@ using Pelnelio.Data.Doctor;
 using Pelnelio.Services.Users;
 using Pelnelio.Views;
 using Pelnelio.Views.Doctor;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using Xamarin.Forms;
 
 namespace Pelnelio.Models.Handlers

@@ -2,7 +2,7 @@ using System.Threading.Tasks;
 using Pelnelio.Data.Core;
 using Pelnelio.Views;
 using Pelnelio.Views.Paciente;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using Xamarin.Forms;
 
 namespace Pelnelio.Models.Handlers

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Pelnelio.Data.Core;
 using Pelnelio.Services.Users;
 using Pelnelio.Views;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using Xamarin.Forms;
 
 namespace Pelnelio.Models.Handlers

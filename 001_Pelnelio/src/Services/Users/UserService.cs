@@ -5,7 +5,7 @@ using Pelnelio.Data.Doctor;
 using Pelnelio.Data.Paciente;
 using Pelnelio.Models;
 using Pelnelio.Services.Analytics;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using Syncfusion.SfImageEditor.XForms;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,7 @@ using Pelnelio.Models;
 using Pelnelio.ViewModels;
 using Pelnelio.Views.Components;
 using Pelnelio.Views.Helpers;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using Xamarin.Forms;
 
 namespace Pelnelio.Views.Appointment

@@ -15,6 +15,7 @@ using Pelnelio.Views.Doctor;
 using Pelnelio.Views.Appointment;
 using Pelnelio.Services.Users;
 using Pelnelio.Services.Chat;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Views.Chat
 {
@@ -40,13 +41,13 @@ namespace Pelnelio.Views.Chat
       BindingContext = this;
       InitializeComponent();
 
-      NoResultsLabel.Text = App.AuthenticatedUser.User.IsDoctor() ? ResXFileCodeGenerator.ResValues.YouDontHaveAnyPatient : ResXFileCodeGenerator.ResValues.YouDontHaveAnyDoctor;
-      ExternalChatButton.Text = ResXFileCodeGenerator.ResValues.ExternalChatChoice; 
+      NoResultsLabel.Text = App.AuthenticatedUser.User.IsDoctor() ? ResValues.YouDontHaveAnyPatient : ResValues.YouDontHaveAnyDoctor;
+      ExternalChatButton.Text = ResValues.ExternalChatChoice; 
 
       if (App.AuthenticatedUser.User.IsDoctor())
       {
         ToolbarItems.Clear();
-        Title = ResXFileCodeGenerator.ResValues.ChatPageTitleDr;
+        Title = ResValues.ChatPageTitleDr;
       }
       else
       {
@@ -118,7 +119,7 @@ namespace Pelnelio.Views.Chat
           _fisrtLoad[_chatType] = false;
           await Device.InvokeOnMainThreadAsync(async () =>
           {
-            if (await DisplayAlert(ResXFileCodeGenerator.ResValues.InformationLabel, ResXFileCodeGenerator.ResValues.ExternalChatIsDisabledMessage, ResXFileCodeGenerator.ResValues.ConfirmYes, ResXFileCodeGenerator.ResValues.ConfirmLater))
+            if (await DisplayAlert(ResValues.InformationLabel, ResValues.ExternalChatIsDisabledMessage, ResValues.ConfirmYes, ResValues.ConfirmLater))
               await GoToChatOptionsAsync();
           });
 
@@ -130,7 +131,7 @@ namespace Pelnelio.Views.Chat
           _fisrtLoad[_chatType] = false;
           await Device.InvokeOnMainThreadAsync(async () =>
           {
-            if (await DisplayAlert(ResXFileCodeGenerator.ResValues.InformationLabel, ResXFileCodeGenerator.ResValues.VirtualAppointmentIsDisabledMessage, ResXFileCodeGenerator.ResValues.ConfirmYes, ResXFileCodeGenerator.ResValues.ConfirmLater))
+            if (await DisplayAlert(ResValues.InformationLabel, ResValues.VirtualAppointmentIsDisabledMessage, ResValues.ConfirmYes, ResValues.ConfirmLater))
               await GoToChatOptionsAsync();
           });
 
@@ -214,7 +215,7 @@ namespace Pelnelio.Views.Chat
           ConnectionStatus = user.Conexionstatus.GetValueOrDefault(),
           ChatCount = user.ChatCount,
           UserFullName = user.FullName,
-          ShortDescription = string.Format(ResXFileCodeGenerator.ResValues.PacienteDescriptionFormat, user.Genero, UserService.Instance.GetDateOfBirth(user)),
+          ShortDescription = string.Format(ResValues.PacienteDescriptionFormat, user.Genero, UserService.Instance.GetDateOfBirth(user)),
           PhotoImage = photoImage
         };
 
@@ -264,13 +265,13 @@ namespace Pelnelio.Views.Chat
       // An exception with an empty message falls back to a role-specific load error text.
       string message = string.IsNullOrEmpty(exception.Message)
         ? App.AuthenticatedUser.User.IsDoctor()
-          ? ResXFileCodeGenerator.ResValues.Error_CannotLoadPatients
-          : ResXFileCodeGenerator.ResValues.CannotLoadDoctors
+          ? ResValues.Error_CannotLoadPatients
+          : ResValues.CannotLoadDoctors
         : exception.Message;
 
       await Device.InvokeOnMainThreadAsync(async () =>
       {
-        await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, message, ResXFileCodeGenerator.ResValues.ConfirmOK);
+        await DisplayAlert(ResValues.ErrorLabel, message, ResValues.ConfirmOK);
         // Any load failure leaves this page and returns to the user's default page.
         await App.AuthenticatedUser.GetUserHandler().GoToDefaultPageAsync(Navigation, false);
         IsBusy = false;
@@ -298,13 +299,13 @@ namespace Pelnelio.Views.Chat
       // chat.
       if (_chatType==ChatType.CitaVirtual && selectedUser.User.StatusCita!=null && selectedUser.User.StatusCita!= "Activo")
       {
-        await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorCannotStartVirtualChatLabel, ResXFileCodeGenerator.ResValues.ErrorCannotStartWaitingChatMessage, ResXFileCodeGenerator.ResValues.ConfirmOK);
+        await DisplayAlert(ResValues.ErrorCannotStartVirtualChatLabel, ResValues.ErrorCannotStartWaitingChatMessage, ResValues.ConfirmOK);
         return;
       }
 
       if (_chatType == ChatType.ChatExterno && selectedUser.User.StatusCita!=null && selectedUser.User.StatusCita!= "Activo")
       {
-        await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorCannotStartExternalChatLabel, ResXFileCodeGenerator.ResValues.ErrorCannotStartWaitingChatMessage, ResXFileCodeGenerator.ResValues.ConfirmOK);
+        await DisplayAlert(ResValues.ErrorCannotStartExternalChatLabel, ResValues.ErrorCannotStartWaitingChatMessage, ResValues.ConfirmOK);
         return;
       }
 
@@ -313,7 +314,7 @@ namespace Pelnelio.Views.Chat
       // opening an existing one.
       if ((_chatType == ChatType.ChatExterno && !App.AuthenticatedUser.User.IsDoctor()) & fromSearch)
       {
-        DependencyService.Get<IToast>().Show(ResXFileCodeGenerator.ResValues.NewExternalChat);
+        DependencyService.Get<IToast>().Show(ResValues.NewExternalChat);
         await Navigation.PushAsync(new NewAppointment(new DoctorDetailModel((DoctorEntity)selectedUser.User,new RatingModel()), AppointmentType.ExternalChat));
       }
       else
@@ -460,9 +461,9 @@ namespace Pelnelio.Views.Chat
         // Without a verified email no appointment or chat is started from search; the user only
         // sees this alert.
         await DisplayAlert(
-          ResXFileCodeGenerator.ResValues.Account_EmailNotConfirmed,
-          ResXFileCodeGenerator.ResValues.Account_EmailNotConfirmedError,
-          ResXFileCodeGenerator.ResValues.ConfirmOK);
+          ResValues.Account_EmailNotConfirmed,
+          ResValues.Account_EmailNotConfirmedError,
+          ResValues.ConfirmOK);
       }
 
       IsBusy = false;

@@ -6,7 +6,7 @@ using Pelnelio.Views.Appointment;
 using Pelnelio.Views.Behaviors;
 using Pelnelio.Views.Videocall;
 using Plugin.SimpleAudioPlayer;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using Syncfusion.ListView.XForms;
 using System;
 using System.Collections.Generic;

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Views.Components
 {
@@ -179,7 +180,7 @@ namespace Pelnelio.Views.Components
             // while doctors only get both dates reset to today with their times kept.
             if (startDateTime < DateNow)
             {
-                await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, ResXFileCodeGenerator.ResValues.Error_LowerDate, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                await DisplayAlert(ResValues.ErrorLabel, ResValues.Error_LowerDate, ResValues.ConfirmOK);
                 StartDatePicker.Date = DateNow.Date;
                 EndDatePicker.Date = DateNow.Date;
 
@@ -225,7 +226,7 @@ namespace Pelnelio.Views.Components
             // An equal start and end is also rejected, because a zero-length range is not allowed.
             if (startDateTime >= endDateTime)
             {
-                await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, ResXFileCodeGenerator.ResValues.Error_StartDateMustBeGreaterThanEndDate, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                await DisplayAlert(ResValues.ErrorLabel, ResValues.Error_StartDateMustBeGreaterThanEndDate, ResValues.ConfirmOK);
                 
                 if (!App.AuthenticatedUser.User.IsDoctor())
                 {

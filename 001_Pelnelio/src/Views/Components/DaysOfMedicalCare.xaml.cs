@@ -6,7 +6,7 @@ using Pelnelio.ViewModels;
 using Pelnelio.Views.Appointment;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Views.Components
 {

@@ -7,6 +7,7 @@ using Pelnelio.Services.Users;
 
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Views.Components
 {
@@ -39,12 +40,12 @@ namespace Pelnelio.Views.Components
             // The key is built from the enum name, e.g. "DoctorDocumentType_" plus the value.
             // ResourceManager returns null for a key it does not have, which leaves the title
             // empty.
-            DocumentTypeTitleLabel.Text = ResXFileCodeGenerator.ResValues.ResourceManager.GetString($"DoctorDocumentType_{_doctorDocumentType}");
+            DocumentTypeTitleLabel.Text = ResValues.ResourceManager.GetString($"DoctorDocumentType_{_doctorDocumentType}");
 
             var documentStatusResult = await UserService.Instance.GetDocumentStatusAsync(_doctorDocumentType);
             if (documentStatusResult.Exception != null)
             {
-                await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, ResXFileCodeGenerator.ResValues.Document_ErrorGettingStatusMessage, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                await DisplayAlert(ResValues.ErrorLabel, ResValues.Document_ErrorGettingStatusMessage, ResValues.ConfirmOK);
                 // On failure, the current page is popped instead of showing an empty component.
                 await page.Navigation.PopAsync();
             }
@@ -88,7 +89,7 @@ namespace Pelnelio.Views.Components
 
         private string GetDocumentStatus(DocumentStatus documentStatus)
         {
-            return ResXFileCodeGenerator.ResValues.ResourceManager.GetString($"DocumentStatus_{documentStatus}");
+            return ResValues.ResourceManager.GetString($"DocumentStatus_{documentStatus}");
         }
 
         private async void ButtonUploadFrontDocument_Clicked(object sender, System.EventArgs e)
@@ -127,7 +128,7 @@ namespace Pelnelio.Views.Components
                 SetIsBusy(false);
                 if (deleteResult.Exception != null)
                 {
-                    await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, deleteResult.Exception.Message ?? ResXFileCodeGenerator.ResValues.Error_CannotDeleteDocument, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                    await DisplayAlert(ResValues.ErrorLabel, deleteResult.Exception.Message ?? ResValues.Error_CannotDeleteDocument, ResValues.ConfirmOK);
                     return;
                 }
 
@@ -135,7 +136,7 @@ namespace Pelnelio.Views.Components
                 _frontDocument.FileName = null;
             }
 
-            DependencyService.Get<IToast>().Show(ResXFileCodeGenerator.ResValues.DocumentDeleteSuccess);
+            DependencyService.Get<IToast>().Show(ResValues.DocumentDeleteSuccess);
 
             ButtonRemoveFrontDocument.IsVisible = false;
             ButtonUploadFrontDocument.IsVisible = true;
@@ -172,7 +173,7 @@ namespace Pelnelio.Views.Components
                 SetIsBusy(false);
                 if (deleteResult.Exception != null)
                 {
-                    await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, deleteResult.Exception.Message ?? ResXFileCodeGenerator.ResValues.Error_CannotDeleteDocument, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                    await DisplayAlert(ResValues.ErrorLabel, deleteResult.Exception.Message ?? ResValues.Error_CannotDeleteDocument, ResValues.ConfirmOK);
                     return;
                 }
 
@@ -180,7 +181,7 @@ namespace Pelnelio.Views.Components
                 _backDocument.FileName = null;
             }
 
-            DependencyService.Get<IToast>().Show(ResXFileCodeGenerator.ResValues.DocumentDeleteSuccess);
+            DependencyService.Get<IToast>().Show(ResValues.DocumentDeleteSuccess);
 
             ButtonRemoveBackDocument.IsVisible = false;
             ButtonUploadBackDocument.IsVisible = true;
@@ -207,13 +208,13 @@ namespace Pelnelio.Views.Components
                 // only after the password is entered.
                 if (_frontFile == null && ButtonUploadFrontDocument.IsVisible)
                 {
-                    DependencyService.Get<IToast>().Show(ResXFileCodeGenerator.ResValues.Error_FrontFileNotSelected);
+                    DependencyService.Get<IToast>().Show(ResValues.Error_FrontFileNotSelected);
                     return;
                 }
 
                 if (_backFile == null && ButtonUploadBackDocument.IsVisible)
                 {
-                    DependencyService.Get<IToast>().Show(ResXFileCodeGenerator.ResValues.Error_BackFileNotSelected);
+                    DependencyService.Get<IToast>().Show(ResValues.Error_BackFileNotSelected);
                     return;
                 }
 
@@ -225,7 +226,7 @@ namespace Pelnelio.Views.Components
 
                 if(result.Exception != null)
                 {
-                    await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, result.Exception.Message ?? ResXFileCodeGenerator.ResValues.Error_CannotUploadDocument, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                    await DisplayAlert(ResValues.ErrorLabel, result.Exception.Message ?? ResValues.Error_CannotUploadDocument, ResValues.ConfirmOK);
                 }
 
                 // The reload runs after failure too, so buttons and labels match the server state
@@ -236,7 +237,7 @@ namespace Pelnelio.Views.Components
                 // The success toast appears only after the reload, so it follows the refreshed
                 // state.
                 if (result.Exception == null)
-                    DependencyService.Get<IToast>().Show(ResXFileCodeGenerator.ResValues.DocumentUploadSuccess);
+                    DependencyService.Get<IToast>().Show(ResValues.DocumentUploadSuccess);
             }
         }
 
@@ -245,7 +246,7 @@ namespace Pelnelio.Views.Components
         /// </summary>
         private static async Task<string> AskForPasswordAsync()
         {
-            var password = await CustomPrompt.DisplayCustomPromptAsync(App.GetCurrentPage(), ResXFileCodeGenerator.ResValues.Preferences_Password, null, ResXFileCodeGenerator.ResValues.ConfirmOK, ResXFileCodeGenerator.ResValues.ConfirmCancel, null, -1, null, "", true);
+            var password = await CustomPrompt.DisplayCustomPromptAsync(App.GetCurrentPage(), ResValues.Preferences_Password, null, ResValues.ConfirmOK, ResValues.ConfirmCancel, null, -1, null, "", true);
             return password;
         }
 

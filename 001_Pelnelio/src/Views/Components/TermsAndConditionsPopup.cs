@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using Syncfusion.XForms.PopupLayout;
 using Xamarin.Forms;
 

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Views.Core
 {
@@ -19,7 +20,7 @@ namespace Pelnelio.Views.Core
             InitializeComponent();
 
             MessageDate.Text = $"{DateTime.Now.ToShortTimeString()} {DateTime.Now.ToShortDateString()}";
-            RecipientLabel.Text = ResXFileCodeGenerator.ResValues.HomeMenuItemType_Support;
+            RecipientLabel.Text = ResValues.HomeMenuItemType_Support;
             MessageTextEditor.IsEnabled = true;
             SendMessageButton.Text = "\uf1d8";
             SenderInformationLayout.IsVisible = App.AuthenticatedUser?.User == null;
@@ -41,11 +42,11 @@ namespace Pelnelio.Views.Core
             // shows.
             if (App.AuthenticatedUser?.User == null || App.AuthenticatedUser.User.IsDoctor() == false)
             {
-                DisplayAlert(ResXFileCodeGenerator.ResValues.NewSupportMessageTitle, ResXFileCodeGenerator.ResValues.SupportDescriptionMessagePatient, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                DisplayAlert(ResValues.NewSupportMessageTitle, ResValues.SupportDescriptionMessagePatient, ResValues.ConfirmOK);
             }
             else
             {
-                DisplayAlert(ResXFileCodeGenerator.ResValues.NewSupportMessageTitle, ResXFileCodeGenerator.ResValues.SupportDescriptionMessageDoctor, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                DisplayAlert(ResValues.NewSupportMessageTitle, ResValues.SupportDescriptionMessageDoctor, ResValues.ConfirmOK);
             }
         }
 
@@ -66,7 +67,7 @@ namespace Pelnelio.Views.Core
             // Any failing field stops the send before the service is called.
             if (validationResult.Any())
             {
-                DependencyService.Get<IToast>().Show(ResXFileCodeGenerator.ResValues.Validation_CheckRequiredFields);
+                DependencyService.Get<IToast>().Show(ResValues.Validation_CheckRequiredFields);
 
                 Device.BeginInvokeOnMainThread(() =>
                 {
@@ -88,8 +89,8 @@ namespace Pelnelio.Views.Core
             if (sendResult.Result == false)
             {
                 // Shows the service's exception text when present, else the generic send error.
-                string errorMessage = !string.IsNullOrEmpty(sendResult.Exception?.Message) ? sendResult.Exception.Message : ResXFileCodeGenerator.ResValues.Error_CannotSendMessage;
-                await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, errorMessage, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                string errorMessage = !string.IsNullOrEmpty(sendResult.Exception?.Message) ? sendResult.Exception.Message : ResValues.Error_CannotSendMessage;
+                await DisplayAlert(ResValues.ErrorLabel, errorMessage, ResValues.ConfirmOK);
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     this.IsBusy = false;
@@ -105,7 +106,7 @@ namespace Pelnelio.Views.Core
                 });
 
                 DependencyService.Get<IKeyboardHelper>().HideKeyboard();
-                DependencyService.Get<IToast>().Show(ResXFileCodeGenerator.ResValues.NewMessageSend_Success);
+                DependencyService.Get<IToast>().Show(ResValues.NewMessageSend_Success);
 
                 //If User are Login go to default page on normal mode. Not root page. In other case close modal
                 if (App.AuthenticatedUser?.User != null)

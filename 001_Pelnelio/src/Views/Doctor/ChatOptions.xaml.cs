@@ -1,7 +1,7 @@
 using Pelnelio.Data.Doctor;
 using Pelnelio.Models;
 using Pelnelio.Services.Users;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using System;
 using System.Collections.ObjectModel;
 using System.Globalization;

@@ -6,7 +6,7 @@ using Pelnelio.Services.Lists;
 using Pelnelio.Services.Users;
 using Pelnelio.Views.Behaviors;
 using Pelnelio.Views.Components;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using Syncfusion.XForms.Buttons;
 using System;
 using System.Linq;

@@ -3,7 +3,7 @@ using Pelnelio.Models;
 using Pelnelio.Services.Users;
 using Pelnelio.ViewModels;
 using Pelnelio.Views.Appointment;
-using ResXFileCodeGenerator;
+using Pelnelio.Languages;
 using Xamarin.Forms;
 
 namespace Pelnelio.Views.Doctor

@@ -10,6 +10,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Views.Documents
 {
@@ -42,7 +43,7 @@ namespace Pelnelio.Views.Documents
             {
                 // No status is known, so the take-photo flow does not go on.
                 frontDocumentStatus = null;
-                await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, ResXFileCodeGenerator.ResValues.Document_ErrorGettingStatusMessage, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                await DisplayAlert(ResValues.ErrorLabel, ResValues.Document_ErrorGettingStatusMessage, ResValues.ConfirmOK);
                 await page.Navigation.PopAsync();
             }
             else
@@ -64,7 +65,7 @@ namespace Pelnelio.Views.Documents
                         // then is the doctor told that the photo is already approved.
                         if (Load==2)
                         {
-                            _ = DisplayAlert(ResXFileCodeGenerator.ResValues.InformationLabel, ResXFileCodeGenerator.ResValues.Error_PhotoApproved, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                            _ = DisplayAlert(ResValues.InformationLabel, ResValues.Error_PhotoApproved, ResValues.ConfirmOK);
                         }
                     } else
                     {
@@ -77,7 +78,7 @@ namespace Pelnelio.Views.Documents
             // The notice follows a status that came back, unless the approval alert already
             // answered the take-photo flow.
             if (result.Exception == null && !(Load == 2 && frontDocumentStatus == GetDocumentStatus(DocumentStatus.Accepted)))
-                await DisplayAlert(ResXFileCodeGenerator.ResValues.InformationLabel, ResXFileCodeGenerator.ResValues.SendDocumentsMessage, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                await DisplayAlert(ResValues.InformationLabel, ResValues.SendDocumentsMessage, ResValues.ConfirmOK);
         }
 
         private async void GoToTakePhoto_Clicked(object sender, EventArgs e)
@@ -113,7 +114,7 @@ namespace Pelnelio.Views.Documents
             {
                 var takePhotoUrl = ApiClient.Instance.ResolveRelativeUrl($"Tomar-Foto?IdDoctor={ (App.AuthenticatedUser.UserId) }");
                 var testUrl = ApiClient.Instance.ResolveRelativeUrl($"test.php");
-                var takePhotoPage = new DefaultWebViewPage(takePhotoUrl, ResXFileCodeGenerator.ResValues.TakeIdentifyPhoto, showCloseButton: true);
+                var takePhotoPage = new DefaultWebViewPage(takePhotoUrl, ResValues.TakeIdentifyPhoto, showCloseButton: true);
                 await this.Navigation.PushAsync(takePhotoPage);
             }
         }
@@ -121,7 +122,7 @@ namespace Pelnelio.Views.Documents
         private string GetDocumentStatus(DocumentStatus documentStatus)
         {
             // The key is built from the enum name, e.g. Accepted gives "DocumentStatus_Accepted".
-            return ResXFileCodeGenerator.ResValues.ResourceManager.GetString($"DocumentStatus_{documentStatus}");
+            return ResValues.ResourceManager.GetString($"DocumentStatus_{documentStatus}");
         }
 
     }

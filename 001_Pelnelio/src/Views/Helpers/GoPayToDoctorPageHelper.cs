@@ -7,6 +7,7 @@ using Pelnelio.Services;
 using Pelnelio.Services.Appointment;
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Views.Helpers
 {
@@ -43,7 +44,7 @@ namespace Pelnelio.Views.Helpers
                     // Closing is blocked until the user confirms in the alert; the answer arrives
                     // asynchronously.
                     e.Cancel = true;
-                    page.DisplayAlert(ResXFileCodeGenerator.ResValues.ConfirmClosePaymentPageTitle, cancelPaymentWarningMessage, ResXFileCodeGenerator.ResValues.ConfirmYes, ResXFileCodeGenerator.ResValues.ConfirmNo).ContinueWith(result =>
+                    page.DisplayAlert(ResValues.ConfirmClosePaymentPageTitle, cancelPaymentWarningMessage, ResValues.ConfirmYes, ResValues.ConfirmNo).ContinueWith(result =>
                     {
                         if (result.Result)
                         {

@@ -7,6 +7,7 @@ using System.Globalization;
 using System.Reflection;
 using System.Threading;
 using Xamarin.Forms;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Views.Helpers
 {
@@ -104,8 +105,8 @@ namespace Pelnelio.Views.Helpers
             // Sets the thread UI culture and the resource culture on every lookup as a side
             // effect, so later resource reads use the user's language.
             Thread.CurrentThread.CurrentUICulture = cultureInfo;
-            ResXFileCodeGenerator.ResValues.Culture = cultureInfo;
-            var translate = ResXFileCodeGenerator.ResValues.ResourceManager.GetString(key, ResXFileCodeGenerator.ResValues.Culture);
+            ResValues.Culture = cultureInfo;
+            var translate = ResValues.ResourceManager.GetString(key, ResValues.Culture);
 
             if (string.IsNullOrEmpty(translate))
             {

@@ -1,5 +1,6 @@
 using Pelnelio.Data.Paciente;
 using Xamarin.Forms;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Views.Helpers
 {
@@ -8,7 +9,7 @@ namespace Pelnelio.Views.Helpers
         public static string GetDetallesUbicacion(this PacienteEntity paciente)
         {
             // Format arguments are country, state and city, in that order.
-            return string.Format(ResXFileCodeGenerator.ResValues.DetallesUbicacionPacienteFormat, paciente.Pais, paciente.EstadoProvinciaDepartamento, paciente.CiudadCapitalDelegacion);
+            return string.Format(ResValues.DetallesUbicacionPacienteFormat, paciente.Pais, paciente.EstadoProvinciaDepartamento, paciente.CiudadCapitalDelegacion);
         }
     }
 }

@@ -1,6 +1,7 @@
 using Pelnelio.Models;
 using Pelnelio.Views.Helpers;
 using Xamarin.Forms;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Views.History
 {
@@ -11,7 +12,7 @@ namespace Pelnelio.Views.History
     {
         public HistoryMenuPage()
         {
-            Title = ResXFileCodeGenerator.ResValues.HomeMenuItemType_History;
+            Title = ResValues.HomeMenuItemType_History;
             var list = new ListView
             {
                 ItemsSource = ListViewHelper.GetItemsDataSource<HistoryMenuItem, HistoryMenuItemType>(),

@@ -13,6 +13,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Views.History
 {
@@ -114,9 +115,9 @@ namespace Pelnelio.Views.History
             if (result.Exception != null)
             {
                 string message = string.IsNullOrEmpty(result.Exception.Message)
-                    ? ResXFileCodeGenerator.ResValues.Error_CannotLoadMessages : result.Exception.Message;
+                    ? ResValues.Error_CannotLoadMessages : result.Exception.Message;
 
-                await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, message, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                await DisplayAlert(ResValues.ErrorLabel, message, ResValues.ConfirmOK);
                 // On a failed load the History menu item is reset and the user is sent to the
                 // default page rather than left on a half-loaded list.
                 App.AuthenticatedUser.GetUserHandler().ResetMenuItem(HomeMenuItemType.History);
@@ -160,10 +161,10 @@ namespace Pelnelio.Views.History
         private async void DeleteMessageButton_Clicked(object sender, EventArgs e)
         {
             bool deleteAnswer = await DisplayAlert(
-                ResXFileCodeGenerator.ResValues.DeleteHistoryEntryTitle
-                , ResXFileCodeGenerator.ResValues.DeleteHistoryEntryConfirmationMessage
-                , ResXFileCodeGenerator.ResValues.ConfirmYes
-                , ResXFileCodeGenerator.ResValues.ConfirmNo);
+                ResValues.DeleteHistoryEntryTitle
+                , ResValues.DeleteHistoryEntryConfirmationMessage
+                , ResValues.ConfirmYes
+                , ResValues.ConfirmNo);
 
             if (deleteAnswer)
             {
@@ -172,8 +173,8 @@ namespace Pelnelio.Views.History
                 MethodResult<bool> deleteResult = await HistoryService.Instance.RemoveHistoryAsync(appointment);
                 if (!deleteResult.Result || deleteResult.Exception != null)
                 {
-                    await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel
-                        , ResXFileCodeGenerator.ResValues.DeleteHistory_Error, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                    await DisplayAlert(ResValues.ErrorLabel
+                        , ResValues.DeleteHistory_Error, ResValues.ConfirmOK);
                 }
                 else
                 {
@@ -191,9 +192,9 @@ namespace Pelnelio.Views.History
             if (!App.AuthenticatedUser.GetUserHandler().IsEmailVerified())
             {
                 await DisplayAlert(
-                        ResXFileCodeGenerator.ResValues.Account_EmailNotConfirmed
-                        , ResXFileCodeGenerator.ResValues.Account_EmailNotConfirmedError
-                        , ResXFileCodeGenerator.ResValues.ConfirmOK);
+                        ResValues.Account_EmailNotConfirmed
+                        , ResValues.Account_EmailNotConfirmedError
+                        , ResValues.ConfirmOK);
 
                 return;
             }
@@ -203,8 +204,8 @@ namespace Pelnelio.Views.History
             // made.
             if (!historyItem.AllowNewAppointment)
             {
-                await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorCannotCreateAppointmentLabel
-                    , ResXFileCodeGenerator.ResValues.CannotCreateNewAppointment_DoctorAccountDisabled, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                await DisplayAlert(ResValues.ErrorCannotCreateAppointmentLabel
+                    , ResValues.CannotCreateNewAppointment_DoctorAccountDisabled, ResValues.ConfirmOK);
 
                 return;
             }
@@ -223,9 +224,9 @@ namespace Pelnelio.Views.History
             else
             {
                 await DisplayAlert(
-                        ResXFileCodeGenerator.ResValues.ErrorLabel
-                        , string.IsNullOrEmpty(doctor.Exception?.Message) ? ResXFileCodeGenerator.ResValues.CannotLoadDoctors : doctor.Exception.Message
-                        , ResXFileCodeGenerator.ResValues.ConfirmOK);
+                        ResValues.ErrorLabel
+                        , string.IsNullOrEmpty(doctor.Exception?.Message) ? ResValues.CannotLoadDoctors : doctor.Exception.Message
+                        , ResValues.ConfirmOK);
 
                 return;
             }

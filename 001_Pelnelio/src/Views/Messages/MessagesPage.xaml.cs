@@ -17,6 +17,7 @@ using Syncfusion.ListView.XForms;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Views.Messages
 {
@@ -50,13 +51,13 @@ namespace Pelnelio.Views.Messages
             if (App.AuthenticatedUser.User.IsDoctor())
             {
                 var infoItem = new FontIconToolbarItem { FontIcon = "\uF05A", FontColor = AppColors.PrimaryColor };
-                infoItem.Clicked += (sender, e) => DisplayAlert(ResXFileCodeGenerator.ResValues.InformationLabel, ResXFileCodeGenerator.ResValues.Messages_DoctorInformationMessage, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                infoItem.Clicked += (sender, e) => DisplayAlert(ResValues.InformationLabel, ResValues.Messages_DoctorInformationMessage, ResValues.ConfirmOK);
                 ToolbarItems.Add(infoItem);
                 // The doctor information alert is shown automatically only on the very first
                 // launch of the app. After that it is reachable only from the toolbar icon.
                 if (VersionTracking.IsFirstLaunchEver)
                 {
-                    DisplayAlert(ResXFileCodeGenerator.ResValues.InformationLabel, ResXFileCodeGenerator.ResValues.Messages_DoctorInformationMessage, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                    DisplayAlert(ResValues.InformationLabel, ResValues.Messages_DoctorInformationMessage, ResValues.ConfirmOK);
                 }
             }
             LoadCurrentMessages(false);
@@ -104,8 +105,8 @@ namespace Pelnelio.Views.Messages
             // is cleared here.
             if (result.Exception != null)
             {
-                string message = string.IsNullOrEmpty(result.Exception.Message) ? ResXFileCodeGenerator.ResValues.Error_CannotLoadMessages : result.Exception.Message;
-                await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, message, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                string message = string.IsNullOrEmpty(result.Exception.Message) ? ResValues.Error_CannotLoadMessages : result.Exception.Message;
+                await DisplayAlert(ResValues.ErrorLabel, message, ResValues.ConfirmOK);
                 await App.AuthenticatedUser.GetUserHandler().GoToDefaultPageAsync(Navigation, false);
                 listView.IsBusy = false;
                 IsBusy = false;
@@ -157,7 +158,7 @@ namespace Pelnelio.Views.Messages
         {
             if (!App.AuthenticatedUser.GetUserHandler().IsEmailVerified())
             {
-                await DisplayAlert(ResXFileCodeGenerator.ResValues.Account_EmailNotConfirmed, ResXFileCodeGenerator.ResValues.Account_EmailNotConfirmedError, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                await DisplayAlert(ResValues.Account_EmailNotConfirmed, ResValues.Account_EmailNotConfirmedError, ResValues.ConfirmOK);
                 return;
             }
             if (App.AuthenticatedUser.User.IsDoctor())
@@ -178,12 +179,12 @@ namespace Pelnelio.Views.Messages
 
         private async Task NewPatientMessageAsync()
         {
-            string searchDoctorType = await DisplayActionSheet(ResXFileCodeGenerator.ResValues.SearchDoctorTypeTitle, ResXFileCodeGenerator.ResValues.ConfirmCancel, null, ResXFileCodeGenerator.ResValues.SearchDoctorType_MyDoctors, ResXFileCodeGenerator.ResValues.SearchDoctorType_SearchOther);
+            string searchDoctorType = await DisplayActionSheet(ResValues.SearchDoctorTypeTitle, ResValues.ConfirmCancel, null, ResValues.SearchDoctorType_MyDoctors, ResValues.SearchDoctorType_SearchOther);
             // A dismissed sheet can return null or the cancel text, and both end the flow without
             // opening the search.
-            if (string.IsNullOrEmpty(searchDoctorType) || searchDoctorType == ResXFileCodeGenerator.ResValues.ConfirmCancel) return;
+            if (string.IsNullOrEmpty(searchDoctorType) || searchDoctorType == ResValues.ConfirmCancel) return;
             IsBusy = true;
-            var searchMode = searchDoctorType == ResXFileCodeGenerator.ResValues.SearchDoctorType_MyDoctors ? SearchDoctors.SearchMode.MyDoctors : SearchDoctors.SearchMode.Full;
+            var searchMode = searchDoctorType == ResValues.SearchDoctorType_MyDoctors ? SearchDoctors.SearchMode.MyDoctors : SearchDoctors.SearchMode.Full;
             var doctorDetailPage = new SearchDoctors(searchMode, true, true);
             doctorDetailPage.Content.BackgroundColor = doctorDetailPage.BackgroundColor = Color.White;
             doctorDetailPage.DoctorSelected += DoctorDetailPage_DoctorSelected;
@@ -193,7 +194,7 @@ namespace Pelnelio.Views.Messages
 
         private async void DeleteMessageButton_Clicked(object sender, EventArgs e)
         {
-            bool deleteAnswer = await DisplayAlert(ResXFileCodeGenerator.ResValues.DeleteMessageTitle, ResXFileCodeGenerator.ResValues.DeleteMessageConfirmationMessage, ResXFileCodeGenerator.ResValues.ConfirmYes, ResXFileCodeGenerator.ResValues.ConfirmNo);
+            bool deleteAnswer = await DisplayAlert(ResValues.DeleteMessageTitle, ResValues.DeleteMessageConfirmationMessage, ResValues.ConfirmYes, ResValues.ConfirmNo);
             if (deleteAnswer)
             {
                 IsBusy = true;
@@ -205,7 +206,7 @@ namespace Pelnelio.Views.Messages
                 // success reloads the list from the start.
                 if (!deleteResult.Result || deleteResult.Exception != null)
                 {
-                    await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, ResXFileCodeGenerator.ResValues.DeleteMessage_Error, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                    await DisplayAlert(ResValues.ErrorLabel, ResValues.DeleteMessage_Error, ResValues.ConfirmOK);
                 }
                 else
                 {
@@ -274,7 +275,7 @@ namespace Pelnelio.Views.Messages
         {
             if (!App.AuthenticatedUser.GetUserHandler().IsEmailVerified())
             {
-                await DisplayAlert(ResXFileCodeGenerator.ResValues.Account_EmailNotConfirmed, ResXFileCodeGenerator.ResValues.Account_EmailNotConfirmedError, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                await DisplayAlert(ResValues.Account_EmailNotConfirmed, ResValues.Account_EmailNotConfirmedError, ResValues.ConfirmOK);
                 return;
             }
             var originalMessageModel = ListViewHelper.GetDataItem<MessageModel>(ListViewHelper.GetParent<ListViewItem>((Element)sender));
@@ -285,9 +286,9 @@ namespace Pelnelio.Views.Messages
                 // The wording follows the doctor's gender; male is the default when the doctor
                 // cannot be loaded.
                 string message = (await ServiceBase<UserService>.Instance.GetDoctorAsync(originalMessageModel.Fk_Id_Doctor)).Result?.IsMale() ?? true
-                    ? ResXFileCodeGenerator.ResValues.CannotAsnwer_DoctorMale_NotAvailable
-                    : ResXFileCodeGenerator.ResValues.CannotAsnwer_DoctorFemale_NotAvailable;
-                await DisplayAlert(ResXFileCodeGenerator.ResValues.CannotAnswer_Title, message, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                    ? ResValues.CannotAsnwer_DoctorMale_NotAvailable
+                    : ResValues.CannotAsnwer_DoctorFemale_NotAvailable;
+                await DisplayAlert(ResValues.CannotAnswer_Title, message, ResValues.ConfirmOK);
                 return;
             }
             var newMessageModel = new MessageModel
@@ -317,7 +318,7 @@ namespace Pelnelio.Views.Messages
                 // appointment.
                 if (!historyItem.AllowNewAppointment)
                 {
-                    await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorCannotCreateAppointmentLabel, ResXFileCodeGenerator.ResValues.CannotCreateNewAppointment_DoctorAccountDisabled, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                    await DisplayAlert(ResValues.ErrorCannotCreateAppointmentLabel, ResValues.CannotCreateNewAppointment_DoctorAccountDisabled, ResValues.ConfirmOK);
                     return;
                 }
                 var doctor = await ServiceBase<UserService>.Instance.GetDoctorAsync(historyItem.Fk_Id_Doctor);
@@ -331,12 +332,12 @@ namespace Pelnelio.Views.Messages
                 }
                 else
                 {
-                    await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, string.IsNullOrEmpty(doctor.Exception?.Message) ? ResXFileCodeGenerator.ResValues.CannotLoadDoctors : doctor.Exception.Message, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                    await DisplayAlert(ResValues.ErrorLabel, string.IsNullOrEmpty(doctor.Exception?.Message) ? ResValues.CannotLoadDoctors : doctor.Exception.Message, ResValues.ConfirmOK);
                 }
             }
             else
             {
-                await DisplayAlert(ResXFileCodeGenerator.ResValues.Account_EmailNotConfirmed, ResXFileCodeGenerator.ResValues.Account_EmailNotConfirmedError, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                await DisplayAlert(ResValues.Account_EmailNotConfirmed, ResValues.Account_EmailNotConfirmedError, ResValues.ConfirmOK);
             }
         }
 
@@ -354,7 +355,7 @@ namespace Pelnelio.Views.Messages
             }
             else
             {
-                await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, string.IsNullOrEmpty(doctor.Exception?.Message) ? ResXFileCodeGenerator.ResValues.CannotLoadDoctors : doctor.Exception.Message, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                await DisplayAlert(ResValues.ErrorLabel, string.IsNullOrEmpty(doctor.Exception?.Message) ? ResValues.CannotLoadDoctors : doctor.Exception.Message, ResValues.ConfirmOK);
             }
             IsBusy = false;
         }

@@ -1,4 +1,5 @@
 using System.Linq;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Views.Messages {
 	[global::Xamarin.Forms.Xaml.XamlCompilationAttribute(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
@@ -18,8 +19,8 @@ namespace Pelnelio.Views.Messages {
 			// read-only as message details.
 			this._newMessageMode = string.IsNullOrEmpty (this.Message.Message);
 			base.Title = this._newMessageMode
-				? isAnswer ? ResXFileCodeGenerator.ResValues.Message_Answer : ResXFileCodeGenerator.ResValues.Message_NewMessage
-				: ResXFileCodeGenerator.ResValues.Message_MessageDetails;
+				? isAnswer ? ResValues.Message_Answer : ResValues.Message_NewMessage
+				: ResValues.Message_MessageDetails;
 			this.MessageTextEditor.Text = this.Message.Message;
 			this.MessageDate.Text = this.Message.DisplayDate;
 			if (this.Message.Type == global::Pelnelio.Models.MessageType.Received) {
@@ -56,7 +57,7 @@ namespace Pelnelio.Views.Messages {
 				// the main thread.
 				global::Pelnelio.Services.ServiceBase<global::Pelnelio.Services.Messages.MessageService>.Instance.CheckMessageLimitRestrictionAsync (this.Message.Fk_Id_Doctor).ContinueWith (hasRestrictionTask => {
 					if (hasRestrictionTask.Result.Result) {
-						global::Xamarin.Forms.Device.BeginInvokeOnMainThread (() => this.DisplayAlert (ResXFileCodeGenerator.ResValues.InformationLabel, ResXFileCodeGenerator.ResValues.Message_LimitationWithoutAppointment, ResXFileCodeGenerator.ResValues.ConfirmOK));
+						global::Xamarin.Forms.Device.BeginInvokeOnMainThread (() => this.DisplayAlert (ResValues.InformationLabel, ResValues.Message_LimitationWithoutAppointment, ResValues.ConfirmOK));
 					}
 				});
 			}
@@ -71,18 +72,18 @@ namespace Pelnelio.Views.Messages {
 		private async void SendMessageButton_Clicked (object sender, global::System.EventArgs e)
 		{
 			if (!App.AuthenticatedUser.GetUserHandler ().IsEmailVerified ()) {
-				await this.DisplayAlert (ResXFileCodeGenerator.ResValues.Account_EmailNotConfirmed, ResXFileCodeGenerator.ResValues.Account_EmailNotConfirmedError, ResXFileCodeGenerator.ResValues.ConfirmOK);
+				await this.DisplayAlert (ResValues.Account_EmailNotConfirmed, ResValues.Account_EmailNotConfirmedError, ResValues.ConfirmOK);
 				return;
 			}
 			if (this._newMessageMode) {
 				// A doctor's new message needs a chosen patient with a name, an email and a
 				// non-zero id. All three are set together by the picker.
 				if (App.AuthenticatedUser.User.IsDoctor () && !this._isAnswer && (this.PacienteLayout.IsVisible && this.PacientePicker.SelectedItem == null || string.IsNullOrEmpty (this.Message.Recipient) || string.IsNullOrEmpty (this.Message.Email) || this.Message.Fk_Id_Paciente == default)) {
-					await this.DisplayAlert (ResXFileCodeGenerator.ResValues.SendMessage, ResXFileCodeGenerator.ResValues.MessageSelectAPatientRecipient, ResXFileCodeGenerator.ResValues.ConfirmOK);
+					await this.DisplayAlert (ResValues.SendMessage, ResValues.MessageSelectAPatientRecipient, ResValues.ConfirmOK);
 					return;
 				}
 				if (string.IsNullOrEmpty (this.MessageTextEditor.Text)) {
-					await this.DisplayAlert (ResXFileCodeGenerator.ResValues.SendMessage, ResXFileCodeGenerator.ResValues.MessageTextPlaceholder, ResXFileCodeGenerator.ResValues.ConfirmOK);
+					await this.DisplayAlert (ResValues.SendMessage, ResValues.MessageTextPlaceholder, ResValues.ConfirmOK);
 					return;
 				}
 				var newMessage = this.Message;
@@ -93,15 +94,15 @@ namespace Pelnelio.Views.Messages {
 				if (!sendResult.Result) {
 					var errorMessage = !string.IsNullOrEmpty (sendResult.Exception?.Message)
 						? sendResult.Exception.Message
-						: ResXFileCodeGenerator.ResValues.Error_CannotSendMessage;
-					await this.DisplayAlert (ResXFileCodeGenerator.ResValues.ErrorLabel, errorMessage, ResXFileCodeGenerator.ResValues.ConfirmOK);
+						: ResValues.Error_CannotSendMessage;
+					await this.DisplayAlert (ResValues.ErrorLabel, errorMessage, ResValues.ConfirmOK);
 				} else {
 					// Subscribers are notified before the modal closes. When this is an answer,
 					// the parent page then pops itself as well.
 					this.MessageSend?.Invoke (this, global::System.EventArgs.Empty);
 					global::Xamarin.Forms.DependencyService.Get<IKeyboardHelper> ().HideKeyboard ();
 					await this.Navigation.PopModalAsync ();
-					global::Xamarin.Forms.DependencyService.Get<IToast> ().Show (ResXFileCodeGenerator.ResValues.NewMessageSend_Success);
+					global::Xamarin.Forms.DependencyService.Get<IToast> ().Show (ResValues.NewMessageSend_Success);
 				}
 				return;
 			}
@@ -135,7 +136,7 @@ namespace Pelnelio.Views.Messages {
 			if (patients.Exception != null) {
 				// The page cannot send without a patient, so it closes when loading fails.
 				global::Xamarin.Forms.Device.BeginInvokeOnMainThread (async () => {
-					await this.DisplayAlert (ResXFileCodeGenerator.ResValues.ErrorLabel, ResXFileCodeGenerator.ResValues.Error_CannotLoadPatients, ResXFileCodeGenerator.ResValues.ConfirmOK);
+					await this.DisplayAlert (ResValues.ErrorLabel, ResValues.Error_CannotLoadPatients, ResValues.ConfirmOK);
 					await this.Navigation.PopModalAsync ();
 				});
 				return;
@@ -150,7 +151,7 @@ namespace Pelnelio.Views.Messages {
 				// A doctor with no patients has nobody to write to, so the page closes after the
 				// toast.
 				if (!this.Patients.Any ()) {
-					global::Xamarin.Forms.DependencyService.Get<IToast> ().Show (ResXFileCodeGenerator.ResValues.YouDontHaveAnyPatient);
+					global::Xamarin.Forms.DependencyService.Get<IToast> ().Show (ResValues.YouDontHaveAnyPatient);
 					await this.Navigation.PopModalAsync ();
 				}
 			});

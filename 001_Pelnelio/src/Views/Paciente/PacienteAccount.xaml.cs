@@ -10,6 +10,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Views.Paciente
 {
@@ -69,7 +70,7 @@ namespace Pelnelio.Views.Paciente
                 //Refrescar información el usuario.
                 await UserService.Instance.RefreshCurrentUserInformationAsync(false);
                 //titulo
-                Title = ResXFileCodeGenerator.ResValues.AccountUpdateInformation_Title;
+                Title = ResValues.AccountUpdateInformation_Title;
                 //Llenar informacion del paciente
                 FirstName.Text = CurrentPaciente.Nombre;
                 LastName1.Text = CurrentPaciente.ApellidoPaterno;
@@ -111,7 +112,7 @@ namespace Pelnelio.Views.Paciente
             var countries = await ListsService.Instance.GetCountriesAsync();
             if (countries.Exception != null)
             {
-                await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, ResXFileCodeGenerator.ResValues.Error_CannotLoadCountries, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                await DisplayAlert(ResValues.ErrorLabel, ResValues.Error_CannotLoadCountries, ResValues.ConfirmOK);
 
                 // The screen cannot work without the country list, so it closes after the error.
                 await Navigation.PopAsync();
@@ -153,7 +154,7 @@ namespace Pelnelio.Views.Paciente
             // path below re-enables it too, which guards against double submits while a save runs.
             if (validationResult.Any())
             {
-                DependencyService.Get<IToast>().Show(ResXFileCodeGenerator.ResValues.Validation_CheckRequiredFields);
+                DependencyService.Get<IToast>().Show(ResValues.Validation_CheckRequiredFields);
                 ((ToolbarItem)sender).IsEnabled = true;
                 return;
             }
@@ -166,12 +167,12 @@ namespace Pelnelio.Views.Paciente
             if (paciente.IsNew())
             {
                 //Acpatar terminos y condiciones
-                var termsAndConditions = await new Components.TermsAndConditionsPopup(ResXFileCodeGenerator.ResValues.TermsAndConditionsTitle, false).ShowAsync();
+                var termsAndConditions = await new Components.TermsAndConditionsPopup(ResValues.TermsAndConditionsTitle, false).ShowAsync();
 
                 // Registration goes ahead only after the terms popup returns true.
                 if (!termsAndConditions)
                 {
-                    DependencyService.Get<IToast>().Show(ResXFileCodeGenerator.ResValues.TermsAndConditionsRequired);
+                    DependencyService.Get<IToast>().Show(ResValues.TermsAndConditionsRequired);
                     IsBusy = false;
                     ((ToolbarItem)sender).IsEnabled = true;
                     return;
@@ -183,15 +184,15 @@ namespace Pelnelio.Views.Paciente
                 {
                     // Shows the service's own message when it has one, otherwise the generic
                     // create error.
-                    string errorMessage = string.IsNullOrEmpty(result.Exception?.Message) ? ResXFileCodeGenerator.ResValues.NewAccount_CreateError : result.Exception?.Message;
-                    await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, errorMessage, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                    string errorMessage = string.IsNullOrEmpty(result.Exception?.Message) ? ResValues.NewAccount_CreateError : result.Exception?.Message;
+                    await DisplayAlert(ResValues.ErrorLabel, errorMessage, ResValues.ConfirmOK);
 
                 }
                 else
                 {
                     Analytics.TrackEvent("NewPaciente", null);
 
-                    await DisplayAlert(ResXFileCodeGenerator.ResValues.NewAccount_RegisterTitle, ResXFileCodeGenerator.ResValues.NewAccount_CreateSuccessMessage, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                    await DisplayAlert(ResValues.NewAccount_RegisterTitle, ResValues.NewAccount_CreateSuccessMessage, ResValues.ConfirmOK);
                     // After a successful registration the screen closes. An update reloads the
                     // main page instead.
                     await Navigation.PopAsync();
@@ -205,11 +206,11 @@ namespace Pelnelio.Views.Paciente
                 // above also checks Result.
                 if (result.Exception != null)
                 {
-                    await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, ResXFileCodeGenerator.ResValues.NewAccount_UpdateError, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                    await DisplayAlert(ResValues.ErrorLabel, ResValues.NewAccount_UpdateError, ResValues.ConfirmOK);
                 }
                 else
                 {
-                    await DisplayAlert(ResXFileCodeGenerator.ResValues.UpdateAccount_Title, ResXFileCodeGenerator.ResValues.UpdateAccount_SuccessMessage, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                    await DisplayAlert(ResValues.UpdateAccount_Title, ResValues.UpdateAccount_SuccessMessage, ResValues.ConfirmOK);
                     ((App)Application.Current).ReloadMainPage();
                 }
             }
@@ -276,8 +277,8 @@ namespace Pelnelio.Views.Paciente
             if (countryRegions.Exception != null)
             {
                 this.ResetCountryRegionsPicker();
-                string message = string.IsNullOrEmpty(countryRegions.Exception.Message) ? ResXFileCodeGenerator.ResValues.Error_CannotLoadRegionsForCountry : countryRegions.Exception.Message;
-                await DisplayAlert(ResXFileCodeGenerator.ResValues.ErrorLabel, message, ResXFileCodeGenerator.ResValues.ConfirmOK);
+                string message = string.IsNullOrEmpty(countryRegions.Exception.Message) ? ResValues.Error_CannotLoadRegionsForCountry : countryRegions.Exception.Message;
+                await DisplayAlert(ResValues.ErrorLabel, message, ResValues.ConfirmOK);
             }
             else
             {

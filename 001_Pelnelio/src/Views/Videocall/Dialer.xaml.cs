@@ -8,7 +8,7 @@ using Pelnelio.Services.Chat;
 using Pelnelio.Services.Users;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using static ResXFileCodeGenerator.ResValues;
+using static Pelnelio.Languages.ResValues;
 
 namespace Pelnelio.Views.Videocall
 {

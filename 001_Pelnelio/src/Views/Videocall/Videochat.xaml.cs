@@ -7,7 +7,7 @@ using Pelnelio.Views.Menu;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ResValues = ResXFileCodeGenerator.ResValues;
+using Pelnelio.Languages;
 
 namespace Pelnelio.Views.Videocall
 {

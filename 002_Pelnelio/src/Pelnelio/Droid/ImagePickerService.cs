@@ -2,6 +2,7 @@ using System.Threading.Tasks;
 using Android.Content;
 using Pelnelio.Services;
 using Plugin.CurrentActivity;
+using Pelnelio.Languages;
 
 [assembly: Xamarin.Forms.Dependency(typeof(Pelnelio.Droid.ImagePickerService))]
 
@@ -17,7 +18,7 @@ namespace Pelnelio.Droid
             var activity = (MainActivity)CrossCurrentActivity.Current.Activity;
             activity.PickImageTaskCompletionSource = new TaskCompletionSource<PickedFile>();
             var intent = new Intent(Intent.ActionGetContent).SetType("image/*");
-            activity.StartActivityForResult(Intent.CreateChooser(intent, ResXFileCodeGenerator.ResValues.PickImage), LoadingActivity.PickImageId);
+            activity.StartActivityForResult(Intent.CreateChooser(intent, ResValues.PickImage), LoadingActivity.PickImageId);
             return activity.PickImageTaskCompletionSource.Task;
         }
     }

@@ -1,4 +1,4 @@
-namespace ResXFileCodeGenerator {
+namespace Pelnelio.Languages {
     using System;
     
     
