@@ -48,7 +48,7 @@ namespace Pelnelio.Views
         public int TitleSearch = 0;
 
         /// <summary>
-        /// Indica si se muestra el botÃ³n de informaciÃ³n al lado de las tarifas de los doctores.
+        /// Indica si se muestra el botón de información al lado de las tarifas de los doctores.
         /// </summary>
         public bool ShowInformationButton { get; set; }
 

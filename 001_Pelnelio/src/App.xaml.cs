@@ -112,7 +112,7 @@ namespace Pelnelio
         /// </summary>
         public static Page GetCurrentPage()
         {
-            // m√°ximo prioritaria
+            // máximo prioritaria
             var page = Current.MainPage?.Navigation?.ModalStack?.LastOrDefault();
             if (page is NavigationPage modal) page = modal.CurrentPage;
             if (page == null) page = (Current.MainPage as NavigationPage)?.CurrentPage;
