@@ -110,7 +110,7 @@ namespace Pelnelio.Views
         }
         async void ButtonSearch_Clicked(object sender, EventArgs e)
         {
-            await this.Button_Clicked(true);
+            await this.SearchAsync(true);
         }
 
         async Task PerformSearchAsync(bool autoToggleSearchLayout)

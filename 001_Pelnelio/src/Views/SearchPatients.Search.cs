@@ -20,7 +20,7 @@ namespace Pelnelio.Views
         /// search model from whichever panels are visible, records it for statistics and loads the
         /// first page of results.
         /// </summary>
-        public async Task Button_Clicked(bool autoToggleSearchLayout)
+        public async Task SearchAsync(bool autoToggleSearchLayout)
         {
             IsBusy = true;
           

@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 
 namespace Pelnelio.Views
 {
-    // Views/SearchDoctors.xaml.cs
     public partial class SearchDoctors
     {
         /// <summary>
