@@ -52,9 +52,9 @@ namespace Pelnelio.Tests
         public void AgeIsWholeYearsAndUnknownWithoutABirthDate()
         {
             var service = UserService.Instance;
-            Assert.Equal("N/A", service.GetDateOfBirth(new PacienteEntity()));
-            Assert.Equal("N/A", service.GetDateOfBirth(new PacienteEntity { FechaNacimiento = DateTime.MinValue }));
-            Assert.Equal("27", service.GetDateOfBirth(new PacienteEntity { FechaNacimiento = DateTime.Now.AddDays(-10000) }));
+            Assert.Equal("N/A", service.GetAge(new PacienteEntity()));
+            Assert.Equal("N/A", service.GetAge(new PacienteEntity { FechaNacimiento = DateTime.MinValue }));
+            Assert.Equal("27", service.GetAge(new PacienteEntity { FechaNacimiento = DateTime.Now.AddDays(-10000) }));
         }
 
         [Fact]

@@ -22,8 +22,7 @@ namespace Pelnelio.Services.Core
 
         public async Task<MethodResult<AppVersions>> GetLastAppVersionsAsync()
         {
-            MethodResult<AppVersions> getLastVersion = await ApiClient.Instance.GetAsync<AppVersions>(GetLastAppVersionsUrl, false);
-            return getLastVersion;
+            return await ApiClient.Instance.GetAsync<AppVersions>(GetLastAppVersionsUrl, false);
         }
 
         public Task<MethodResult<AppReviewChoice>> GetCurrentUserAppReviewChoiceAsync()
@@ -61,8 +60,7 @@ namespace Pelnelio.Services.Core
 
             // Each value is escaped, so an ampersand, hash or percent sign stays part of its text.
             string sendSupportMessageUrl = string.Format(SendSupportMessageUrl, HttpUtility.UrlEncode(subject), HttpUtility.UrlEncode(message), HttpUtility.UrlEncode(userEmail), HttpUtility.UrlEncode(userFirstName), HttpUtility.UrlEncode(userLastName1), HttpUtility.UrlEncode(userLastName2));
-            MethodResult<bool> getLastVersion = await ApiClient.Instance.GetAsync<bool>(sendSupportMessageUrl, false);
-            return getLastVersion;
+            return await ApiClient.Instance.GetAsync<bool>(sendSupportMessageUrl, false);
         }
 
         /// <summary>

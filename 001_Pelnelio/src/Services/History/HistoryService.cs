@@ -59,8 +59,7 @@ namespace Pelnelio.Services.History
         public async Task<MethodResult<bool>> RemoveHistoryAsync(IHistoryItem historyItem)
         {
             string removeHistoryItemUrl = string.Format(RemoveHistoryFormatUrl, historyItem.Type, historyItem.Id);
-            MethodResult<bool> removeHistoryResult = await ApiClient.Instance.GetAsync<bool>(removeHistoryItemUrl, false);
-            return removeHistoryResult;
+            return await ApiClient.Instance.GetAsync<bool>(removeHistoryItemUrl, false);
         }
     }
 }

@@ -36,8 +36,7 @@ namespace Pelnelio.Services.Messages
             if (afterDate != null)
                 searchUrl += "&afterDate=" + HttpUtility.UrlEncode(ApiClient.Instance.FormatDateTime(afterDate.Value));
 
-            MethodResult<IEnumerable<MessageModel>> getMessagesResult = await ApiClient.Instance.GetAsync<IEnumerable<MessageModel>>(searchUrl, false);
-            return getMessagesResult;
+            return await ApiClient.Instance.GetAsync<IEnumerable<MessageModel>>(searchUrl, false);
         }
 
         public async Task<MethodResult<bool>> SendMessageAsync(MessageModel message, bool isAnswer)
@@ -67,8 +66,7 @@ namespace Pelnelio.Services.Messages
         public async Task<MethodResult<bool>> CheckMessageLimitRestrictionAsync(int doctorId)
         {
             string url = string.Format(CheckMessageLimitRestrictionUrl, doctorId);
-            MethodResult<bool> result = await ApiClient.Instance.GetAsync<bool>(url, false);
-            return result;
+            return await ApiClient.Instance.GetAsync<bool>(url, false);
         }
     }
 }

@@ -12,19 +12,19 @@ namespace Pelnelio.Services.Search
     /// </summary>
     public class SearchService : ServiceBase<SearchService>
     {
-        private static readonly string ListsController = "Busqueda/SearchController.php?ActionName=";
+        private static readonly string SearchController = "Busqueda/SearchController.php?ActionName=";
         /// <summary>
         /// Page bounds are filled in skip first, then take, which is the reverse of the method's
         /// parameter order; keep the two in step when editing either.
         /// </summary>
-        private static readonly string SearchDoctorUrlFormat = ListsController + "searchDoctor&skip={0}&take={1}";
-        private static readonly string SearchPatientUrlFormat = ListsController + "searchPaciente&skip={0}&take={1}";
+        private static readonly string SearchDoctorUrlFormat = SearchController + "searchDoctor&skip={0}&take={1}";
+        private static readonly string SearchPatientUrlFormat = SearchController + "searchPaciente&skip={0}&take={1}";
 
         private static readonly string DoctorController = "Doctor/DoctorController.php?ActionName=";
         private static readonly string DoctorsForPatientUrlFormat = DoctorController + "doctorsForPatient&onlyLastMonth={0}";
 
         private static readonly string PacienteController = "Paciente/PacienteController.php?ActionName=";
-        private static readonly string PactientsForDoctorUrlFormat = PacienteController + "getPatientsForDoctor";
+        private static readonly string PatientsForDoctorUrlFormat = PacienteController + "getPatientsForDoctor";
 
         /// <summary>
         /// The search model travels as the POST body while paging rides in the query string; take
@@ -33,15 +33,13 @@ namespace Pelnelio.Services.Search
         public async Task<MethodResult<IEnumerable<DoctorResultItem>>> SearchDoctorsAsync(SearchModel searchDoctorModel, int take, int skip)
         {
             string searchUrl = string.Format(SearchDoctorUrlFormat, skip, take);
-            MethodResult<IEnumerable<DoctorResultItem>> getDoctorsResult = await ApiClient.Instance.PostAsync<IEnumerable<DoctorResultItem>, SearchModel>(searchUrl, searchDoctorModel);
-            return getDoctorsResult;
+            return await ApiClient.Instance.PostAsync<IEnumerable<DoctorResultItem>, SearchModel>(searchUrl, searchDoctorModel);
         }
 
-        public async Task<MethodResult<IEnumerable<PacienteEntity>>> SearchPatientsAsync(SearchModel searchDoctorModel, int take, int skip)
+        public async Task<MethodResult<IEnumerable<PacienteEntity>>> SearchPatientsAsync(SearchModel searchPatientModel, int take, int skip)
         {
             string searchUrl = string.Format(SearchPatientUrlFormat, skip, take);
-            MethodResult<IEnumerable<PacienteEntity>> getDoctorsResult = await ApiClient.Instance.PostAsync<IEnumerable<PacienteEntity>, SearchModel>(searchUrl, searchDoctorModel);
-            return getDoctorsResult;
+            return await ApiClient.Instance.PostAsync<IEnumerable<PacienteEntity>, SearchModel>(searchUrl, searchPatientModel);
         }
 
         /// <summary>
@@ -50,8 +48,7 @@ namespace Pelnelio.Services.Search
         /// </summary>
         public async Task<MethodResult<IEnumerable<DoctorResultItem>>> GetDoctorsForPatientAsync(bool onlyLastMonth)
         {
-            MethodResult<IEnumerable<DoctorResultItem>> getResult = await ApiClient.Instance.GetAsync<IEnumerable<DoctorResultItem>>(string.Format(DoctorsForPatientUrlFormat, onlyLastMonth), false);
-            return getResult;
+            return await ApiClient.Instance.GetAsync<IEnumerable<DoctorResultItem>>(string.Format(DoctorsForPatientUrlFormat, onlyLastMonth), false);
         }
 
         /// <summary>
@@ -60,8 +57,7 @@ namespace Pelnelio.Services.Search
         /// </summary>
         public async Task<MethodResult<IEnumerable<PacienteEntity>>> GetPatientsForDoctorAsync()
         {
-            MethodResult<IEnumerable<PacienteEntity>> getResult = await ApiClient.Instance.GetAsync<IEnumerable<PacienteEntity>>(PactientsForDoctorUrlFormat, false);
-            return getResult;
+            return await ApiClient.Instance.GetAsync<IEnumerable<PacienteEntity>>(PatientsForDoctorUrlFormat, false);
         }
     }
 }

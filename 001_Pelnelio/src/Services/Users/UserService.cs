@@ -20,7 +20,7 @@ using System.Web;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
-using PairOfKeyValuePairs = System.Collections.Generic.KeyValuePair<Pelnelio.Models.ValidationByTokenType?, string>;
+using PendingValidation = System.Collections.Generic.KeyValuePair<Pelnelio.Models.ValidationByTokenType?, string>;
 
 namespace Pelnelio.Services.Users
 {
@@ -123,30 +123,30 @@ namespace Pelnelio.Services.Users
             return new MethodResult<IEnumerable<SimpleItemModel>> { Result = _idCountryGeoCache };
         }
 
-        public async Task<MethodResult<bool>> UpdateLanguageAsync(int LanguageDefault)
+        public async Task<MethodResult<bool>> UpdateLanguageAsync(int languageId)
         {
             HttpContent content =
                 new MultipartFormDataContent
                 {
-                        { new StringContent(LanguageDefault.ToString(), Encoding.UTF8), "Id_Language"}
+                        { new StringContent(languageId.ToString(), Encoding.UTF8), "Id_Language"}
                     };
 
-            string UpdateLanguageUrl = "";
+            string updateLanguageUrl = "";
             // The language update goes to the controller matching the user type. The action name
             // is appended after the choice.
             if (!App.AuthenticatedUser.User.IsDoctor())
             {
-                UpdateLanguageUrl = PacienteController;
+                updateLanguageUrl = PacienteController;
 
             }
 
             else
             {
-                UpdateLanguageUrl = DoctorController;
+                updateLanguageUrl = DoctorController;
             }
-            UpdateLanguageUrl += "updateLanguage";
+            updateLanguageUrl += "updateLanguage";
 
-            var result = await ApiClient.Instance.Client.PostAsync(UpdateLanguageUrl, content);
+            var result = await ApiClient.Instance.Client.PostAsync(updateLanguageUrl, content);
 
             MethodResult<bool> methodResult = new MethodResult<bool>();
             // The response body is read only when the status check found no error.
@@ -161,13 +161,13 @@ namespace Pelnelio.Services.Users
 
 
 
-        public string GetDateOfBirth(IDateOfBirth x)         // Calculo de la edad
+        public string GetAge(IDateOfBirth user)         // Calculo de la edad
         {
             // Age in whole years: the difference of the years, less one while this year's
             // birthday is still to come. A missing or minimum date gives "N/A".
-            return !x.FechaNacimiento.HasValue || x.FechaNacimiento.Value <= DateTime.MinValue
+            return !user.FechaNacimiento.HasValue || user.FechaNacimiento.Value <= DateTime.MinValue
                 ? "N/A"
-                : $"{DateTime.Today.Year - x.FechaNacimiento.Value.Year - (x.FechaNacimiento.Value.Date.AddYears(DateTime.Today.Year - x.FechaNacimiento.Value.Year) > DateTime.Today ? 1 : 0)}";
+                : $"{DateTime.Today.Year - user.FechaNacimiento.Value.Year - (user.FechaNacimiento.Value.Date.AddYears(DateTime.Today.Year - user.FechaNacimiento.Value.Year) > DateTime.Today ? 1 : 0)}";
         }
 
 
@@ -227,11 +227,11 @@ namespace Pelnelio.Services.Users
 
             if (!App.TemporaryStore.ContainsKey(photoKey))
             {
-                byte[] downloadedByteArray1 = null;
+                byte[] downloadedBytes = null;
                 if (Uri.TryCreate(url, UriKind.Absolute, out Uri _))
                 {
-                    downloadedByteArray1 = ApiClient.Instance.DownloadData(new Uri(url));
-                    if (downloadedByteArray1 is null || downloadedByteArray1.Length == 0)
+                    downloadedBytes = ApiClient.Instance.DownloadData(new Uri(url));
+                    if (downloadedBytes is null || downloadedBytes.Length == 0)
                     {
                         // A failed or empty download returns the default image without caching it,
                         // so the next call tries the download again.
@@ -247,14 +247,14 @@ namespace Pelnelio.Services.Users
                 }
                 // Resized photos are regularized to 70 by 70 before caching; the unresized bytes
                 // are cached as downloaded, under a separate key.
-                byte[] byteArray1 = resize ?
-                    ImagePickerService.RegularizeImage(downloadedByteArray1, 70, 70) :
-                    downloadedByteArray1;
+                byte[] photoBytes = resize ?
+                    ImagePickerService.RegularizeImage(downloadedBytes, 70, 70) :
+                    downloadedBytes;
 
                 // The key is checked again just before Add so that a key already present at this
                 // point does not make Add fail.
                 if (!App.TemporaryStore.ContainsKey(photoKey))
-                    App.TemporaryStore.Add(photoKey, byteArray1);
+                    App.TemporaryStore.Add(photoKey, photoBytes);
             }
             // The factory builds a new MemoryStream on every call, so the ImageSource can be read
             // more than once without reusing a stream that is already consumed or disposed.
@@ -273,8 +273,7 @@ namespace Pelnelio.Services.Users
             url = user != null && user.UserType == UserType.Doctor ?
                 ContentReader.DoctorDefaultImage :
                 ContentReader.PacienteDefaultImage;
-            var source = ImageSource.FromFile(url);
-            return source;
+            return ImageSource.FromFile(url);
         }
 
         public async Task<MethodResult<bool>> ChangeDoctorAccountStatusAsync()
@@ -332,11 +331,7 @@ namespace Pelnelio.Services.Users
                 Identity = username,
                 Password = password
             };
-            var authenticatedUserResult =
-                await ApiClient.Instance.PostAsync<AuthenticatedUserModel, LoginRequestDto>(loginUrl, loginRequest);
-
-
-            return authenticatedUserResult;
+            return await ApiClient.Instance.PostAsync<AuthenticatedUserModel, LoginRequestDto>(loginUrl, loginRequest);
         }
 
         public async Task<bool> SetIsAbsentAsync(bool absent)                      // Modificar si el Paciente/Doctor está ausente
@@ -392,17 +387,11 @@ namespace Pelnelio.Services.Users
         }
         public async Task<MethodResult<DoctorEntity>> GetDoctorAsync(int doctorId)  // Obtener el Doctor que solicito el Paciente
         {
-            MethodResult<DoctorEntity> getDoctorResult =
-                await ApiClient.Instance.GetAsync<DoctorEntity>(string.Format(GetDoctorUrl, doctorId), false);
-
-            return getDoctorResult;
+            return await ApiClient.Instance.GetAsync<DoctorEntity>(string.Format(GetDoctorUrl, doctorId), false);
         }
         public async Task<MethodResult<PacienteEntity>> GetPacienteAsync(int pacienteId)  // Obtener el Paciente que solicito el Consultorio
         {
-            MethodResult<PacienteEntity> getPacienteResult =
-                await ApiClient.Instance.GetAsync<PacienteEntity>(string.Format(GetPacienteUrl, pacienteId), false);
-
-            return getPacienteResult;
+            return await ApiClient.Instance.GetAsync<PacienteEntity>(string.Format(GetPacienteUrl, pacienteId), false);
         }
 
         public async Task<MethodResult<bool>> RequestPasswordAsync(NewPasswordRequest newPasswordRequest, // Enviar solicitud para cambiar la contraseña
@@ -420,7 +409,7 @@ namespace Pelnelio.Services.Users
                 // The pending validation is recorded with no value for a password change and saved
                 // to the app properties, so it survives an app restart until UpdatePasswordAsync
                 // clears it.
-                App.PendingValidationByToken = new PairOfKeyValuePairs(ValidationByTokenType.PasswordChange, null);
+                App.PendingValidationByToken = new PendingValidation(ValidationByTokenType.PasswordChange, null);
                 await Application.Current.SavePropertiesAsync();
             }
 
@@ -457,7 +446,7 @@ namespace Pelnelio.Services.Users
             {
                 // The new address is kept with the validation type, main or PayPal, so it is known
                 // which e-mail the token will confirm.
-                App.PendingValidationByToken = new PairOfKeyValuePairs(newEmailRequest.EmailType == EmailType.Main ?
+                App.PendingValidationByToken = new PendingValidation(newEmailRequest.EmailType == EmailType.Main ?
                                                                                 ValidationByTokenType.Email :
                                                                                 ValidationByTokenType.PayPalEmail,
                                                                         newEmailRequest.NewEmail);
@@ -552,10 +541,7 @@ namespace Pelnelio.Services.Users
         public async Task<MethodResult<RatingModel>> GetDoctorRatingAsync(int doctorId)           // Obtener la calificación del doctor
         {
             string getDoctorRatingUrl = string.Format(GetDoctorRatingUrl, doctorId);
-            var ratingModelResult =
-                        await ApiClient.Instance.GetAsync<RatingModel>(getDoctorRatingUrl, false);
-
-            return ratingModelResult;
+            return await ApiClient.Instance.GetAsync<RatingModel>(getDoctorRatingUrl, false);
         }
         public Task<MethodResult<bool>> SendHospitalPhotoAsync(byte[] data,                       // Subir Foto del consultorio
                                                                string fileName,
@@ -620,8 +606,7 @@ namespace Pelnelio.Services.Users
         {
             if (App.AuthenticatedUser.User.IsDoctor())
             {
-                MethodResult<bool> result = await ApiClient.Instance.GetAsync<bool>(DoctorLicenseCheckUrl, false);
-                return result;
+                return await ApiClient.Instance.GetAsync<bool>(DoctorLicenseCheckUrl, false);
             }
             // Patients need no license, so they pass the check as true without a request.
             return new MethodResult<bool>(true);
@@ -630,8 +615,7 @@ namespace Pelnelio.Services.Users
         {
             if (App.AuthenticatedUser.User.IsDoctor())
             {
-                MethodResult<bool> result = await ApiClient.Instance.GetAsync<bool>(DoctorPaymentCheckUrl, false);
-                return result;
+                return await ApiClient.Instance.GetAsync<bool>(DoctorPaymentCheckUrl, false);
             }
             // Patients have no service payment, so they pass the check as true without a request.
             return new MethodResult<bool>(true);
@@ -641,8 +625,7 @@ namespace Pelnelio.Services.Users
         {
             string deleteAccountUrl = App.AuthenticatedUser.User.IsDoctor() ?
                                         DeleteDoctorAccountUrl : DeletePacienteAccountUrl;
-            var deleteAccountResult = await ApiClient.Instance.GetAsync<bool>(deleteAccountUrl, false);
-            return deleteAccountResult;
+            return await ApiClient.Instance.GetAsync<bool>(deleteAccountUrl, false);
         }
         public Task<MethodResult<bool>> UpdateFirebaseTokenAsync(string token)       // Actualización de FireToken
         {
@@ -693,22 +676,22 @@ namespace Pelnelio.Services.Users
 
             return result;
         }
-        public async Task<MethodResult<bool>> UpdateMedicalCareDayAsync(DoctorMedicalCareDays MedicalCareDays)  // Actualizar Consultas del Doctor del Doctor
+        public async Task<MethodResult<bool>> UpdateMedicalCareDayAsync(DoctorMedicalCareDays medicalCareDays)  // Actualizar Consultas del Doctor del Doctor
         {
             if (App.AuthenticatedUser is null) return new MethodResult<bool>();
 
-            var result = await ApiClient.Instance.PostAsync<bool, DoctorMedicalCareDays>(DoctorUpdateMedicalCareDaysUrl, MedicalCareDays);
+            var result = await ApiClient.Instance.PostAsync<bool, DoctorMedicalCareDays>(DoctorUpdateMedicalCareDaysUrl, medicalCareDays);
             // The seven care-day flags are copied to the cached doctor only when the server
             // answered true. Then the user and the properties are saved.
             if (result.Result)
             {
-                ((DoctorEntity)App.AuthenticatedUser.User).At_Lunes = MedicalCareDays.At_Lunes;
-                ((DoctorEntity)App.AuthenticatedUser.User).At_Martes = MedicalCareDays.At_Martes;
-                ((DoctorEntity)App.AuthenticatedUser.User).At_Miercoles = MedicalCareDays.At_Miercoles;
-                ((DoctorEntity)App.AuthenticatedUser.User).At_Jueves = MedicalCareDays.At_Jueves;
-                ((DoctorEntity)App.AuthenticatedUser.User).At_Viernes = MedicalCareDays.At_Viernes;
-                ((DoctorEntity)App.AuthenticatedUser.User).At_Sabado = MedicalCareDays.At_Sabado;
-                ((DoctorEntity)App.AuthenticatedUser.User).At_Domingo = MedicalCareDays.At_Domingo;
+                ((DoctorEntity)App.AuthenticatedUser.User).At_Lunes = medicalCareDays.At_Lunes;
+                ((DoctorEntity)App.AuthenticatedUser.User).At_Martes = medicalCareDays.At_Martes;
+                ((DoctorEntity)App.AuthenticatedUser.User).At_Miercoles = medicalCareDays.At_Miercoles;
+                ((DoctorEntity)App.AuthenticatedUser.User).At_Jueves = medicalCareDays.At_Jueves;
+                ((DoctorEntity)App.AuthenticatedUser.User).At_Viernes = medicalCareDays.At_Viernes;
+                ((DoctorEntity)App.AuthenticatedUser.User).At_Sabado = medicalCareDays.At_Sabado;
+                ((DoctorEntity)App.AuthenticatedUser.User).At_Domingo = medicalCareDays.At_Domingo;
 
                 App.SetAuthenticatedUser(App.AuthenticatedUser);
                 await Application.Current.SavePropertiesAsync();
@@ -735,10 +718,10 @@ namespace Pelnelio.Services.Users
                 { Exception = getResult.Exception };
             }
         }
-        public async Task<MethodResult<bool>> SendDoctorDocumentAsync(byte[] data1,              // Subir foto del Documento del Doctor
-                                                                  string fileName1,
-                                                                  byte[] data2,
-                                                                  string fileName2,
+        public async Task<MethodResult<bool>> SendDoctorDocumentAsync(byte[] frontData,              // Subir foto del Documento del Doctor
+                                                                  string frontFileName,
+                                                                  byte[] backData,
+                                                                  string backFileName,
                                                                   string password,
                                                                   DoctorDocumentType documentType)
         {
@@ -754,7 +737,7 @@ namespace Pelnelio.Services.Users
                 string document1Name = $"\"{documentName}1\"";
                 string document2Name = $"\"{documentName}2\"";
                 // The password is always sent, even when neither file is attached.
-                HttpContent content =
+                MultipartFormDataContent content =
                         new MultipartFormDataContent
                         {
                             { new StringContent(password, Encoding.UTF8), "password" }                        
@@ -762,10 +745,10 @@ namespace Pelnelio.Services.Users
 
                 // Each side is attached only when it has bytes, so one side can be uploaded alone,
                 // with the suffix 1 or 2 marking which side.
-                if (data1 != null && data1.Length > 0)
-                    ((MultipartFormDataContent)content).Add(new ByteArrayContent(data1), document1Name, "\"" + fileName1 + "\"");
-                if (data2 != null && data2.Length > 0)
-                    ((MultipartFormDataContent)content).Add(new ByteArrayContent(data2), document2Name, "\"" + fileName2 + "\"");
+                if (frontData != null && frontData.Length > 0)
+                    content.Add(new ByteArrayContent(frontData), document1Name, "\"" + frontFileName + "\"");
+                if (backData != null && backData.Length > 0)
+                    content.Add(new ByteArrayContent(backData), document2Name, "\"" + backFileName + "\"");
 
                 var responseMessage = await ApiClient.Instance.Client.PostAsync(url, content);
                 
@@ -845,8 +828,7 @@ namespace Pelnelio.Services.Users
         {
             if (App.AuthenticatedUser.User.IsDoctor())
             {
-                MethodResult<bool> result = await ApiClient.Instance.GetAsync<bool>(DoctorServicePaymentUrl, false);
-                return result;
+                return await ApiClient.Instance.GetAsync<bool>(DoctorServicePaymentUrl, false);
             }
             // Patients cannot pay for the service, so false is returned without a request.
             return new MethodResult<bool>(false);
@@ -856,8 +838,7 @@ namespace Pelnelio.Services.Users
         {
             if (App.AuthenticatedUser.User.IsDoctor())
             {
-                MethodResultException result = await ApiClient.Instance.GetAsync(DoctorCancelServicePaymentUrl, false);
-                return result;
+                return await ApiClient.Instance.GetAsync(DoctorCancelServicePaymentUrl, false);
             }
             // For a patient no request is made and null is returned, which the caller cannot tell
             // apart from a successful cancel.
@@ -873,11 +854,10 @@ namespace Pelnelio.Services.Users
         {
             if (App.AuthenticatedUser.User.IsDoctor())
             {
-                MethodResult<string> result = await ApiClient.Instance.GetAsync<string>(DoctorRefreshPaymentStateUrl, false);
-                return result;
+                return await ApiClient.Instance.GetAsync<string>(DoctorRefreshPaymentStateUrl, false);
             }
             // Patients have no payment state, so a null string is returned without a request.
-            return new MethodResult<string>((string)null);
+            return new MethodResult<string>(null);
         }
 
 
@@ -885,11 +865,10 @@ namespace Pelnelio.Services.Users
         {
             if (App.AuthenticatedUser.User.IsDoctor())
             {
-                MethodResult<DoctorPaymentInformation> result = await ApiClient.Instance.GetAsync<DoctorPaymentInformation>(DoctorPaymentInformationUrl, false);
-                return result;
+                return await ApiClient.Instance.GetAsync<DoctorPaymentInformation>(DoctorPaymentInformationUrl, false);
             }
             // Patients get a null payment information result without a request.
-            return new MethodResult<DoctorPaymentInformation>((DoctorPaymentInformation)null);
+            return new MethodResult<DoctorPaymentInformation>(null);
         }
 
         public string GetDonateUrl()

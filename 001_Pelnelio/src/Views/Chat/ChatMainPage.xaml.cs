@@ -215,7 +215,7 @@ namespace Pelnelio.Views.Chat
           ConnectionStatus = user.Conexionstatus.GetValueOrDefault(),
           ChatCount = user.ChatCount,
           UserFullName = user.FullName,
-          ShortDescription = string.Format(ResValues.PacienteDescriptionFormat, user.Genero, UserService.Instance.GetDateOfBirth(user)),
+          ShortDescription = string.Format(ResValues.PacienteDescriptionFormat, user.Genero, UserService.Instance.GetAge(user)),
           PhotoImage = photoImage
         };
 
