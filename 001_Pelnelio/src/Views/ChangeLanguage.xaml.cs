@@ -32,7 +32,7 @@ namespace Pelnelio.Views
 
         #region Properties
 
-        public SimpleItemModel Language2   { get;  set; }
+        public SimpleItemModel LoadedLanguage   { get;  set; }
         public System.Collections.ObjectModel.ObservableCollection<SimpleItemModel> Languages { get; set; } = new System.Collections.ObjectModel.ObservableCollection<SimpleItemModel>();
 
 
@@ -68,17 +68,17 @@ namespace Pelnelio.Views
                 DependencyService.Get<IToast>().Show(ResValues.Validation_CheckRequiredFields);
                 return;
             }
-            var LanguageDefault = ((SimpleItemModel)Language.SelectedItem).Key;
+            var languageId = ((SimpleItemModel)Language.SelectedItem).Key;
 
             MethodResult<bool> result = await UserService.Instance.UpdateLanguageAsync(
-                LanguageDefault);
+                languageId);
             if (result.Exception != null)
             {
                 await DisplayAlert(ResValues.ErrorLabel, ResValues.Language_UpdateError, ResValues.ConfirmOK);
             }
             else
             {
-                ((SimpleItemModel)Language.SelectedItem).Key = LanguageDefault;
+                ((SimpleItemModel)Language.SelectedItem).Key = languageId;
 
                 // Moves the stored last-update time 50 minutes into the past before the refresh
                 // below runs, so the cached user data is treated as older than it is.
@@ -87,7 +87,7 @@ namespace Pelnelio.Views
                 ((App)Application.Current).UpdateAuthenticatedUser();
 
                 TranslateExtension translate = new TranslateExtension();
-                translate.getCodeLanguage(LanguageDefault);
+                translate.getCodeLanguage(languageId);
                 var ci = new   CultureInfo(translate.CodeLanguage);
 
                 if (App.AuthenticatedUser.User.IsDoctor())
@@ -138,10 +138,10 @@ namespace Pelnelio.Views
 
             Language.SelectedItem = languageItem;
            
-            // Language2 is set only the first time, so a later reload keeps the original value.
-            if (Language2 == null)
+            // LoadedLanguage is set only the first time, so a later reload keeps the original value.
+            if (LoadedLanguage == null)
             {
-                Language2 = languageItem;
+                LoadedLanguage = languageItem;
             }
             Language.IsEnabled = true;
 

@@ -71,7 +71,7 @@ namespace Pelnelio.Views
                 };
                 // OldPassword is sent even in forgot-password mode, where its field is hidden and
                 // may be empty.
-                var savePasswordRequestResult = await Services.ServiceBase<Services.Users.UserService>.Instance.RequestPasswordAsync(newPasswordRequest, _isDoctor, _forgotPassword);
+                var savePasswordRequestResult = await Services.Users.UserService.Instance.RequestPasswordAsync(newPasswordRequest, _isDoctor, _forgotPassword);
                 if (savePasswordRequestResult.Result)
                 {
                     //Show next step
@@ -115,7 +115,7 @@ namespace Pelnelio.Views
 
         private async void ValidateTokenButton_Clicked(object sender, EventArgs e)
         {
-            var savePasswordResult = await Services.ServiceBase<Services.Users.UserService>.Instance.UpdatePasswordAsync(GetCurrentEmail(), TokenEntry.Text, _isDoctor);
+            var savePasswordResult = await Services.Users.UserService.Instance.UpdatePasswordAsync(GetCurrentEmail(), TokenEntry.Text, _isDoctor);
             if (savePasswordResult.Exception == null)
             {
                 if (_forgotPassword)

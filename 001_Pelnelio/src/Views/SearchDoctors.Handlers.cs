@@ -83,12 +83,10 @@ namespace Pelnelio.Views
 					// null.
 					if (App.AuthenticatedUser?.User.Fk_Id_EstadoProvinciaDepartamento != 0 &&  !VirtualChatRadio.IsChecked)
 					{
-						var p = CountriesRegions.FirstOrDefault(x => x.Key == App.AuthenticatedUser?.User.Fk_Id_EstadoProvinciaDepartamento);
-						CountryRegion.SelectedItem = p;
+						CountryRegion.SelectedItem = CountriesRegions.FirstOrDefault(x => x.Key == App.AuthenticatedUser?.User.Fk_Id_EstadoProvinciaDepartamento);
 					} else
 					{
-						var p = CountriesRegions.FirstOrDefault(x => x.Key == 0);
-						CountryRegion.SelectedItem = p;
+						CountryRegion.SelectedItem = CountriesRegions.FirstOrDefault(x => x.Key == 0);
 					}
 
 				});

@@ -19,9 +19,9 @@ namespace Pelnelio.Views
         /// LoadMoreItemsAsync is not observed by any caller here and surfaces on the
         /// synchronization context.
         /// </summary>
-        private async void LoadMoreItems(object x)
+        private async void LoadMoreItems(object obj)
         {
-            await LoadMoreItemsAsync(x);
+            await LoadMoreItemsAsync(obj);
         }
 
         public class DoctorSelectedEventArgs : EventArgs

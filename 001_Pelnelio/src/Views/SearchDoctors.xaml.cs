@@ -172,7 +172,7 @@ namespace Pelnelio.Views
         {
         }
 
-        private bool CanLoadMoreItems(object b)
+        private bool CanLoadMoreItems(object obj)
         {
             // Loading more needs both a previous search to repeat and a last page that was not
             // empty.

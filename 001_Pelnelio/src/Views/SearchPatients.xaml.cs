@@ -74,7 +74,7 @@ namespace Pelnelio.Views
 
         bool canLoadMore = true;
 
-        bool CanLoadMoreItems(object b) => canLoadMore && this._lastSearchModel != null;
+        bool CanLoadMoreItems(object obj) => canLoadMore && this._lastSearchModel != null;
 
 
         async Task ReloadPageAsync()

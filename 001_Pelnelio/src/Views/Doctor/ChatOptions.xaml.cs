@@ -169,15 +169,15 @@ namespace Pelnelio.Views.Doctor
         private void LoadSpecialties()
         {
             Specialties.Clear();
-            var me = new SimpleItemModelString() { Key = ResValues.ChatAppointmentAnyoneType, Value = ResValues.ChatAppointmentAnyoneType };
-            var other = new SimpleItemModelString() { Key = ResValues.ChatApppointmentMySpecialitiesType, Value = ResValues.ChatApppointmentMySpecialitiesType };
-            Specialties.Add(me);
-            Specialties.Add(other);
+            var anyone = new SimpleItemModelString() { Key = ResValues.ChatAppointmentAnyoneType, Value = ResValues.ChatAppointmentAnyoneType };
+            var mySpecialties = new SimpleItemModelString() { Key = ResValues.ChatApppointmentMySpecialitiesType, Value = ResValues.ChatApppointmentMySpecialitiesType };
+            Specialties.Add(anyone);
+            Specialties.Add(mySpecialties);
             Specialty.ItemsSource = Specialties;
             if (_chatOptions != null)
             {
                 // A stored type that matches neither entry falls back to the "anyone" entry.
-                var specialty = Specialties.FirstOrDefault(x => x.Value == _chatOptions.TipoDeConsulta) ?? me;
+                var specialty = Specialties.FirstOrDefault(x => x.Value == _chatOptions.TipoDeConsulta) ?? anyone;
                 Specialty.IsEnabled = true;
                 Specialty.SelectedItem = specialty;
             }
@@ -187,7 +187,7 @@ namespace Pelnelio.Views.Doctor
             VirtualChatSpecialty.ItemsSource = Specialties;
             if (_chatOptions != null)
             {
-                var specialty = Specialties.FirstOrDefault(x => x.Value == _chatOptions.TipoDeConsultaCitaVirtual) ?? me;
+                var specialty = Specialties.FirstOrDefault(x => x.Value == _chatOptions.TipoDeConsultaCitaVirtual) ?? anyone;
                 VirtualChatSpecialty.IsEnabled = true;
                 VirtualChatSpecialty.SelectedItem = specialty;
             }

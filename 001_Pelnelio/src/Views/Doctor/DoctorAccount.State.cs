@@ -26,8 +26,8 @@ namespace Pelnelio.Views.Doctor
         /// <summary>
         /// The location values as loaded, to roll the pickers back when a change is refused.
         /// </summary>
-        private SimpleItemModel Country2, CountryRegion2, PriceCurrency2;
-        private int Fk_Id_Pais2, Fk_Id_EstadoProvinciaDepartamento2;
+        private SimpleItemModel LoadedCountry, LoadedCountryRegion, LoadedPriceCurrency;
+        private int LoadedCountryId, LoadedRegionId;
         private Position? _currentLocationToSave;
 
         public DoctorAccount()

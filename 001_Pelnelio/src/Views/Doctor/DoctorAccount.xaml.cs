@@ -25,7 +25,7 @@ namespace Pelnelio.Views.Doctor
             {
                 // The user information is refreshed before any field is filled, so the form shows
                 // current server data.
-                await ServiceBase<UserService>.Instance.RefreshCurrentUserInformationAsync(false);
+                await UserService.Instance.RefreshCurrentUserInformationAsync(false);
 
                 Title = ResValues.AccountUpdateInformation_Title;
 				FirstName.Text = CurrentDoctor.Nombre;
@@ -65,8 +65,8 @@ namespace Pelnelio.Views.Doctor
 
                 // These are the country and region ids from before any edit. They are the rollback
                 // values used when the back end rejects a location change.
-                Fk_Id_Pais2 = CurrentDoctor.Fk_Id_Pais;
-                Fk_Id_EstadoProvinciaDepartamento2 = CurrentDoctor.Fk_Id_EstadoProvinciaDepartamento;
+                LoadedCountryId = CurrentDoctor.Fk_Id_Pais;
+                LoadedRegionId = CurrentDoctor.Fk_Id_EstadoProvinciaDepartamento;
 
                 City.Text = CurrentDoctor.CiudadCapitalDelegacion;
                 FractionationColony.Text = CurrentDoctor.ColoniaFraccionamiento;
@@ -124,7 +124,7 @@ namespace Pelnelio.Views.Doctor
 
         private async Task LoadCountries()
         {
-            var countries = await ServiceBase<ListsService>.Instance.GetCountriesAsync();
+            var countries = await ListsService.Instance.GetCountriesAsync();
             // If the list cannot be loaded, the page closes, because a country is needed to pick a
             // region and a currency.
             if (countries.Exception != null)
@@ -148,11 +148,11 @@ namespace Pelnelio.Views.Doctor
                 var countryItem = Countries.FirstOrDefault(x => x.Key == CurrentDoctor.Fk_Id_Pais);
                 Country.SelectedItem = countryItem;
 
-                // Country2 is set only the first time, so a later reload cannot replace the
+                // LoadedCountry is set only the first time, so a later reload cannot replace the
                 // original country with the user's new choice.
-                if (Country2 == null)
+                if (LoadedCountry == null)
                 {
-                    Country2 = countryItem;
+                    LoadedCountry = countryItem;
                 }
 			}
 
@@ -168,7 +168,7 @@ namespace Pelnelio.Views.Doctor
 
         private async Task LoadSpecialties()
         {
-            var specialties = await ServiceBase<ListsService>.Instance.GetSpecialtiesAsync();
+            var specialties = await ListsService.Instance.GetSpecialtiesAsync();
             if (specialties.Exception != null)
             {
                 // A missing specialty list also closes the page.
@@ -275,7 +275,7 @@ namespace Pelnelio.Views.Doctor
                     return;
                 }
 
-                var result = await ServiceBase<UserService>.Instance.RegisterNewDoctorAsync(doctor);
+                var result = await UserService.Instance.RegisterNewDoctorAsync(doctor);
                 if (!result.Result)
                 {
                     // The service's own message is shown when one exists. Otherwise the generic
@@ -294,7 +294,7 @@ namespace Pelnelio.Views.Doctor
             else
             {
                 // Update
-                var result = await ServiceBase<UserService>.Instance.UpdateDoctorAsync(doctor);
+                var result = await UserService.Instance.UpdateDoctorAsync(doctor);
                 if (result.Exception != null)
                 {
                     // This is an exact string match against the localized resource. The message
@@ -305,20 +305,20 @@ namespace Pelnelio.Views.Doctor
                         // The back end refused the location change, so the country and region ids
                         // captured when the page loaded are put back on the doctor, and the
                         // pickers are pointed at those original items.
-                        CurrentDoctor.Fk_Id_Pais = Fk_Id_Pais2;
-                        CurrentDoctor.Fk_Id_EstadoProvinciaDepartamento = Fk_Id_EstadoProvinciaDepartamento2;
+                        CurrentDoctor.Fk_Id_Pais = LoadedCountryId;
+                        CurrentDoctor.Fk_Id_EstadoProvinciaDepartamento = LoadedRegionId;
 
                         // Only the items captured at load carry the original ids; the items the
                         // user picked keep their own.
-                        Country2?.Key = Fk_Id_Pais2;
-                        // Country2 is the item captured at load. Selecting it again starts a new
+                        LoadedCountry?.Key = LoadedCountryId;
+                        // LoadedCountry is the item captured at load. Selecting it again starts a new
                         // region and currency reload for the original country.
-                        Country.SelectedItem = Country2;
+                        Country.SelectedItem = LoadedCountry;
 
-                        CountryRegion2?.Key = Fk_Id_EstadoProvinciaDepartamento2;
+                        LoadedCountryRegion?.Key = LoadedRegionId;
 
-                        CountryRegion.SelectedItem = CountryRegion2;
-                        PriceCurrency.SelectedItem = PriceCurrency2;
+                        CountryRegion.SelectedItem = LoadedCountryRegion;
+                        PriceCurrency.SelectedItem = LoadedPriceCurrency;
 
                         // The currency string is taken again from the restored picker, so the
                         // local doctor object matches the original location.
@@ -441,7 +441,7 @@ namespace Pelnelio.Views.Doctor
             CountryRegion.IsEnabled = false;
             if (Country.SelectedItem is SimpleItemModel selectedItem)
             {
-                var countryRegions = await ServiceBase<ListsService>.Instance.GetCountryRegionsAsync(selectedItem.Key);
+                var countryRegions = await ListsService.Instance.GetCountryRegionsAsync(selectedItem.Key);
                 if (countryRegions.Exception != null)
                 {
                     ResetCountryRegionsPicker();
@@ -476,10 +476,10 @@ namespace Pelnelio.Views.Doctor
                         var regionItem = CountriesRegions.FirstOrDefault(x => x.Key == CurrentDoctor.Fk_Id_EstadoProvinciaDepartamento);
                         CountryRegion.SelectedItem = regionItem;
 
-                        // The region snapshot is taken only once, for the same reason as Country2.
-                        if (CountryRegion2 == null)
+                        // The region snapshot is taken only once, for the same reason as LoadedCountry.
+                        if (LoadedCountryRegion == null)
                         {
-                            CountryRegion2 = regionItem;
+                            LoadedCountryRegion = regionItem;
                         }
                     }
 
@@ -497,7 +497,7 @@ namespace Pelnelio.Views.Doctor
             PriceCurrency.IsEnabled = false;
             if (Country.SelectedItem is SimpleItemModel selectedItem)
             {
-                var priceCurrencies = await ServiceBase<ListsService>.Instance.GetCurrenciesAsync(selectedItem.Key);
+                var priceCurrencies = await ListsService.Instance.GetCurrenciesAsync(selectedItem.Key);
 
                 if (priceCurrencies.Exception != null)
                 {
@@ -531,7 +531,7 @@ namespace Pelnelio.Views.Doctor
                         PriceCurrency.SelectedItem = currencyItem;
                         // Like the country and region snapshots, the currency snapshot is taken
                         // once, so a refused location change rolls back to it.
-                        PriceCurrency2 ??= currencyItem;
+                        LoadedPriceCurrency ??= currencyItem;
                     }
 
                     // When the country has exactly one currency and nothing is selected, that
@@ -541,7 +541,7 @@ namespace Pelnelio.Views.Doctor
                     {
                         var currencyItem = Currencies.First();
                         PriceCurrency.SelectedItem = currencyItem;
-                        PriceCurrency2 = currencyItem;
+                        LoadedPriceCurrency = currencyItem;
                     }
 
                     // The picker is editable only when there is a real choice. With zero or one

@@ -86,7 +86,7 @@ namespace Pelnelio.Views.History
             LoadMoreItemsCommand.Execute(HistoryListView);
         }
 
-        private bool CanLoadMoreItems(object b)
+        private bool CanLoadMoreItems(object obj)
         {
             return canLoadMore;
         }
@@ -110,7 +110,7 @@ namespace Pelnelio.Views.History
             // of SearchResultsPageSize (10) entries; after 3 loads the offset is 30. The value
             // type comes from _historyItemTypes, so a history type missing from that map throws
             // here.
-            MethodResult<IEnumerable<IHistoryItem>> result = await ServiceBase<HistoryService>.Instance.GetHistoryAsync(_historyType, _historyItemTypes[_historyType], lastItems.Count, SearchResultsPageSize);
+            MethodResult<IEnumerable<IHistoryItem>> result = await HistoryService.Instance.GetHistoryAsync(_historyType, _historyItemTypes[_historyType], lastItems.Count, SearchResultsPageSize);
 
             if (result.Exception != null)
             {

@@ -97,7 +97,7 @@ namespace Pelnelio.Views.Messages
             // counts as zero, so the first call starts at offset 0.
             var lastItems = ((IEnumerable<MessageModel>)listView.ItemsSource ?? Enumerable.Empty<MessageModel>()).ToList();
             var messageType = _messageType;
-            var result = await ServiceBase<MessageService>.Instance.GetMessagesAsync(SearchResultsPageSize, lastItems.Count, messageType, null);
+            var result = await MessageService.Instance.GetMessagesAsync(SearchResultsPageSize, lastItems.Count, messageType, null);
             // A page of a tab the user has left is dropped; the new tab's own load fills the list.
             if (messageType != _messageType) return;
             // On a load failure the user is sent to the default page instead of seeing an empty
@@ -201,7 +201,7 @@ namespace Pelnelio.Views.Messages
                 // The message is found by walking up from the tapped button to its list item,
                 // because the button sits inside the item template and carries no id of its own.
                 int messageId = ListViewHelper.GetDataItem<MessageModel>(ListViewHelper.GetParent<ListViewItem>((Element)sender)).Id;
-                var deleteResult = await ServiceBase<MessageService>.Instance.DeleteMessageAsync(messageId, _messageType);
+                var deleteResult = await MessageService.Instance.DeleteMessageAsync(messageId, _messageType);
                 // Deletion counts as failed on either a false result or an exception. Only a
                 // success reloads the list from the start.
                 if (!deleteResult.Result || deleteResult.Exception != null)
@@ -285,7 +285,7 @@ namespace Pelnelio.Views.Messages
             {
                 // The wording follows the doctor's gender; male is the default when the doctor
                 // cannot be loaded.
-                string message = (await ServiceBase<UserService>.Instance.GetDoctorAsync(originalMessageModel.Fk_Id_Doctor)).Result?.IsMale() ?? true
+                string message = (await UserService.Instance.GetDoctorAsync(originalMessageModel.Fk_Id_Doctor)).Result?.IsMale() ?? true
                     ? ResValues.CannotAsnwer_DoctorMale_NotAvailable
                     : ResValues.CannotAsnwer_DoctorFemale_NotAvailable;
                 await DisplayAlert(ResValues.CannotAnswer_Title, message, ResValues.ConfirmOK);
@@ -321,7 +321,7 @@ namespace Pelnelio.Views.Messages
                     await DisplayAlert(ResValues.ErrorCannotCreateAppointmentLabel, ResValues.CannotCreateNewAppointment_DoctorAccountDisabled, ResValues.ConfirmOK);
                     return;
                 }
-                var doctor = await ServiceBase<UserService>.Instance.GetDoctorAsync(historyItem.Fk_Id_Doctor);
+                var doctor = await UserService.Instance.GetDoctorAsync(historyItem.Fk_Id_Doctor);
                 if (doctor.Exception == null && doctor.Result != null)
                 {
                     AppointmentType? appointmentType = await App.AskForAppointmentTypeAsync(doctor.Result);
@@ -345,7 +345,7 @@ namespace Pelnelio.Views.Messages
         {
             IsBusy = true;
             var historyItem = ListViewHelper.GetDataItem<MessageModel>(ListViewHelper.GetParent<ListViewItem>((Element)sender));
-            var doctor = await ServiceBase<UserService>.Instance.GetDoctorAsync(historyItem.Fk_Id_Doctor);
+            var doctor = await UserService.Instance.GetDoctorAsync(historyItem.Fk_Id_Doctor);
             if (doctor.Exception == null && doctor.Result != null)
             {
                 var doctorDetailPage = new DoctorDetail(null, new DoctorDetailModel(doctor.Result, new RatingModel())) { IsBusy = true };

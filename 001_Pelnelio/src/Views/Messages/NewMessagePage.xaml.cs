@@ -39,10 +39,9 @@ namespace Pelnelio.Views.Messages {
 			this.MessageTextEditor.IsEnabled = this._newMessageMode;
 			this.SendMessageButton.Text = this._newMessageMode ? '\uf1d8' .ToString() : '\uF3E5' .ToString();
 			this.PacienteLayout.IsVisible = false;
-			double heightRequest;
 			// This cast requires the app's MainPage to be a FlyoutPage. The editor fills the
 			// detail area minus 100, so a detail height of 800 gives 700.
-			this.MessageTextEditor.HeightRequest = this.MessageTextInputLayout.HeightRequest = heightRequest = (((global::Xamarin.Forms.FlyoutPage) global::Xamarin.Forms.Application.Current.MainPage).Detail.ContainerArea.Height - 100);
+			this.MessageTextEditor.HeightRequest = this.MessageTextInputLayout.HeightRequest = (((global::Xamarin.Forms.FlyoutPage) global::Xamarin.Forms.Application.Current.MainPage).Detail.ContainerArea.Height - 100);
 			// The picker appears only when a doctor starts a new message with no patient set yet.
 			// Answers already carry their patient.
 			if (this._newMessageMode && this.Message.Fk_Id_Paciente == default && App.AuthenticatedUser.User.IsDoctor () && !isAnswer) {
@@ -55,7 +54,7 @@ namespace Pelnelio.Views.Messages {
 			if (this._newMessageMode && !App.AuthenticatedUser.User.IsDoctor () && !isAnswer) {
 				// The continuation may run off the UI thread, so the alert is marshalled back to
 				// the main thread.
-				global::Pelnelio.Services.ServiceBase<global::Pelnelio.Services.Messages.MessageService>.Instance.CheckMessageLimitRestrictionAsync (this.Message.Fk_Id_Doctor).ContinueWith (hasRestrictionTask => {
+				global::Pelnelio.Services.Messages.MessageService.Instance.CheckMessageLimitRestrictionAsync (this.Message.Fk_Id_Doctor).ContinueWith (hasRestrictionTask => {
 					if (hasRestrictionTask.Result.Result) {
 						global::Xamarin.Forms.Device.BeginInvokeOnMainThread (() => this.DisplayAlert (ResValues.InformationLabel, ResValues.Message_LimitationWithoutAppointment, ResValues.ConfirmOK));
 					}
@@ -90,7 +89,7 @@ namespace Pelnelio.Views.Messages {
 				// This edits the page's own Message instance. Phone numbers in the text are
 				// replaced by a space before sending.
 				newMessage.Message = global::Pelnelio.Views.Behaviors.PhoneValidationHelper.ReplacePhoneNumbers (this.MessageTextEditor.Text, " ");
-				var sendResult = await global::Pelnelio.Services.ServiceBase<global::Pelnelio.Services.Messages.MessageService>.Instance.SendMessageAsync (newMessage, this._isAnswer);
+				var sendResult = await global::Pelnelio.Services.Messages.MessageService.Instance.SendMessageAsync (newMessage, this._isAnswer);
 				if (!sendResult.Result) {
 					var errorMessage = !string.IsNullOrEmpty (sendResult.Exception?.Message)
 						? sendResult.Exception.Message
@@ -132,7 +131,7 @@ namespace Pelnelio.Views.Messages {
 		
 		private async global::System.Threading.Tasks.Task LoadPatients ()
 		{
-			var patients = await global::Pelnelio.Services.ServiceBase<global::Pelnelio.Services.Search.SearchService>.Instance.GetPatientsForDoctorAsync ();
+			var patients = await global::Pelnelio.Services.Search.SearchService.Instance.GetPatientsForDoctorAsync ();
 			if (patients.Exception != null) {
 				// The page cannot send without a patient, so it closes when loading fails.
 				global::Xamarin.Forms.Device.BeginInvokeOnMainThread (async () => {

@@ -30,7 +30,7 @@ namespace Pelnelio.Views.Videocall
             _callOtherUserUrl = callOtherUserUrl;
             CallerNameLabel.Text = callerName;
             // Shows the cached photo for no user until the caller's data arrives below.
-            CallerImage.Source = ServiceBase<UserService>.Instance.GetCachedPhoto(null, true);
+            CallerImage.Source = UserService.Instance.GetCachedPhoto(null, true);
 
             _simpleAudioPlayer = Plugin.SimpleAudioPlayer.CrossSimpleAudioPlayer.Current;
             var audio = DependencyService.Get<IVideochatService>().GetIncommingCallAudio();
@@ -42,14 +42,14 @@ namespace Pelnelio.Views.Videocall
             _simpleAudioPlayer.Play();
             _ = StartVibrationAsync();
 
-            ServiceBase<UserService>.Instance.GetUserAsync(_callerUserId, !App.AuthenticatedUser.User.IsDoctor())
+            UserService.Instance.GetUserAsync(_callerUserId, !App.AuthenticatedUser.User.IsDoctor())
                 .ContinueWith(x =>
                 {
                     if (x.Result.Exception == null && x.Result.Result != null)
                     {
                         Device.BeginInvokeOnMainThread(() =>
                         {
-                            CallerImage.Source = ServiceBase<UserService>.Instance.GetCachedPhoto(x.Result.Result, true);
+                            CallerImage.Source = UserService.Instance.GetCachedPhoto(x.Result.Result, true);
                         });
                     }
                 });
@@ -65,7 +65,7 @@ namespace Pelnelio.Views.Videocall
                 await Task.Delay(3000);
 
                 // Polled about every 4 seconds (1 s of vibration plus a 3 s delay).
-                var status = await ServiceBase<ChatService>.Instance.GetVideocallStatusAsync();
+                var status = await ChatService.Instance.GetVideocallStatusAsync();
                 // The call was closed or answered elsewhere, so ringing stops here too.
                 if (status.Result == "LlamadaCerrada" || status.Result == "Si")
                 {
@@ -102,7 +102,7 @@ namespace Pelnelio.Views.Videocall
                 await DisplayAlert(IncompatibleTitle, IncompatibleVideochatMessage, ConfirmOK);
             else
             {
-                await ServiceBase<ChatService>.Instance.AnswerVideocallAsync(true);
+                await ChatService.Instance.AnswerVideocallAsync(true);
                 await Navigation.PushModalAsync(new Videochat(_callOtherUserUrl, _callerUserId));
             }
             this.AnswerButton.IsEnabled = true;
@@ -135,7 +135,7 @@ namespace Pelnelio.Views.Videocall
             Xamarin.Essentials.Vibration.Cancel();
             StopAudio();
 
-            await ServiceBase<ChatService>.Instance.AnswerVideocallAsync(false);
+            await ChatService.Instance.AnswerVideocallAsync(false);
             DependencyService.Get<IVideochatService>().VideocallFinished();
             await Navigation.PopModalAsync();
             this.CancelButton.IsEnabled = true;

@@ -62,10 +62,10 @@ namespace Pelnelio.Views.Videocall
                 videochatService.RequestCapturePermission();
             }
             else
-                InitializeWebviewAsync();
+                InitializeWebview();
         }
 
-        private void InitializeWebviewAsync()
+        private void InitializeWebview()
         {
             // Runs at most once per page: a non-empty _callUrl means the URL was already built, so
             // a second PermissionAcquired event does not rebuild it or add handlers again.
@@ -159,7 +159,7 @@ namespace Pelnelio.Views.Videocall
         private void VideochatService_PermissionAcquired(object sender, EventArgs e)
         {
             DependencyService.Get<IVideochatService>().PermissionAcquired -= VideochatService_PermissionAcquired;
-            InitializeWebviewAsync();
+            InitializeWebview();
         }
 
         protected override bool OnBackButtonPressed()
