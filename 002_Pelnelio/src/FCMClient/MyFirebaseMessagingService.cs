@@ -27,14 +27,14 @@ namespace FCMClient
         private const string PageIsMessageKey = "PAGE_IS";
         private const string PageConditionMessageKey = "PAGE_CONDITION";
 
-        // A nueva FCM token has been generated.
-        public override void OnNewToken(string p0)
+        // A new FCM token has been generated.
+        public override void OnNewToken(string token)
         {
-            base.OnNewToken(p0);
+            base.OnNewToken(token);
 
             // Not awaited; the new token is sent to the server in the background and any failure
             // is not observed here.
-            ServiceBase<UserService>.Instance.UpdateFirebaseTokenAsync(p0);
+            UserService.Instance.UpdateFirebaseTokenAsync(token);
         }
 
         public override void OnMessageReceived(RemoteMessage message)

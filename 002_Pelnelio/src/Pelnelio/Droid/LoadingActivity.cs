@@ -95,8 +95,8 @@ namespace Pelnelio.Droid
 
             // Removing before adding keeps the handler subscribed once, even if OnCreate runs
             // again.
-            RequestPermissionsResult -= this.MainActivity_RequestPermissionsResult;
-            RequestPermissionsResult += this.MainActivity_RequestPermissionsResult;
+            RequestPermissionsResult -= this.LoadingActivity_RequestPermissionsResult;
+            RequestPermissionsResult += this.LoadingActivity_RequestPermissionsResult;
 
             CreateNotificationChannel();
         }
@@ -161,7 +161,7 @@ namespace Pelnelio.Droid
             notificationManager.CreateNotificationChannel(notificationChannel);
         }
 
-        private void MainActivity_RequestPermissionsResult(object sender, OnRequestPermissionsResultEventArgs e)
+        private void LoadingActivity_RequestPermissionsResult(object sender, OnRequestPermissionsResultEventArgs e)
         {
             if (e.RequestCode == RequestExternalStorageId)
             {
@@ -222,7 +222,7 @@ namespace Pelnelio.Droid
         {
             // On an unhandled exception only the absent flag is reset to false, and the call is
             // not awaited. The exception itself is not logged here.
-            Pelnelio.Services.ServiceBase<Pelnelio.Services.Users.UserService>.Instance.SetIsAbsentAsync(false);
+            Pelnelio.Services.Users.UserService.Instance.SetIsAbsentAsync(false);
         }
 
         internal static void LogUnhandledException(System.Exception exception)
