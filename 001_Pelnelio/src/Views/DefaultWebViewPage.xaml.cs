@@ -78,13 +78,13 @@ namespace Pelnelio.Views
 			{
 				Parameters.IsVisible = ButtonSearch.IsVisible = true;
 				_targetHomeUrl = targetUrl;
-				FontIconToolbarItem FontIconToolbarItemHome = new FontIconToolbarItem()
+				FontIconToolbarItem homeToolbarItem = new FontIconToolbarItem()
 				{
 					FontIcon = "\uf015", //home
 					FontColor = (Color)Application.Current.Resources["NavigationPrimary"]
 				};
-				FontIconToolbarItemHome.Clicked += LoadHome;
-				ToolbarItems.Add(FontIconToolbarItemHome);
+				homeToolbarItem.Clicked += LoadHome;
+				ToolbarItems.Add(homeToolbarItem);
 			}
 			else
 				NavigationPage.SetTitleView(this, null);

@@ -373,13 +373,13 @@ namespace Pelnelio.Views
             // geolocation instead.
             if (App.AuthenticatedUser.User.Fk_Id_Pais == 0)
             {
-                var IdCountry = await UserService.Instance.GetIdCountryGeoAsync();
+                var countryIds = await UserService.Instance.GetIdCountryGeoAsync();
 
                 // If several entries come back, the last key wins; a failed request brings none.
-                foreach (var item in IdCountry.Result ?? Enumerable.Empty<SimpleItemModel>())
+                foreach (var item in countryIds.Result ?? Enumerable.Empty<SimpleItemModel>())
                     Id_Pais_User = item.Key;
 
-                if (IdCountry.Exception != null)
+                if (countryIds.Exception != null)
                 {
                     await this.DisplayAlert(ResValues.InformationLabel, ResValues.Error_Location_Not_Registered, ResValues.ConfirmOK);
                 }

@@ -89,16 +89,16 @@ namespace Pelnelio.Views
             // geolocation instead.
             if(App.AuthenticatedUser.User.Fk_Id_Pais == 0)
             {
-                var IdCountry = await UserService.Instance.GetIdCountryGeoAsync();
+                var countryIds = await UserService.Instance.GetIdCountryGeoAsync();
                 // If several keys come back, the last one wins. If none come back, or the request
                 // fails, Id_Pais_User stays 0 and no country is preselected.
-                foreach (var _idCountry in IdCountry.Result ?? Enumerable.Empty<SimpleItemModel>())
+                foreach (var idCountry in countryIds.Result ?? Enumerable.Empty<SimpleItemModel>())
                 {
-                    Id_Pais_User = _idCountry.Key;
+                    Id_Pais_User = idCountry.Key;
                 }
                 // The alert is shown after the loop, so any keys that were returned are still
                 // kept.
-                if (IdCountry.Exception != null)
+                if (countryIds.Exception != null)
                 {
                     await DisplayAlert(ResValues.InformationLabel, ResValues.Error_Location_Not_Registered, ResValues.ConfirmOK);
                 }

@@ -221,16 +221,16 @@ namespace Pelnelio.Views
                 else
                 {
 
-                    String Message_Error = "";
+                    String errorMessage = "";
                     // The service error is matched by its message text against these resource
                     // strings. Any other message gets the generic delete error.
                     if (result.Exception.Message == ResValues.Error_PENDING_PAYMENT)
-                    { Message_Error = ResValues.Error_PENDING_PAYMENT; }
+                    { errorMessage = ResValues.Error_PENDING_PAYMENT; }
                     else if(result.Exception.Message == ResValues.Error_APPOINTMENTS_PENDING)
-                    { Message_Error = ResValues.Error_APPOINTMENTS_PENDING; }
-                    else { Message_Error = ResValues.DeleteAccount_ErrorMessage; }
+                    { errorMessage = ResValues.Error_APPOINTMENTS_PENDING; }
+                    else { errorMessage = ResValues.DeleteAccount_ErrorMessage; }
 
-                    await this.DisplayAlert(ResValues.ErrorLabel, Message_Error, ResValues.ConfirmOK);
+                    await this.DisplayAlert(ResValues.ErrorLabel, errorMessage, ResValues.ConfirmOK);
 
                 }
             }

@@ -89,7 +89,7 @@ namespace Pelnelio.Views.Components
         async void SaveMedicalCareDaysAsync(object sender, EventArgs e)
         {
             // Each day is stored as the string form of the bool, so "True" or "False".
-            DoctorMedicalCareDays MedicalCaredays = new DoctorMedicalCareDays
+            DoctorMedicalCareDays medicalCareDays = new DoctorMedicalCareDays
             {
                 At_Lunes = Enable_Monday.IsToggled.ToString(),
                 At_Martes = Enable_Tuesday.IsToggled.ToString(),
@@ -100,7 +100,7 @@ namespace Pelnelio.Views.Components
                 At_Domingo = Enable_Sunday.IsToggled.ToString()
             };
 
-            var result = await UserService.Instance.UpdateMedicalCareDayAsync(MedicalCaredays);
+            var result = await UserService.Instance.UpdateMedicalCareDayAsync(medicalCareDays);
             if (result.Exception != null)
             {
                 await DisplayAlert(ResValues.ErrorLabel, ResValues.Error_CannotUpdateAbsentdays, ResValues.ConfirmOK);
