@@ -26,9 +26,9 @@ namespace Pelnelio.Models
 			}
 		}
 		public event PropertyChangedEventHandler PropertyChanged;
-		public void RaisedOnPropertyChanged(string _PropertyName)
+		public void RaisedOnPropertyChanged(string propertyName)
 		{
-			PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(_PropertyName));
+			PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
 		}
 	}
 }

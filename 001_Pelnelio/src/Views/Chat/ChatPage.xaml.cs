@@ -219,11 +219,11 @@ namespace Pelnelio.Views.Chat
 						// shown. Messages from this user do not count.
 						DateTime? lastOtherMessageDate = (!lastOtherMessages.Any()) ? null : (DateTime?)lastOtherMessages.Max(x => x.Message.SendDate);
 
-						var isWritingResult = await Services.Chat.ChatService.Instance.GetMessagesAsync(SearchResultsPageSize, lastItems.Count, _user.UserId, lastOtherMessageDate);
+						var newMessagesResult = await Services.Chat.ChatService.Instance.GetMessagesAsync(SearchResultsPageSize, lastItems.Count, _user.UserId, lastOtherMessageDate);
 
-						if (isWritingResult.Result != null)
+						if (newMessagesResult.Result != null)
 						{
-							UpdateSearchResults(isWritingResult.Result, true);
+							UpdateSearchResults(newMessagesResult.Result, true);
 						}
 						// With onlyOnce, the loop exits after one completed fetch and leaves the
 						// flag set. The constructor passes false, so it keeps polling.
@@ -460,10 +460,10 @@ namespace Pelnelio.Views.Chat
 		{
 			// When the button is hosted in a HeaderItem, the header becomes transparent and passes
 			// touches through, so it does not cover the list.
-			var par = ((Xamarin.Forms.Button)sender).Parent;
-			if (par is HeaderItem)
+			var parent = ((Xamarin.Forms.Button)sender).Parent;
+			if (parent is HeaderItem)
 			{
-				var header = par as HeaderItem;
+				var header = parent as HeaderItem;
 				header.BackgroundColor = Color.Transparent;
 				header.InputTransparent = true;
 				header.ForceLayout();
