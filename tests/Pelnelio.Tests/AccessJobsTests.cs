@@ -95,7 +95,7 @@ namespace Pelnelio.Tests
         public void SignOutFromTheMenu()
         {
             _fixture.SignIn("ana@example.com", "Paciente#123");
-            _fixture.OpenMenu(ResValues.Login_Logout);
+            _fixture.OpenMenu(nameof(ResValues.Login_Logout));
             _fixture.Run("answer " + ResValues.ConfirmYes);
             _fixture.WaitForScreen("== LoginPage");
             _fixture.Phone.RestartApp();
