@@ -100,7 +100,7 @@ namespace Pelnelio.Views
                 // Virtual appointments in a country that does not accept its currency through
                 // PayPal are priced in USD; e.g. a virtual search there shows "(USD)" in both
                 // hints.
-                var divisa = (VirtualChatRadio.IsChecked && !selectedItem.AceptaDivisaPayPal) ? "USD" : selectedItem.Divisa;
+                var divisa = (VirtualChatRadio.IsChecked && !selectedItem.AceptaDivisaPayPal) ? GlobalHelpers.DefaultDivisa : selectedItem.Divisa;
 
                 this.MinPriceLayout.Hint = ResValues.MinPrice + $" ({divisa})";
                 this.MaxPriceLayout.Hint = ResValues.MaxPrice + $" ({divisa})";
