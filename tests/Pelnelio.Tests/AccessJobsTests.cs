@@ -81,12 +81,12 @@ namespace Pelnelio.Tests
 
             _fixture.SignIn("ana@example.com", "Paciente#123");
             Assert.Contains("Ana Pérez Luna", _fixture.Phone.Screen.ToastHistory.Last());
-            _fixture.Run("menu");
+            _fixture.OpenMenu();
             Assert.Contains(ResValues.HomeMenuItemType_MyDoctors, _fixture.Phone.Screen.Text);
             Assert.DoesNotContain(ResValues.HomeMenuItemType_MyAgenda, _fixture.Phone.Screen.Text);
 
             _fixture.SignIn("carlos@example.com", "Doctor#123", doctor: true);
-            _fixture.Run("menu");
+            _fixture.OpenMenu();
             Assert.Contains(ResValues.HomeMenuItemType_MyAgenda, _fixture.Phone.Screen.Text);
             Assert.DoesNotContain(ResValues.Error_PAYMENT_REQUIRED, _fixture.Phone.Screen.Text);
         }
