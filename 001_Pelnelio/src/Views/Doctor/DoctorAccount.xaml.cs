@@ -1,6 +1,5 @@
 using Pelnelio.Data.Doctor;
 using Pelnelio.Models;
-using Pelnelio.Services;
 using Pelnelio.Services.Analytics;
 using Pelnelio.Services.Lists;
 using Pelnelio.Services.Users;

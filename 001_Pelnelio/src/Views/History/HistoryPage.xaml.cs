@@ -1,6 +1,5 @@
 using Pelnelio.Data.Doctor;
 using Pelnelio.Models;
-using Pelnelio.Services;
 using Pelnelio.Services.History;
 using Pelnelio.Services.Users;
 using Pelnelio.ViewModels;

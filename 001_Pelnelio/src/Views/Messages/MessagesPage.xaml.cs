@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Pelnelio.Data.Doctor;
 using Pelnelio.Models;
-using Pelnelio.Services;
 using Pelnelio.Services.Messages;
 using Pelnelio.Services.Users;
 using Pelnelio.ViewModels;
