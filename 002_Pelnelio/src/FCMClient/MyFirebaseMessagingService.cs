@@ -4,7 +4,6 @@ namespace FCMClient
     using Android.Content;
     using Android.Media;
     using Pelnelio;
-    using Pelnelio.Services;
     using Pelnelio.Services.Analytics;
     using Pelnelio.Services.Users;
     using Firebase.Messaging;
